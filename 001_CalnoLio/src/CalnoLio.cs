@@ -60,6 +60,16 @@ internal sealed partial class TaskDefinition
         return part;
     }
 
+    /// <summary>
+    /// A shown task needs a title and a text. The title is one line; the text may hold line breaks.
+    /// </summary>
+    internal static void ValidateText(string title, string text)
+    {
+        if (string.IsNullOrWhiteSpace(title) || title.Length > 120 || title.Any(char.IsControl))
+            throw new ArgumentException("Задание: title — название до 120 символов.");
+        if (string.IsNullOrWhiteSpace(text) || text.Length > 1000 || text.Any(c => char.IsControl(c) && c != '\n'))
+            throw new ArgumentException("Задание: text — текст до 1000 символов.");
+    }
 }
 
 [Serializable]

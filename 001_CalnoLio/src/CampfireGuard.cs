@@ -83,11 +83,11 @@ internal static class CampfireGuard {
   // a campfire's view is dropped unless the master client sent it; all other
   // RPCs continue on their ordinary path.
   [HarmonyPatch(typeof(PhotonNetwork), "ExecuteRpc",
-      new System.Type[] { typeof(Hashtable), typeof(Player) })]
+      new System.Type[] { typeof(Hashtable), typeof(Photon.Realtime.Player) })]
   private static class NetworkLight {
     [HarmonyPriority(Priority.First)]
     [HarmonyPrefix]
-    private static bool Prefix(Hashtable __0, Player __1) {
+    private static bool Prefix(Hashtable __0, Photon.Realtime.Player __1) {
       // Exits early, before any RPC parsing, when the restriction cannot apply.
       if (!Restricted || !PhotonNetwork.InRoom) return true;
       IList<string> names = PhotonNetwork.PhotonServerSettings == null ?

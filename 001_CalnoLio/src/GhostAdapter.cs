@@ -23,7 +23,7 @@ namespace CalnoLio {
         /// Id is the plugin's BepInEx GUID and also the Harmony id whose patches TakeControl
         /// strips. Hash is passed unchanged to PinnedDependencies.Verify.
         /// </summary>
-        internal const string Id="com.ghostdev.SymbioticGhost", Hash="9D4334164EE6414BB21CD93090B3DD472F13E5C2B7C2ACE87B12AB15B1F5BFEF";
+        internal const string Id="com.youxia173.SymbioticGhost", Hash="9D4334164EE6414BB21CD93090B3DD472F13E5C2B7C2ACE87B12AB15B1F5BFEF";
         /// <summary>
         /// Room custom-property key. The master publishes the encoded cooldown table under it, and
         /// other clients decode it in ReadPickupCooldown.

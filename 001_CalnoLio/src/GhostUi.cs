@@ -410,6 +410,10 @@ namespace CalnoLio
         }
 
         static bool Finite(double value){return !double.IsNaN(value)&&!double.IsInfinity(value);}
+        /// <summary>
+        /// Same limits as an action label: filled, up to 120 characters, no control characters.
+        /// </summary>
+        static bool Label(string value){return !string.IsNullOrWhiteSpace(value)&&value.Length<=120&&!value.Any(char.IsControl);}
         static int Number(string value){return int.Parse(value,NumberStyles.None,Culture);}
         static string Text(string value){return Convert.ToBase64String(Encoding.UTF8.GetBytes(value));}
         static string Untext(string value)

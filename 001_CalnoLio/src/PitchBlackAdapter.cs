@@ -14,7 +14,7 @@ using UnityEngine.Rendering;
 
 namespace CalnoLio {
     sealed class PitchBlackAdapter {
-        internal const string Id = "example-author.Pitch_Black_PEAK";
+        internal const string Id = "tony4twentys.Pitch_Black_PEAK";
         internal const string Hash = "A8AD485F0D7279E20E4C26FC2221EAFD9D3E9EB133687D6ED1A205438A80ADB8";
         static readonly string[] Roots = {"Patch_LightVolume_SetShaderVars", "Patch_LightVolume_Start", "Patch_LavaPost", "Patch_MapHandler_Segment", "Patch_Item_OnStash_HipLantern", "Patch_Lantern_Snuff_HipLantern", "Patch_Lantern_LightLantern", "Patch_Item_SetState_LanternColor"};
         internal Assembly Assembly;

@@ -13,57 +13,8 @@ using Zorro.Core;
 
 namespace CalnoLio;
 
-// The current host writes the whole scenario in one room property.
-[BepInDependency("Sapphire009.StaminaFull", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("tony4twentys.Pitch_Black_PEAK", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("melreren.AfflictionTargeter", BepInDependency.DependencyFlags.HardDependency)]
-[BepInDependency("com.youxia173.SymbioticGhost", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("sapphire009.watchegg", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("patchnote.chainbound", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("com.peak.coopmod", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInIncompatibility("com.github.Quaree.Chained")]
-[BepInIncompatibility("melreren.watchegg.rescue")]
-[BepInIncompatibility("melreren.pairmodes")]
-[BepInIncompatibility("melreren.idlpro")]
-[BepInPlugin("melreren.calnolio", "CalnoLio", "0.5.49")]
 public sealed partial class Plugin : BaseUnityPlugin
 {
-    private const string StateKey = "calnolio.state.v1";
-    private const string ReadyKey = "calnolio.version";
-    private const string AckKey = "calnolio.ack";
-    private const string ErrorKey = "calnolio.error";
-    private const string LoadedKey = "calnolio.loaded.v1";
-
-    internal ScenarioState State = new();
-    private ConfiguredOffer localOffer;
-    private bool rescueOpen;
-    private readonly Engines engines; private readonly HashSet<string> owned = new();
-    private readonly HashSet<string> counted = new();
-    private readonly Dictionary<string, float> brokenRecovery = new();
-    private readonly Dictionary<string, float> missingEggs = new();
-    private readonly Dictionary<string, string> recoveryBlocks = new();
-    private readonly ModeHud modeHud = new();
-    private readonly EggWorldHud eggWorldHud = new();
-    private readonly Melreren.PeakHostUi.FogControl fogControl = new();
-    private readonly PairEggCheckpoints<Vector3> checkpoints = new();
-    private readonly CampArrivalRules campArrivals = new();
-    private ConfigEntry<KeyCode> menuKey;
-    private ConfigEntry<KeyCode> rescueKey;
-    private readonly List<Pair> draft = new();
-    private readonly HashSet<int> observers = new();
-    private readonly GhostObserverHud ghostObserverHud = new();
-    private readonly ConfiguredOffers actionOffers = new();
-    private Item[] visibleEggs = new Item[0];
-    private bool ready, menuOpen, busy, linked, metadataDirty;
-    private int lastHost, lastRoster, appliedEpoch = -1, blockedEpoch = -1;
-    private int offerEpoch = -1, recoveryPair = -1, choosingPair = -1;
-    private string readyToken, lastWire = "", pendingEquip = "", error = "", message = "";
-    private readonly TaskSession tasks = new();
-    private readonly TaskHud taskHud = new();
-    private readonly SharedGhostRounds sharedRounds = new();
-    private float nextPoll, nextEggScan, noticeUntil;
-    private bool Host => Photon.Pun.PhotonNetwork.IsMasterClient;
-    private bool InRun => Character.localCharacter != null && !LoadingScreenHandler.loading;
     internal bool ObserverOnNetwork(int actor) =>
         State.IsGhostObserver(actor) ||
         (Photon.Pun.PhotonNetwork.InRoom && Photon.Pun.PhotonNetwork.CurrentRoom != null &&
@@ -136,7 +87,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         }
         modeHud.Update(show ? ModeName(State.Mode) : "", status, eggTimer);
         float taskOffset = modeHud.TaskOffset;
-        TaskEntry localTask = tasks.ForActor(Actor(Character.localCharacter));
+        TaskSnapshot localTask = tasks.ForActor(Actor(Character.localCharacter));
         taskHud.Update(localTask, InRun && !LoadingScreenHandler.loading, taskOffset);
         // Observer cards sit above the task strip.
         UpdateGhostObserverHud(taskOffset - taskHud.Space);

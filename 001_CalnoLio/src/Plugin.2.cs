@@ -181,14 +181,14 @@ private static bool EnemyBridgeAvailable=>Chainloader.PluginInfos.TryGetValue("m
             Logger.LogInfo("Host petrify executed request="+p[2]+" success="+ok+" result="+result);return true;}
         if(!Equals(p[1],"petrify-result"))return false;
         // result carries (msgId, actor, view, success, detail).
-        if(!Host||p.Length!=7||!(p[2] is string id)||!(p[3] is int actor)||!(p[4] is int view)||!(p[5] is bool ok)||!(p[6] is string detail))
+        if(!Host||p.Length!=7||!(p[2] is string id)||!(p[3] is int actor)||!(p[4] is int view)||!(p[5] is bool success)||!(p[6] is string detail))
             return true;
         PendingPetrify pending;
         // A result is accepted only from the target actor itself, with the same view, within 8 s.
         // Anything else is silently dropped.
         if(!petrifyPending.TryGetValue(id,out pending)||pending.Actor!=data.Sender||pending.Actor!=actor||pending.View!=view||PhotonNetwork.Time-pending.Sent>8d)return true;
         // Detail is capped at 160 characters before display.
-        petrifyPending.Remove(id);PetrifyNotice("Petrify "+pending.Name+": "+detail.Substring(0,Math.Min(160,detail.Length)),!ok);return true;
+        petrifyPending.Remove(id);PetrifyNotice("Petrify "+pending.Name+": "+detail.Substring(0,Math.Min(160,detail.Length)),!success);return true;
     }
 
     /// <summary>
@@ -257,8 +257,6 @@ private static bool EnemyBridgeAvailable=>Chainloader.PluginInfos.TryGetValue("m
     internal static bool IsEgg(Item? item)=>item!=null&&item.gameObject.name.StartsWith("NestEgg",StringComparison.Ordinal);
     internal bool Owns(Item? item)=>item!=null&&owned.Contains(GuidOf(item.data));
     internal void PrepareEgg(Item? item){engines.RememberFlags(item);if(item!=null&&item.UIData!=null){item.UIData.canPocket=false;item.UIData.canDrop=true;}}
-    private bool Host=>PhotonNetwork.InRoom&&PhotonNetwork.IsMasterClient;
-    private bool InRun=>SceneManager.GetActiveScene().name.StartsWith("Level_",StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// Ghosts do not count as living, even when not flagged dead.
     /// </summary>

@@ -7,7 +7,7 @@ using Zorro.Core;
 
 namespace CalnoLio;
 
-public partial class Plugin
+public sealed partial class Plugin
 {
     internal bool CanPickup(Item item, Character character) =>
         !IsGhostObserver(character) &&

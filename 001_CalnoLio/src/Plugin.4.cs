@@ -73,7 +73,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (index < 0 || index >= State.Pairs.Length) { message = "Выберите существующую пару."; return; }
         Pair pair = State.Pairs[index];
         Item[] oldEggs = FindObjectsByType<Item>(FindObjectsSortMode.None).Where(item => IsNetworkEgg(item, pair.Egg)).ToArray();
-        foreach (Player node in PhotonNetwork.PlayerList)
+        foreach (Photon.Realtime.Player node in PhotonNetwork.PlayerList)
         {
             Character c = CharacterFor(node.ActorNumber);
             if (c == null || c.player == null) continue;

@@ -58,7 +58,7 @@ public sealed partial class Plugin:BaseUnityPlugin {
     void DrawParticipants(){
         GUILayout.BeginVertical(sectionPanel);
         GUILayout.Label("Участники",title);
-        if(PhotonNetwork.InRoom)foreach(Player player in PhotonNetwork.PlayerList.OrderBy(p=>p.ActorNumber)){
+        if(PhotonNetwork.InRoom)foreach(Photon.Realtime.Player player in PhotonNetwork.PlayerList.OrderBy(p=>p.ActorNumber)){
             bool rdy=PeerReady(player);
             GUILayout.BeginHorizontal();
             GUILayout.BeginVertical();
@@ -105,7 +105,7 @@ public sealed partial class Plugin:BaseUnityPlugin {
         if(choosingPair>=0&&choosingPair<draft.Count){
             GUILayout.BeginVertical(choicePanel);
             GUILayout.Label("Выберите участника пары "+(choosingPair+1)+":",label);
-            foreach(Player player in PhotonNetwork.PlayerList.OrderBy(p=>p.ActorNumber)){
+            foreach(Photon.Realtime.Player player in PhotonNetwork.PlayerList.OrderBy(p=>p.ActorNumber)){
                 if(observers.Contains(player.ActorNumber)||State.IsGhostObserver(player.ActorNumber))continue;
                 if(GUILayout.Button(player.NickName,button,GUILayout.Height(34))){
                     if(choosingB)draft[choosingPair].B=player.ActorNumber;else draft[choosingPair].A=player.ActorNumber;
@@ -332,7 +332,7 @@ static string TasksPath{get{return Path.Combine(BepInEx.Paths.ConfigPath,"CalnoL
         bool sent=true;
         // The host sends to every player except itself. Because of &=, a single failed send makes
         // the whole broadcast count as failed. Broadcasts carry an empty request id.
-        foreach(Player player in PhotonNetwork.PlayerList)
+        foreach(Photon.Realtime.Player player in PhotonNetwork.PlayerList)
             if(player.ActorNumber!=PhotonNetwork.LocalPlayer.ActorNumber)
                 sent&=PhotonNetwork.RaiseEvent(182,tasks.ForActor(player.ActorNumber).Payload(taskScene,taskGeneration,""),
                     new RaiseEventOptions{TargetActors=new[]{player.ActorNumber}},SendOptions.SendReliable);
@@ -341,3 +341,4 @@ static string TasksPath{get{return Path.Combine(BepInEx.Paths.ConfigPath,"CalnoL
     }
 }
 }
+namespace Melreren.ProModes { }

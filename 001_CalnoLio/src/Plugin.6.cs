@@ -97,10 +97,7 @@ internal sealed class ActionPair {
 public sealed partial class Plugin : BaseUnityPlugin {
 	readonly Harmony guards = new Harmony("melreren.calnolio");
 	internal LiveOptions Options = new LiveOptions();
-	readonly CampArrivalRules campArrivals = new CampArrivalRules();
 	readonly GhostChoiceView ghostChoiceView = new GhostChoiceView();
-	readonly GhostTargetRotation ghostTargets = new GhostTargetRotation();
-	readonly ConfiguredOffers actionOffers = new ConfiguredOffers();
 	readonly SharedGhostRounds sharedRounds = new SharedGhostRounds();
 	readonly System.Random offerRandom = new System.Random();
 	readonly LiveHud liveHud = new LiveHud();
@@ -115,7 +112,6 @@ public sealed partial class Plugin : BaseUnityPlugin {
 	readonly HostPanel hostPanel = new HostPanel();
 	readonly MenuToggleGate menuToggleGate = new MenuToggleGate();
 	internal ScenarioState State = new ScenarioState();
-	readonly GhostObserverHud ghostObserverHud = new GhostObserverHud();
 	int observedReportEpoch = -1;
 	readonly Engines engines = new Engines();
 	readonly HashSet<string> owned = new HashSet<string>(), counted = new HashSet<string>();
@@ -145,7 +141,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
 	string taskRequest = "";
 	static bool NotControl(char c) { return !char.IsControl(c); }
 	static bool HasFallenMember(Pair p) { return !Living(CharacterFor(p.A)) || !Living(CharacterFor(p.B)); }
-	static int ActorOf(Player p) { return p.ActorNumber; }
+	static int ActorOf(Photon.Realtime.Player p) { return p.ActorNumber; }
 	void DrawTaskSettings() {
 		GUILayout.BeginVertical(sectionPanel);
 		GUILayout.Label("ЗАДАНИЯ УЧАСТНИКАМ", title);

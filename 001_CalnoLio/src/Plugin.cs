@@ -30,6 +30,7 @@ namespace CalnoLio
         const string OptionsKey = "calnolio.options.v1"; const string OffersKey = "calnolio.offers.v4"; const string TimerKey = "calnolio.timer.v1"; const byte ActionEvent = 182; const string ActionTag = "CalnoLio.actions.v1";
         public const string Id = "melreren.calnolio", Version = "0.5.49";
         public const int HostPanelApiVersion = 1;
+        // The current host writes the whole scenario in one room property.
         const string StateKey = "calnolio.state.v1", ReadyKey = "calnolio.version", AckKey = "calnolio.ack", ErrorKey = "calnolio.error", LoadedKey = "calnolio.loaded.v1";
         ConfigEntry<bool> ghostOpponents; ConfigEntry<bool> ghostDynamite;
         ActionCatalog actionCatalog; GhostRoundReport hostGhostReport, observedGhostReport; string ghostReportWire, observedReportWire; int observedReportHost;
@@ -61,26 +62,7 @@ namespace CalnoLio
         float nextSharedTimerToggle;
         TaskCatalog taskCatalog; object taskRoom; int taskHost, selectedTask; bool taskSynced, taskListOpen; Vector2 taskListScroll; float nextTaskRequest;
         readonly GhostObserverHud ghostObserverHud = new GhostObserverHud();
-        int observedReportEpoch;
-        internal LiveOptions Options;
         readonly ConfiguredOffers actionOffers = new ConfiguredOffers();
-        internal ScenarioState State;
-        string catalogNotice, message;
-
-        static bool EnemyBridgeAvailable
-        {
-            get
-            {
-                try
-                {
-                    // Any exception from the bridge counts as unavailable. The bridge must also
-                    // match the expected API version, identifier and pool fingerprint, not just
-                    // report itself available.
-                    return PeakDirector.Bridge != null && PeakDirector.Bridge.Available && PeakDirector.Bridge.ApiVersion == PeakDirector.Bridge.ExpectedApiVersion && PeakDirector.Bridge.BridgeIdentifier == PeakDirector.Bridge.ExpectedBridgeIdentifier && PeakDirector.Bridge.PoolFingerprint == PeakDirector.Bridge.ExpectedPoolFingerprint;
-                }
-                catch { return false; }
-            }
-        }
 
         /// <summary>
         /// Host-only logic needs both a live connection and the master-client role.

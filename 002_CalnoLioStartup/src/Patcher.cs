@@ -44,7 +44,7 @@ namespace CalnoLioStartup {
 		/// <summary>
 		/// These are exact, case-sensitive Harmony ids.
 		/// </summary>
-		public static bool AllowOwner(string owner) { return owner != "modauthor7.watchegg" && owner != "Modauthor7.StaminaFull" && owner != "patchnote.chainbound"; }
+		public static bool AllowOwner(string owner) { return owner != "sapphire009.watchegg" && owner != "Sapphire009.StaminaFull" && owner != "patchnote.chainbound"; }
 		private static void ObserveCoop(object sender, AssemblyLoadEventArgs args) { if (args.LoadedAssembly.GetName().Name == "CoopMod") BindCoopStartup(args.LoadedAssembly); }
 		private static void BindCoopStartup(Assembly assembly) {
 			if (coopStartup != null) return;
