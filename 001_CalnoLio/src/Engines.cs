@@ -71,8 +71,8 @@ namespace CalnoLio
             guards.Patch(staminaFull.GetMethod("CanApplyProtection",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static,null,new[]{typeof(Character)},null),postfix:new HarmonyMethod(typeof(Guards),"Protection"));
             // EnsureTimedDespawn is matched with two parameters, TryMarkSpawnedItem with one.
             foreach(string method in new[]{"EnsureTimedDespawn","TryMarkSpawnedItem"})guards.Patch(Require(Egg,"Sapphire009.WatchEgg.NoEat",method,method=="EnsureTimedDespawn"?2:1),prefix:new HarmonyMethod(typeof(EggCompatibility),"ProtectGroundEgg"));
-            foreach(string method in new[]{"Update","get_RemainingGroundTime"})guards.Patch(MethodLookup.Require(Egg.GetType("Sapphire009.WatchEgg.WatchEggTimedDespawn",true),method,0,false),postfix:new HarmonyMethod(typeof(EggDebrisCompatibility),"Lifetime"));
-            guards.Patch(Require(Egg,"Sapphire009.WatchEgg.NoEat","TryMarkSpawnedItem",1),postfix:new HarmonyMethod(typeof(EggDebrisCompatibility),"Lifetime"));
+            foreach(string method in new[]{"Update","get_RemainingGroundTime"})guards.Patch(MethodLookup.Require(Egg.GetType("Sapphire009.WatchEgg.WatchEggTimedDespawn",true),method,0,false),transpiler:new HarmonyMethod(typeof(EggDebrisCompatibility),"Lifetime"));
+            guards.Patch(Require(Egg,"Sapphire009.WatchEgg.NoEat","TryMarkSpawnedItem",1),transpiler:new HarmonyMethod(typeof(EggDebrisCompatibility),"Lifetime"));
         }
         /// <summary>
         /// The nest egg's canPocket and canDrop are captured before any egg patch runs, so Stop can

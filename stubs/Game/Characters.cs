@@ -143,6 +143,7 @@ public class CharacterData : MonoBehaviour
 
     void Awake() { lastPosition = transform.position; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
         if (fallSeconds > 0f) { fallSeconds -= Time.deltaTime; if (fallSeconds <= 0f) { fallSeconds = 0f; isGrounded = true; } }
@@ -293,7 +294,7 @@ public class CharacterItems : MonoBehaviourPun
     }
 
     /// <summary>The master client gave this player an item in slotID: take it in hand.</summary>
-    [PunRPC]
+    [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPickupAccepted(byte slotID) => EquipSlot(Optionable<byte>.Some(slotID));
 
     /// <summary>Owner: removes the item object in hand (the slot keeps the item).</summary>
@@ -439,7 +440,7 @@ public class Player : MonoBehaviourPun
     }
 
     /// <summary>Replaces this copy of the inventory; forceSync makes the owner take the selected slot's item in hand again.</summary>
-    [PunRPC]
+    [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
     public void SyncInventoryRPC(byte[] data, bool forceSync)
     {
         var sync = IBinarySerializable.GetFromManagedArray<InventorySyncData>(data);
@@ -469,6 +470,7 @@ public class CharacterMovement : MonoBehaviourPun
 
     void Awake() { character = GetComponent<Character>(); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
         if (!character.IsLocal || character.data.dead || character.data.isCarried || character.data.fallSeconds > 0f) return;
@@ -497,6 +499,7 @@ public class CharacterSyncer : MonoBehaviourPun
     Vector3 sentPosition;
     Quaternion sentRotation;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
         if (!photonView.IsMine || !PhotonNetwork.InRoom || Time.unscaledTime < next) return;
@@ -512,6 +515,7 @@ public class CharacterSyncer : MonoBehaviourPun
 
 public class CharacterClimbing : MonoBehaviourPun
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopAnyClimbing()
     {
         CharacterData data = GetComponent<CharacterData>();
@@ -536,7 +540,7 @@ public class CharacterCarrying : MonoBehaviourPun
         rider.data.isCarried = true;
     }
 
-    [PunRPC]
+    [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_Drop()
     {
         if (carriedPlayer != null) { carriedPlayer.data.carrier = null; carriedPlayer.data.isCarried = false; }
@@ -620,7 +624,16 @@ public class PlayerGhost : MonoBehaviourPun
     public PhotonView m_view;
     public Character m_owner, m_target;
 
+    public float hoverHeight = 2f;
+
     void Awake() { m_view = photonView; }
+
+    /// <summary>The ghost hovers above the character it watches.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update()
+    {
+        if (m_target != null) transform.position = m_target.Center + Vector3.up * hoverHeight;
+    }
 
     [PunRPC]
     public void RPCA_InitGhost(PhotonView owner, PhotonView target)

@@ -36,24 +36,21 @@ public static class GameRuntime
         UnityEngine.Object.DontDestroyOnLoad(driver);
         driver.AddComponent<GameRuntimeDriver>();
         PhotonNetwork.NickName = string.IsNullOrEmpty(nickname) ? "Player" : nickname;
+        // With a relay address the network stand-in connects through the relay; without one it plays locally.
         if (!string.IsNullOrEmpty(relay))
         {
             int colon = relay.LastIndexOf(':');
             PhotonNetwork.PhotonServerSettings.AppSettings.Server = colon < 0 ? relay : relay.Substring(0, colon);
             if (colon >= 0 && int.TryParse(relay.Substring(colon + 1), out int port)) PhotonNetwork.PhotonServerSettings.AppSettings.Port = port;
-            PhotonNetwork.Transport = RelayTransport();
         }
+        ExitGames.Client.Photon.PhotonPeer.RegisterType(typeof(ItemInstanceData), ItemDataTypeCode,
+            value => ((ItemInstanceData)value).guid.ToByteArray(), bytes => ItemInstanceDataHandler.GetOrAdd(new Guid(bytes)));
         PhotonNetwork.ConnectUsingSettings();
         TryJoin();
     }
 
-    /// <summary>The network stand-in's relay client, found by name so this assembly does not depend on its shape.</summary>
-    static IPhotonTransport RelayTransport()
-    {
-        Type type = typeof(PhotonNetwork).Assembly.GetTypes().FirstOrDefault(t => typeof(IPhotonTransport).IsAssignableFrom(t) && !t.IsAbstract && t.Name.IndexOf("Relay", StringComparison.Ordinal) >= 0);
-        if (type == null) throw new InvalidOperationException("The network stand-in has no relay transport.");
-        return (IPhotonTransport)Activator.CreateInstance(type);
-    }
+    /// <summary>Custom network type code of ItemInstanceData (it travels as its 16 guid bytes).</summary>
+    public const byte ItemDataTypeCode = 101;
 
     internal static void TryJoin()
     {
@@ -262,6 +259,7 @@ public static class GameRuntime
         }
         handler.initialized = true;
 
+        Make("LightVolume", Vector3.zero, typeof(LightVolume));
         var clock = Make("DayNight", Vector3.zero, typeof(PhotonView), typeof(DayNightManager));
         clock.GetComponent<PhotonView>().ViewID = 950;
 
@@ -275,6 +273,7 @@ public static class GameRuntime
             wall.transform.SetParent(walls.transform, true);
             wall.GetComponent<BoxCollider>().size = new Vector3(1f, 20f, 60f);
         }
+        Make("Lava", new Vector3(0f, -1f, 100f), typeof(LavaPost));
         var fog = Make("Caldera", new Vector3(0f, 0f, 100f), typeof(FogSphereOrigin));
         foreach (string side in new[] { "Fogwall_Prev", "Fogwall_Next" })
         {

@@ -137,9 +137,8 @@ public class Item : MonoBehaviourPun, IInteractible
     {
         rig = GetComponent<Rigidbody>();
         pickedUp = false;
-        holderCharacter = null;
-        itemState = ItemState.Ground;
         data = null;
+        SetState(ItemState.Ground);
         // Instantiation data [holder view id, slot id, guid "N"] marks an item spawned into a hand.
         object[] spawn = photonView == null ? null : photonView.InstantiationData;
         if (spawn != null && spawn.Length == 3 && spawn[0] is int holderView && spawn[2] is string guid && Guid.TryParseExact(guid, "N", out Guid id))
@@ -152,11 +151,18 @@ public class Item : MonoBehaviourPun, IInteractible
 
     void SetHeld(Character holder)
     {
-        holderCharacter = holder;
-        itemState = ItemState.Held;
-        if (rig != null) rig.isKinematic = true;
+        SetState(ItemState.Held, holder);
         holder.data.currentItem = this;
         transform.position = holder.HandPosition;
+    }
+
+    /// <summary>Sets where the item is: on the ground (physics on) or held by holder (kinematic).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetState(ItemState state, Character holder = null)
+    {
+        itemState = state;
+        holderCharacter = state == ItemState.Held ? holder : null;
+        if (rig != null) rig.isKinematic = state != ItemState.Ground;
     }
 
     void Update()

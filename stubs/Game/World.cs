@@ -65,6 +65,7 @@ public class MapHandler : MonoBehaviour
 
     public Biome.BiomeType GetCurrentBiome() => segments[currentSegment].biome;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     internal void CampfireLit(Campfire fire)
     {
         if (currentSegment >= segments.Count || segments[currentSegment].campfire != fire || currentSegment + 1 >= segments.Count) return;
@@ -108,6 +109,27 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
 }
 
 public class FogSphereOrigin : MonoBehaviour { }
+
+/// <summary>The level's baked ambient light, handed to the shaders.</summary>
+public class LightVolume : MonoBehaviour
+{
+    public float strength = 1f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() => SetShaderVars();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetShaderVars() => Shader.SetGlobalFloat("_LightVolumeStrength", strength);
+}
+
+/// <summary>The glow of lava, handed to the shaders every frame.</summary>
+public class LavaPost : MonoBehaviour
+{
+    public float glow = 1f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void LateUpdate() => Shader.SetGlobalFloat("_LavaGlow", glow);
+}
 
 [Serializable]
 public class DayNightProfile

@@ -34,7 +34,7 @@ static class Program
         Paths.SetGameRoot(game);
         Directory.SetCurrentDirectory(game);
         Preloader.Run();
-        BootGame(nickname, relay, room == "create");
+        GameRuntime.Start(nickname, relay, room == "create"); // the game stand-in's boot (stubs/Game)
         Chainloader.Start();
         Frames(SettleFrames);
         Commands();
@@ -65,15 +65,6 @@ static class Program
             File.Copy(file, Path.Combine(game, Path.GetRelativePath(layout, file)));
         Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
         Console.WriteLine("[Launcher] laid out " + Path.Combine(game, "BepInEx"));
-    }
-
-    // GAME BOOT: GameRuntime.Start(nickname, relay, create) of the game stand-in (helper "game").
-    // Looked up by name so the launcher runs before and after that type exists.
-    static void BootGame(string nickname, string relay, bool create)
-    {
-        MethodInfo start = Type.GetType("GameRuntime, Assembly-CSharp")?.GetMethod("Start", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string), typeof(string), typeof(bool) }, null);
-        if (start == null) { Console.WriteLine("[Launcher] GameRuntime.Start(string, string, bool) not found; the game is not booted"); return; }
-        start.Invoke(null, new object[] { nickname, relay, create });
     }
 
     static void Commands()

@@ -103,7 +103,7 @@ namespace UnityEngine
         internal static void BeginFrame() { lines.Clear(); depth = 0; enabled = true; inFrame = true; }
         internal static void EndFrame() { inFrame = false; last = lines.ToArray(); }
         internal static string Describe() => last.Length == 0 ? "(no IMGUI controls drawn)\n" : string.Join("\n", last) + "\n";
-        internal static void Record(string line) { lines.Add(new string(' ', depth * 2) + line + (enabled ? "" : " (disabled)")); }
+        internal static void Record(string line) { string indent = new string(' ', depth * 2); lines.Add(indent + (line ?? "").Replace("\n", "\n" + indent + "  ") + (enabled ? "" : " (disabled)")); }
         internal static bool Press(string caption)
         {
             if (pendingClick == null || !enabled || caption == null || caption.IndexOf(pendingClick, StringComparison.Ordinal) < 0) return false;

@@ -12,7 +12,24 @@ namespace CalnoLio.Tests
         static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
         public static string Launcher => Path.Combine(Root, "stubs", "Launcher", "bin", Configuration, "net10.0", "Launcher.dll");
 
-        public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "calnolio-test-" + Guid.NewGuid().ToString("N"))).FullName;
+        static string PinnedBuildPass => Path.Combine(Root, "tests", "PinnedBuildPass", "bin", Configuration, "netstandard2.1", "PinnedBuildPass.dll");
+
+        /// <summary>A fresh game folder; with passPinnedBuilds, laid out with the test-only patcher that passes the pinned-build check.</summary>
+        public static string NewFolder(bool passPinnedBuilds = false)
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "calnolio-test-" + Guid.NewGuid().ToString("N"))).FullName;
+            if (!passPinnedBuilds) return folder;
+            string layout = Path.Combine(Path.GetDirectoryName(Launcher), "layout");
+            foreach (string file in Directory.GetFiles(layout, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(folder, Path.GetRelativePath(layout, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+            File.Copy(PinnedBuildPass, Path.Combine(folder, "BepInEx", "patchers", "PinnedBuildPass.dll"));
+            return folder;
+        }
 
         public static string Run(string folder, string nickname, params string[] commands)
         {

@@ -130,10 +130,20 @@ namespace SymbioticGhost
         }
     }
 
-    /// <summary>While flight is active, the camera's own follow step is followed by a flight step.</summary>
+    /// <summary>While flight is active the camera is a god cam (the game does not move it) and each camera step is a flight step.</summary>
     [HarmonyPatch(typeof(MainCameraMovement), "LateUpdate")]
     public static class FreeCamPatches
     {
+        private static readonly System.Reflection.FieldInfo godCam = AccessTools.Field(typeof(MainCameraMovement), "isGodCam");
+        private static bool forced;
+
+        [HarmonyPrefix]
+        public static void Prefix(MainCameraMovement __instance)
+        {
+            bool active = FreeSpectatorController.Instance != null && FreeSpectatorController.Instance.IsActive;
+            if (active || forced) { godCam.SetValue(__instance, active); forced = active; }
+        }
+
         [HarmonyPostfix]
         public static void Postfix()
         {

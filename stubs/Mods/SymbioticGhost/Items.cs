@@ -280,6 +280,19 @@ namespace SymbioticGhost
         public static bool CanGhostFeedItem(Item item) => item != null && item.GetComponent<Action_ModifyStatus>() != null;
     }
 
+    /// <summary>After the HUD's item update, a ghost's last item widget shows the ghost's own hand slot.</summary>
+    [HarmonyPatch(typeof(GUIManager), "LateUpdate")]
+    public static class GhostSpectateHudUpdateItemsPatch
+    {
+        [HarmonyPostfix]
+        public static void Postfix(GUIManager __instance)
+        {
+            if (!GhostLook.LocalGhost(out Character local) || local.player == null || local.player.tempFullSlot.IsEmpty()) return;
+            InventoryItemUI[] widgets = __instance.GetComponentsInChildren<InventoryItemUI>(true);
+            if (widgets.Length != 0) widgets[widgets.Length - 1].SetItem(local.player.tempFullSlot);
+        }
+    }
+
     /// <summary>Ghosts ping where they look (or not at all without EnableGhostPing).</summary>
     [HarmonyPatch(typeof(PointPinger), "DoPing")]
     public static class GhostPingPatches
