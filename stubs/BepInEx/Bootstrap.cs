@@ -54,7 +54,9 @@ namespace BepInEx.Bootstrap
                     log.LogError("Error loading [" + info + "]: " + ((e as TargetInvocationException)?.InnerException ?? e));
                 }
             }
-            log.LogInfo("Chainloader startup complete");
+            var owners = HarmonyLib.Harmony.GetAllPatchedMethods().SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m)?.Owners ?? (IEnumerable<string>)new string[0])
+                .Distinct().OrderBy(o => o, StringComparer.Ordinal).ToList();
+            log.LogInfo("Chainloader startup complete: " + PluginInfos.Count + " plugins loaded; Harmony owners with patches: " + (owners.Count == 0 ? "none" : string.Join(", ", owners)));
         }
 
         static IEnumerable<PluginInfo> Scan(string file)

@@ -84,7 +84,7 @@ static class Program
                     case "key": EngineLoop.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frames(SettleFrames); break;
                     case "click":
                         EngineLoop.Click(rest); Frames(SettleFrames);
-                        if (!EngineLoop.LastClickUsed) Console.WriteLine("[Launcher] no button or toggle holding \"" + rest + "\" was drawn");
+                        if (!EngineLoop.LastClickUsed) Console.WriteLine("(nothing to click: " + rest + ")");
                         break;
                     case "frames": Frames(int.Parse(rest, CultureInfo.InvariantCulture)); break;
                     case "wait": Wait(double.Parse(rest, CultureInfo.InvariantCulture)); break;

@@ -9,7 +9,7 @@ namespace CalnoLio.Tests
     static class GameRun
     {
         static readonly string Root = FindRoot();
-        static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+        static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
         public static string Launcher => Path.Combine(Root, "stubs", "Launcher", "bin", Configuration, "net10.0", "Launcher.dll");
 
         static string PinnedBuildPass => Path.Combine(Root, "tests", "PinnedBuildPass", "bin", Configuration, "netstandard2.1", "PinnedBuildPass.dll");
