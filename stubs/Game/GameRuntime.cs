@@ -103,6 +103,8 @@ public static class GameRuntime
         hip.GetComponent<Bodypart>().partType = BodypartType.Hip;
 
         Prefab("PlayerGhost", typeof(PhotonView), typeof(PlayerGhost));
+        Prefab("MushroomZombie", typeof(PhotonView), typeof(MushroomZombie));
+        Prefab("BeeSwarm", typeof(PhotonView), typeof(BeeSwarm));
     }
 
     static void Set(Action_ModifyStatus action, CharacterAfflictions.STATUSTYPE status, float change) { action.statusType = status; action.change = change; }

@@ -329,6 +329,7 @@ public class Lantern : MonoBehaviourPun
     public ParticleSystem lightParticle;
     public float fuel = 1f;
     public float secondsOfFuel = 600f;
+    public float baseIntensity = 1f;
     public bool lit { get; private set; }
 
     void Awake()
@@ -343,7 +344,7 @@ public class Lantern : MonoBehaviourPun
     void Update()
     {
         if (lit) UpdateFuel();
-        if (lanternLight != null) lanternLight.enabled = lit;
+        if (lanternLight != null) { lanternLight.enabled = lit; lanternLight.intensity = baseIntensity; }
         if (lightParticle != null) { if (lit) lightParticle.Play(); else lightParticle.Stop(); }
     }
 

@@ -47,11 +47,16 @@ static class Program
         return 2;
     }
 
-    // NETWORK: the loopback relay's `serve <port>` mode goes here (written with the network stand-in).
+    /// <summary>`serve <port>`: the loopback relay that carries a lobby between launchers (127.0.0.1 only; port 0 = a free one). Stops on `quit` or when killed.</summary>
     static int Serve(string[] args)
     {
-        Console.Error.WriteLine("serve mode is not there yet: it comes with the network stand-in");
-        return 2;
+        if (args.Length != 2 || !int.TryParse(args[1], out int port) || port < 0 || port > 65535) return Usage();
+        using var relay = Photon.Pun.RelayServer.Start(port, Console.WriteLine);
+        Console.WriteLine("[Relay] listening on 127.0.0.1:" + relay.Port);
+        string line;
+        while ((line = Console.ReadLine()) != null) if (line.Trim() == "quit") return 0;
+        Thread.Sleep(Timeout.Infinite); // no input (e.g. started in the background): serve until killed
+        return 0;
     }
 
     /// <summary>A game folder without BepInEx/ gets a copy of the built layout/ (patcher, CalnoLio, mods, empty config).</summary>

@@ -68,7 +68,8 @@ namespace Photon.Pun
         public static bool ConnectUsingSettings()
         {
             if (IsConnected) return false;
-            if (Transport == null) Transport = new LocalTransport(); // the relay step picks its transport here from AppSettings.Server/Port
+            // A relay address (AppSettings.Server/Port, loopback) picks the relay; without one the room is local to this process.
+            if (Transport == null) Transport = string.IsNullOrEmpty(PhotonServerSettings.AppSettings.Server) ? (IPhotonTransport)new LocalTransport() : new RelayTransport();
             if (PhotonHandler.instance == null)
             {
                 var go = new GameObject("PhotonMono");
@@ -168,6 +169,7 @@ namespace Photon.Pun
         internal static void Rpc(PhotonView view, string methodName, RpcTarget target, Player player, object[] parameters)
         {
             if (view.ViewID == 0) { Debug.LogError("RPC " + methodName + " not sent: the PhotonView on " + view.name + " has no view id."); return; }
+            if (view.removed) return; // network-destroyed, gone at the end of this frame
             var data = new Hashtable { { (byte)0, view.ViewID }, { (byte)2, unchecked((int)(long)(Time * 1000)) } };
             int index = PhotonServerSettings.RpcList.IndexOf(methodName);
             if (index >= 0 && index < 256) data[(byte)5] = (byte)index; else data[(byte)3] = methodName;
@@ -186,10 +188,10 @@ namespace Photon.Pun
         {
             if (rpcData == null || !(rpcData[(byte)0] is int viewId)) { Debug.LogError("Malformed RPC: no view id."); return; }
             PhotonView view = GetPhotonView(viewId);
-            if (view == null) { Debug.LogWarning("RPC for unknown PhotonView " + viewId + " dropped."); return; }
             string method = rpcData[(byte)5] is byte index
                 ? (index < PhotonServerSettings.RpcList.Count ? PhotonServerSettings.RpcList[index] : null)
                 : rpcData[(byte)3] as string;
+            if (view == null) { Debug.LogWarning("RPC " + method + " for unknown PhotonView " + viewId + " (from " + sender + ") dropped."); return; }
             if (method == null) { Debug.LogError("Malformed RPC for view " + viewId + ": no method name."); return; }
             object[] args = rpcData[(byte)4] as object[] ?? new object[0];
             double sent = rpcData[(byte)2] is int ms ? ms / 1000.0 : Time;
@@ -329,7 +331,7 @@ namespace Photon.Pun
         }
         internal static void RemoveObject(GameObject go)
         {
-            foreach (PhotonView v in go.GetComponentsInChildren<PhotonView>(true)) { instantiated.Remove(v.ViewID); UnregisterPhotonView(v); }
+            foreach (PhotonView v in go.GetComponentsInChildren<PhotonView>(true)) { v.removed = true; instantiated.Remove(v.ViewID); UnregisterPhotonView(v); }
             if (PrefabPool != null) PrefabPool.Destroy(go); else UnityEngine.Object.Destroy(go);
         }
         /// <summary>Removes what the given actor instantiated (its own objects, not room objects), or everything for actor -1.</summary>

@@ -12,6 +12,7 @@ namespace Photon.Pun
     {
         int viewId;
         internal int ownerActor, creatorActor; // ownerActor 0: a room or scene object, controlled by the master client
+        internal bool removed; // network-destroyed: sends no more RPCs
 
         /// <summary>Setting a non-zero id registers the view (scene objects: set a fixed id below 1000).</summary>
         public int ViewID

@@ -94,15 +94,18 @@ namespace Photon.Pun
             PhotonNetwork.Callback<IInRoomCallbacks>(t => t.OnPlayerEnteredRoom(player));
         }
 
-        /// <summary>Removes the player and the objects it instantiated (room objects stay).</summary>
-        public static void PlayerLeft(int actor)
+        /// <summary>Removes the player and the objects it instantiated (room objects stay); newMaster (0: none) takes over at once, so there is always a master.</summary>
+        public static void PlayerLeft(int actor, int newMaster = 0)
         {
             Room room = PhotonNetwork.CurrentRoom;
             Player player = room?.GetPlayer(actor);
             if (player == null) return;
             room.Players.Remove(actor);
+            Player master = newMaster != room.MasterClientId ? room.GetPlayer(newMaster) : null;
+            if (master != null) room.MasterClientId = newMaster;
             PhotonNetwork.RemoveInstantiated(actor);
             PhotonNetwork.Callback<IInRoomCallbacks>(t => t.OnPlayerLeftRoom(player));
+            if (master != null) PhotonNetwork.Callback<IInRoomCallbacks>(t => t.OnMasterClientSwitched(master));
         }
 
         public static void MasterChanged(int actor)

@@ -16,7 +16,8 @@ namespace UnityEngine
         static int nextId;
         readonly int id = ++nextId;
         internal bool destroyed;
-        public string name { get; set; } = "";
+        string nameValue = "";
+        public virtual string name { get => nameValue; set => nameValue = value; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
         public override string ToString() => name;
@@ -109,7 +110,7 @@ namespace UnityEngine
         }
         void AddInternal(Component c, bool wake)
         {
-            c.gameObject = this; c.name = name; components.Add(c);
+            c.gameObject = this; components.Add(c);
             if (wake && c is MonoBehaviour m && activeInHierarchy) m.Wake();
             if (wake && c is Behaviour b && activeInHierarchy && b.enabled) b.SendEnable(true);
         }
@@ -173,6 +174,7 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();

@@ -2,6 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 
 namespace CalnoLio.Tests
 {
@@ -42,6 +46,70 @@ namespace CalnoLio.Tests
             process.StandardInput.Close();
             if (!process.WaitForExit(120_000)) { process.Kill(true); throw new TimeoutException("The launcher did not quit:\n" + output.Result); }
             return output.Result + errors.Result;
+        }
+
+        /// <summary>A free loopback port for a relay.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Starts the launcher with these arguments (a player, or `serve PORT`) and keeps it running for typed commands.</summary>
+        public static Running Start(params string[] arguments) => new Running(arguments);
+
+        /// <summary>A launcher running alongside others: the test types commands and waits for its output.</summary>
+        public sealed class Running : IDisposable
+        {
+            readonly Process process;
+            readonly StringBuilder output = new StringBuilder();
+
+            internal Running(string[] arguments)
+            {
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+                foreach (string argument in arguments.Prepend(Launcher)) start.ArgumentList.Add(argument);
+                process = new Process { StartInfo = start };
+                process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Append(e.Data).Append('\n'); };
+                process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Append(e.Data).Append('\n'); };
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+            }
+
+            public string Output { get { lock (output) return output.ToString(); } }
+
+            public void Send(params string[] commands) { foreach (string command in commands) process.StandardInput.WriteLine(command); }
+
+            /// <summary>Waits until the output from position `from` on holds text and returns that output.</summary>
+            public string WaitFor(string text, int from = 0, int seconds = 60)
+            {
+                for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < seconds; Thread.Sleep(50))
+                {
+                    string all = Output;
+                    if (all.IndexOf(text, Math.Min(from, all.Length), StringComparison.Ordinal) >= 0) return all.Substring(from);
+                }
+                throw new TimeoutException("No \"" + text + "\" in:\n" + Output);
+            }
+
+            /// <summary>Runs frames for a while, then returns what `screen` printed.</summary>
+            public string Screen(double waitSeconds = 0.5)
+            {
+                int from = Output.Length;
+                Send("wait " + waitSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "screen", "frames 0");
+                string text = WaitFor("> frames 0", from);
+                return text.Substring(0, text.IndexOf("> frames 0", StringComparison.Ordinal));
+            }
+
+            public bool Quit() { Send("quit"); return process.WaitForExit(30_000); }
+
+            public void Dispose()
+            {
+                if (!process.HasExited) process.Kill(true);
+                process.Dispose();
+            }
         }
 
         static string FindRoot()

@@ -46,7 +46,7 @@ namespace Chainbound
             hostEnabled = Config.Bind("Host", "Enabled", true, "Chain the players of rooms you host.");
             hostGroupSize = Config.Bind("Host", "Max group size", 2, new ConfigDescription("Players per chain.", new AcceptableValueRange<int>(2, 8)));
             shuffleAtCampfire = Config.Bind("Host", "Shuffle at campfire", false, "Reshuffle the chains when a new segment begins.");
-            shuffleKey = Config.Bind("Host", "Shuffle key", KeyCode.F8, "Host key that reshuffles the chains.");
+            shuffleKey = Config.Bind("Host", "Shuffle key", KeyCode.F6, "Host key that reshuffles the chains.");
             fallMinSpeed = Config.Bind("Fall damage", "Min speed", 8f, "Downward speed where chained fall damage starts.");
             fallMaxSpeed = Config.Bind("Fall damage", "Max speed", 25f, "Downward speed of full chained fall damage.");
             fallMultiplier = Config.Bind("Fall damage", "Multiplier", 1f, "Scale of chained fall damage.");
@@ -78,7 +78,8 @@ namespace Chainbound
                 string[] missing = PhotonNetwork.PlayerList.Where(p => !HasInstalledCompatibleMod(p, out _)).Select(p => p.NickName).ToArray();
                 if (missing.Length > 0) DrawStatusOverlay("Chainbound Lobby Check", "Without Chainbound: " + string.Join(", ", missing));
             }
-            if (ShouldRunHostEnabledGameplay() && _apiGroups.Count > 0) DrawStatusOverlay("Chainbound", "Chains: " + string.Join(" | ", _apiGroups.Select(g => string.Join("-", g))));
+            int[][] chains = _apiGroups.Where(g => g.Length > 1).ToArray();
+            if (ShouldRunHostEnabledGameplay() && chains.Length > 0) DrawStatusOverlay("Chainbound", "Chains: " + string.Join(" | ", chains.Select(g => string.Join("-", g))));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,4 +1,5 @@
 // Stand-in for the Pitch Black mod's Harmony patches on the game (darkness hooks and the hip lantern hooks).
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -71,12 +72,21 @@ namespace Pitch_Black_PEAK
     [HarmonyPatch(typeof(Item), "SetState")]
     static class Patch_Item_SetState_LanternColor
     {
+        static readonly Dictionary<Lantern, float> native = new Dictionary<Lantern, float>();
+
         static void Postfix(Item __instance)
         {
             Lantern lantern = __instance.GetComponent<Lantern>();
             if (lantern == null || lantern.lanternLight == null || !PitchBlackRuntime.ShouldApplyModEffects()) return;
             lantern.lanternLight.color = __instance.data != null ? HipLanternInventory.ReadColor(__instance.data) : PluginSettings.LanternColor;
-            lantern.lanternLight.intensity = PluginSettings.LanternIntensity;
+            if (!native.ContainsKey(lantern)) native.Add(lantern, lantern.baseIntensity);
+            lantern.baseIntensity = PluginSettings.LanternIntensity;
+        }
+
+        internal static void Restore()
+        {
+            foreach (KeyValuePair<Lantern, float> entry in native) if (entry.Key != null) entry.Key.baseIntensity = entry.Value;
+            native.Clear();
         }
     }
 }

@@ -126,6 +126,7 @@ namespace Pitch_Black_PEAK
             EnvironmentController.Restore();
             CharacterLightHelper.Restore();
             SnowMaterialFix.Apply(false);
+            Patch_Item_SetState_LanternColor.Restore();
             HipLanternNet.ClearRemoteState();
         }
     }
@@ -150,6 +151,7 @@ namespace Pitch_Black_PEAK
         static readonly Darkened<Color> ambient = new Darkened<Color>(), fogColor = new Darkened<Color>();
         static readonly Darkened<float> ambientIntensity = new Darkened<float>(), reflection = new Darkened<float>();
         static readonly Dictionary<Light, Darkened<float>> suns = new Dictionary<Light, Darkened<float>>();
+        static LightVolume[] volumes = new LightVolume[0];
         static bool rebuild = true;
 
         /// <summary>The preset's darkness, and full darkness at night (20:00 to 6:00, one hour of dusk and dawn).</summary>
@@ -173,10 +175,12 @@ namespace Pitch_Black_PEAK
             RenderSettings.reflectionIntensity = reflection.Apply(RenderSettings.reflectionIntensity, v => v * keep);
             RenderSettings.fogColor = fogColor.Apply(RenderSettings.fogColor, c => new Color(c.r * keep, c.g * keep, c.b * keep, c.a));
             foreach (KeyValuePair<Light, Darkened<float>> sun in suns) if (sun.Key != null) sun.Key.intensity = sun.Value.Apply(sun.Key.intensity, v => v * keep);
+            // Patch_LightVolume_SetShaderVars fades what the volumes hand to the shaders.
+            foreach (LightVolume volume in volumes) if (volume != null) volume.SetShaderVars();
             NightGlobals.ApplySkyBlackout(ghostSees ? 0f : Weight);
         }
 
-        /// <summary>Forgets destroyed suns, picks up new directional lights and applies at once.</summary>
+        /// <summary>Forgets destroyed suns, picks up new directional lights and light volumes, and applies at once.</summary>
         public static void ForceFullSyncRebuild()
         {
             rebuild = true;
@@ -189,6 +193,7 @@ namespace Pitch_Black_PEAK
             foreach (Light gone in suns.Keys.Where(l => l == null).ToArray()) suns.Remove(gone);
             foreach (Light light in UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None))
                 if (light.type == LightType.Directional && !suns.ContainsKey(light)) suns.Add(light, new Darkened<float>());
+            volumes = UnityEngine.Object.FindObjectsByType<LightVolume>(FindObjectsSortMode.None);
         }
 
         public static void Restore()
@@ -199,6 +204,8 @@ namespace Pitch_Black_PEAK
             fogColor.Restore(v => RenderSettings.fogColor = v);
             foreach (KeyValuePair<Light, Darkened<float>> sun in suns) if (sun.Key != null) sun.Value.Restore(v => sun.Key.intensity = v);
             suns.Clear(); rebuild = true; Weight = 0f;
+            foreach (LightVolume volume in volumes) if (volume != null) volume.SetShaderVars();
+            volumes = new LightVolume[0];
             NightGlobals.ApplySkyBlackout(0f);
         }
     }
