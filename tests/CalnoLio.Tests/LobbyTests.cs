@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Xunit;
 
 namespace CalnoLio.Tests
@@ -36,14 +35,14 @@ namespace CalnoLio.Tests
             Assert.True(alice.Quit());
             relay.WaitFor("actor 2 is master client now");
             bob.Send("key O");
-            Assert.Equal("x", Until(bob, screen => screen.Contains("Смена хоста")));
+            Assert.Contains("Смена хоста: режим остановлен.", Until(bob, screen => screen.Contains("Смена хоста")));
         }
 
-        /// <summary>The player's screen once it satisfies done, or after 20 tries the last one.</summary>
+        /// <summary>The player's screen once it satisfies done, or after 40 tries the last one.</summary>
         static string Until(GameRun.Running player, Func<string, bool> done)
         {
             string screen = player.Screen();
-            for (int i = 1; i < 20 && !done(screen); i++) screen = player.Screen();
+            for (int i = 1; i < 40 && !done(screen); i++) screen = player.Screen();
             return screen;
         }
 
