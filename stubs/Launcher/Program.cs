@@ -89,7 +89,7 @@ static class Program
                     case "key": EngineLoop.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frames(SettleFrames); break;
                     case "click":
                         EngineLoop.Click(rest); Frames(SettleFrames);
-                        if (!EngineLoop.LastClickUsed) Console.WriteLine("(nothing to click: " + rest + ")");
+                        if (!EngineLoop.LastClickUsed) { EngineLoop.Click(null); Console.WriteLine("(nothing to click: " + rest + ")"); }
                         break;
                     case "frames": Frames(int.Parse(rest, CultureInfo.InvariantCulture)); break;
                     case "wait": Wait(double.Parse(rest, CultureInfo.InvariantCulture)); break;

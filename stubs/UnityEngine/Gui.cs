@@ -103,7 +103,16 @@ namespace UnityEngine
         internal static void BeginFrame() { lines.Clear(); depth = 0; enabled = true; inFrame = true; }
         internal static void EndFrame() { inFrame = false; last = lines.ToArray(); }
         internal static string Describe() => last.Length == 0 ? "(no IMGUI controls drawn)\n" : string.Join("\n", last) + "\n";
-        internal static void Record(string line) { string indent = new string(' ', depth * 2); lines.Add(indent + (line ?? "").Replace("\n", "\n" + indent + "  ") + (enabled ? "" : " (disabled)")); }
+        static string lastLine = "";
+        /// <summary>A typed click "TEXT=VALUE" drags the next slider drawn after a line holding TEXT to VALUE.</summary>
+        internal static float Slide(float value, float min, float max)
+        {
+            int split = pendingClick?.LastIndexOf('=') ?? -1;
+            if (split <= 0 || !enabled || lastLine.IndexOf(pendingClick.Substring(0, split), StringComparison.Ordinal) < 0
+                || !float.TryParse(pendingClick.Substring(split + 1), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float target)) return value;
+            pendingClick = null; clickUsed = true; return Mathf.Clamp(target, Math.Min(min, max), Math.Max(min, max));
+        }
+        internal static void Record(string line) { lastLine = line ?? ""; string indent = new string(' ', depth * 2); lines.Add(indent + (line ?? "").Replace("\n", "\n" + indent + "  ") + (enabled ? "" : " (disabled)")); }
         internal static bool Press(string caption)
         {
             if (pendingClick == null || !enabled || caption == null || caption.IndexOf(pendingClick, StringComparison.Ordinal) < 0) return false;
@@ -155,8 +164,9 @@ namespace UnityEngine
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) { GUI.Record((value ? "[x] " : "[ ] ") + text); return GUI.Press(text) ? !value : value; }
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
         {
+            float moved = GUI.Slide(value, leftValue, rightValue);
             GUI.Record("<slider " + leftValue.ToString(System.Globalization.CultureInfo.InvariantCulture) + " .. " + rightValue.ToString(System.Globalization.CultureInfo.InvariantCulture) + ": " + value.ToString(System.Globalization.CultureInfo.InvariantCulture) + ">");
-            return value;
+            return moved;
         }
         public static string TextField(string text, params GUILayoutOption[] options) { GUI.Record("[text: " + text + "]"); return text; }
         public static void Space(float pixels) { }
