@@ -94,6 +94,7 @@ namespace CalnoLio {
             foreach (string name in Roots) PatchBinding.Apply(harmony, Assembly.GetType("Pitch_Black_PEAK." + name, true));
             // Environment refresh, fog and holster ticks run after every DayNightManager.Update.
             harmony.Patch(AccessTools.Method(typeof(DayNightManager), "Update"), postfix: new HarmonyMethod(typeof(PitchBlackAdapter), nameof(RenderDarkness)));
+            harmony.Patch(applyEnvironment, postfix: new HarmonyMethod(typeof(PitchBlackAdapter), nameof(RestoreCalderaFogColors)));
             harmony.Patch(AccessTools.Method(typeof(Lantern), "UpdateFuel"), prefix: new HarmonyMethod(typeof(PitchBlackAdapter), nameof(FreezeFuel)));
             harmony.Patch(AccessTools.Method(typeof(Lantern), "Update"), postfix: new HarmonyMethod(typeof(PitchBlackAdapter), nameof(ClearLanternHalo)));
             harmony.Patch(AccessTools.Method(typeof(Lantern), "Update"), postfix: new HarmonyMethod(typeof(PitchBlackAdapter), nameof(TuneHeldLantern)));

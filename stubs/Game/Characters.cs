@@ -211,7 +211,14 @@ public class CharacterAfflictions : MonoBehaviourPun
     /// <summary>Adds each delta to the status with the same index (negative heals), clamped to 0..1.</summary>
     public void ApplyStatusesFromFloatArray(float[] deltas)
     {
-        for (int i = 0; i < currentStatuses.Length && i < deltas.Length; i++) currentStatuses[i] = Mathf.Clamp01(currentStatuses[i] + deltas[i]);
+        var changes = new List<string>();
+        for (int i = 0; i < currentStatuses.Length && i < deltas.Length; i++)
+        {
+            float before = currentStatuses[i];
+            currentStatuses[i] = Mathf.Clamp01(before + deltas[i]);
+            if (currentStatuses[i] != before) changes.Add((STATUSTYPE)i + " " + Mathf.RoundToInt(before * 100f) + "% -> " + Mathf.RoundToInt(currentStatuses[i] * 100f) + "%");
+        }
+        if (changes.Count != 0) Debug.Log(character.characterName + ": " + string.Join(", ", changes));
     }
 
     [PunRPC]
@@ -264,17 +271,19 @@ public class CharacterItems : MonoBehaviourPun
         else if (Input.GetMouseButton(0)) item.ContinueUsePrimary();
     }
 
-    /// <summary>Q drops the held item in front of the character.</summary>
+    /// <summary>Q drops the held item in front of the character; Mouse1 throws it with full charge (forward and up).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     void DoDropping()
     {
         Item item = character.data.currentItem;
-        if (!Input.GetKeyDown(KeyCode.Q) || item == null || currentSelectedSlot.IsNone || !item.UIData.canDrop) return;
+        bool toss = Input.GetMouseButtonDown(1);
+        if (!(Input.GetKeyDown(KeyCode.Q) || toss) || item == null || currentSelectedSlot.IsNone || !item.UIData.canDrop) return;
         byte slotID = currentSelectedSlot.Value;
         ItemSlot slot = character.player.GetItemSlot(slotID);
         if (slot == null || slot.IsEmpty()) return;
         Vector3 position = transform.position + transform.forward * 0.8f + Vector3.up * 0.3f;
-        photonView.RPC("DropItemRpc", RpcTarget.All, 0f, slotID, position, transform.forward * 2f, transform.rotation, slot.data, false);
+        Vector3 velocity = toss ? transform.forward * 5f + Vector3.up * 2.5f : transform.forward * 2f;
+        photonView.RPC("DropItemRpc", RpcTarget.All, toss ? 1f : 0f, slotID, position, velocity, transform.rotation, slot.data, false);
     }
 
     /// <summary>Owner: puts the held item away and takes the item of slotID (None: empty hands) in hand.</summary>
@@ -538,18 +547,21 @@ public class CharacterCarrying : MonoBehaviourPun
         carriedPlayer = rider;
         rider.data.carrier = character;
         rider.data.isCarried = true;
+        Debug.Log(character.characterName + " carries " + rider.characterName + ".");
     }
 
     [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_Drop()
     {
-        if (carriedPlayer != null) { carriedPlayer.data.carrier = null; carriedPlayer.data.isCarried = false; }
+        if (carriedPlayer != null) { carriedPlayer.data.carrier = null; carriedPlayer.data.isCarried = false; Debug.Log(character.characterName + " puts " + carriedPlayer.characterName + " down."); }
         carriedPlayer = null;
     }
 
     void LateUpdate()
     {
         if (carriedPlayer != null && carriedPlayer.IsLocal) carriedPlayer.transform.position = transform.position - transform.forward * 0.4f + Vector3.up * 0.6f;
+        // A rider whose carrier is gone (its player left) is let go where it is.
+        if (character.data.isCarried && character.data.carrier == null) { character.data.isCarried = false; character.data.carrier = null; Debug.Log(character.characterName + " is let go: the carrier is gone."); }
     }
 }
 

@@ -211,9 +211,15 @@ public static class GameRuntime
         }
         var ascent = Child("AscentUI", typeof(TextMeshProUGUI), typeof(AscentUI));
         ascent.GetComponent<AscentUI>().text = ascent.GetComponent<TextMeshProUGUI>();
+        // The game's HUD text comes with its font asset.
+        ascent.GetComponent<TextMeshProUGUI>().font = new TMP_FontAsset { name = "HUD Font" };
 
         var gui = canvas.AddComponent<GUIManager>();
         gui.reticleDefault = Child("ReticleDefault", typeof(Image));
+        // The crosshair: on the HUD while the player is alive and no menu window is showing (GUIManager.UpdateReticle).
+        var crosshair = new GameObject("Crosshair", typeof(RectTransform), typeof(TextMeshProUGUI));
+        crosshair.transform.SetParent(gui.reticleDefault.transform, false);
+        crosshair.GetComponent<TextMeshProUGUI>().text = "+";
         gui.reticleThrow = Child("ReticleThrow", typeof(Image));
         gui.throwGO = Child("Throw");
         var bar = new GameObject("ThrowBar", typeof(RectTransform), typeof(Image));
@@ -260,6 +266,12 @@ public static class GameRuntime
             handler.segments.Add(new MapHandler.MapSegment { segment = Segments[i].segment, biome = Segments[i].biome, campfire = fire.GetComponent<Campfire>() });
         }
         handler.initialized = true;
+
+        // Luggage beside the spawn line (players spawn at x >= 0, z = 0), out of their 3 m reach.
+        var luggage = Make("Luggage", new Vector3(-5.5f, 0f, 0f), typeof(PhotonView), typeof(BoxCollider), typeof(Luggage));
+        luggage.GetComponent<PhotonView>().ViewID = 970;
+        luggage.GetComponent<BoxCollider>().center = new Vector3(0f, 0.3f, 0f);
+        luggage.GetComponent<BoxCollider>().size = new Vector3(1f, 0.6f, 0.6f);
 
         Make("LightVolume", Vector3.zero, typeof(LightVolume));
         var clock = Make("DayNight", Vector3.zero, typeof(PhotonView), typeof(DayNightManager));

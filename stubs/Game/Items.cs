@@ -1,6 +1,7 @@
 // Stand-in for the game's items: prefabs in the item database, instance data, slots, ground/held items and item behaviours.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -14,6 +15,8 @@ public enum ItemState { Ground, Held, InBackpack }
 public class ItemInstanceData
 {
     public Guid guid;
+    /// <summary>Network time when a lit dynamite wick burns out (0: not lit); kept per client, set by the lighting RPC.</summary>
+    public double wickBurnsOutAt;
     public ItemInstanceData(Guid guid) { this.guid = guid; }
     public override string ToString() => guid.ToString("N");
 }
@@ -130,7 +133,7 @@ public class Item : MonoBehaviourPun, IInteractible
     public Character holderCharacter;
     public Rigidbody rig;
     public bool blockInteraction;
-    bool pickedUp;
+    bool pickedUp, landed;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake()
@@ -173,8 +176,30 @@ public class Item : MonoBehaviourPun, IInteractible
         transform.rotation = holderCharacter.transform.rotation;
     }
 
-    /// <summary>Items have no physics simulation: a thrown or dropped item lands where it was spawned.</summary>
-    void LateUpdate() { if (itemState == ItemState.Ground && rig != null && rig.linearVelocity != Vector3.zero) rig.linearVelocity = Vector3.zero; }
+    /// <summary>
+    /// A loose ground item falls (gravity, no drag) on its controller until it reaches the collider below it; then it rests
+    /// there for everyone (RPC_Landed).
+    /// </summary>
+    void LateUpdate()
+    {
+        if (itemState != ItemState.Ground || rig == null || rig.isKinematic || landed || !photonView.IsMine) return;
+        Vector3 from = transform.position, velocity = rig.linearVelocity + Physics.gravity * Time.deltaTime, to = from + velocity * Time.deltaTime;
+        bool floor = Physics.Raycast(new Vector3(to.x, from.y + 0.01f, to.z), Vector3.down, out RaycastHit hit);
+        if (floor && to.y > hit.point.y) { transform.position = to; rig.linearVelocity = velocity; return; }
+        rig.linearVelocity = Vector3.zero;
+        photonView.RPC("RPC_Landed", RpcTarget.All, floor ? hit.point : to, velocity.magnitude);
+    }
+
+    [PunRPC]
+    void RPC_Landed(Vector3 position, float speed)
+    {
+        landed = true;
+        transform.position = position;
+        if (rig != null) rig.linearVelocity = Vector3.zero;
+        Debug.Log(gameObject.name + " landed at " + position + " (" + speed.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m/s)");
+        Breakable breakable = GetComponent<Breakable>();
+        if (breakable != null && photonView.IsMine) breakable.Landed(speed);
+    }
 
     void OnDestroy()
     {
@@ -343,6 +368,7 @@ public class Lantern : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
+        updated = true;
         if (lit) UpdateFuel();
         if (lanternLight != null) { lanternLight.enabled = lit; lanternLight.intensity = baseIntensity; }
         if (lightParticle != null) { if (lit) lightParticle.Play(); else lightParticle.Stop(); }
@@ -354,6 +380,20 @@ public class Lantern : MonoBehaviourPun
         fuel = Mathf.Max(0f, fuel - Time.deltaTime / secondsOfFuel);
         if (fuel <= 0f) SnuffLantern();
     }
+
+    /// <summary>Logs how the lantern shines (its light as this frame's updates left it) whenever that changes.</summary>
+    void LateUpdate()
+    {
+        if (!updated) return;
+        string shine = lit && lanternLight != null
+            ? "shines: range " + lanternLight.range.ToString("0.##", CultureInfo.InvariantCulture) + " m, intensity " + lanternLight.intensity.ToString("0.##", CultureInfo.InvariantCulture)
+            : "is dark";
+        if (shine == told) return;
+        if (told != null || lit) { Item item = GetComponent<Item>(); Debug.Log((item != null && item.holderCharacter != null ? item.holderCharacter.characterName + "'s lantern " : "Lantern on the ground ") + shine + "."); }
+        told = shine;
+    }
+    string told;
+    bool updated;
 
     [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
     public void LightLantern(bool value) { lit = value && fuel > 0f; }
@@ -384,11 +424,19 @@ public class Dynamite : ItemActionBase
 
     public void LightFlare() { if (!lit) photonView.RPC("RPC_LightWick", RpcTarget.All); }
 
+    /// <summary>The wick's end is kept in the instance data too, so the stick burns on after a drop or throw (a new item object).</summary>
     [PunRPC]
-    void RPC_LightWick() { lit = true; fuse = fuseSeconds; }
+    void RPC_LightWick()
+    {
+        lit = true; fuse = fuseSeconds;
+        Item item = GetComponent<Item>();
+        if (item.data != null) item.data.wickBurnsOutAt = PhotonNetwork.Time + fuseSeconds;
+    }
 
     void Update()
     {
+        Item item = GetComponent<Item>();
+        if (!lit && item.data != null && item.data.wickBurnsOutAt > 0) { lit = true; fuse = (float)(item.data.wickBurnsOutAt - PhotonNetwork.Time); }
         if (!lit || !photonView.IsMine) return;
         fuse -= Time.deltaTime;
         if (fuse > 0f) return;
@@ -400,6 +448,7 @@ public class Dynamite : ItemActionBase
     [PunRPC]
     void RPC_Explode(Vector3 position)
     {
+        Debug.Log("Dynamite exploded at " + position + ".");
         Character local = Character.localCharacter;
         if (local == null || local.data.dead) return;
         float distance = Vector3.Distance(local.Center, position);
@@ -413,11 +462,8 @@ public class Breakable : MonoBehaviourPun
     public float breakSpeed = 8f;
     public bool broken;
 
-    void Update()
-    {
-        Item item = GetComponent<Item>();
-        if (!broken && photonView.IsMine && item != null && item.itemState == ItemState.Ground && item.rig != null && item.rig.linearVelocity.magnitude >= breakSpeed) Break();
-    }
+    /// <summary>The item's controller: it hit the ground at speed.</summary>
+    public void Landed(float speed) { if (speed >= breakSpeed) Break(); }
 
     public void Break() { if (!broken) photonView.RPC("RPC_BroadcastBreak", RpcTarget.All); }
 
@@ -431,12 +477,26 @@ public class Breakable : MonoBehaviourPun
     }
 }
 
-/// <summary>Luggage opens once when interacted with.</summary>
+/// <summary>Luggage opens once when interacted with: the master client spills its items on the ground in front of it.</summary>
 public class Luggage : MonoBehaviourPun, IInteractible
 {
     public bool opened;
+    public string[] contents = { "Airplane Food", "FirstAidKit", "Dynamite" };
     public Vector3 Center() => transform.position;
     public string GetInteractionText() => "open";
     public bool IsInteractible(Character interactor) => !opened;
-    public void Interact(Character interactor) => opened = true;
+    public void Interact(Character interactor) { if (!opened) photonView.RPC("RPC_Open", RpcTarget.MasterClient); }
+
+    [PunRPC]
+    void RPC_Open()
+    {
+        if (opened) return;
+        photonView.RPC("RPC_Opened", RpcTarget.All);
+        for (int i = 0; i < contents.Length; i++)
+            if (ItemDatabase.TryGetItem(contents[i], out Item prefab))
+                Item.SpawnOnGround(prefab, null, transform.position + transform.right * ((i - (contents.Length - 1) / 2f) * 0.8f) + transform.forward * 0.7f + Vector3.up * 0.3f, transform.rotation, Vector3.zero, false);
+    }
+
+    [PunRPC]
+    void RPC_Opened() { opened = true; Debug.Log(gameObject.name + " opened."); }
 }

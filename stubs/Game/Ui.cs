@@ -173,11 +173,21 @@ public class MainCameraMovement : Zorro.Core.Singleton<MainCameraMovement>
         if (local.data.dead && !spectating) StartSpectate();
         else if (!local.data.dead && spectating) StopSpectating();
         if (spectating) HandleSpecSelection();
+        if (spectating && local.data.dead && local.Ghost == null) SpawnGhost(local);
         Character follow = spectating && specCharacter != null ? specCharacter : local;
         Character.observedCharacter = follow;
         if (isGodCam) return;
         transform.position = follow.Center + followOffset;
         transform.rotation = Quaternion.LookRotation(follow.Center - transform.position);
+    }
+
+    /// <summary>A dead local player shows to everyone as a ghost watching the spectated character.</summary>
+    static void SpawnGhost(Character local)
+    {
+        GameObject go = Photon.Pun.PhotonNetwork.Instantiate("PlayerGhost", local.Center, Quaternion.identity);
+        PlayerGhost ghost = go == null ? null : go.GetComponent<PlayerGhost>();
+        Character target = specCharacter != null ? specCharacter : local;
+        if (ghost != null) ghost.m_view.RPC("RPCA_InitGhost", Photon.Pun.RpcTarget.AllBuffered, local.refs.view, target.refs.view);
     }
 
     /// <summary>Keeps a living character to watch; mouse 0 switches to the next one.</summary>

@@ -1,5 +1,6 @@
 // Stand-in for the game's world: map segments with campfires, day and night, interaction, loading and the airport kiosk.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -22,9 +23,28 @@ public interface IInteractibleConstant : IInteractible
     void Interact_CastFinished(Character interactor);
 }
 
-public static class LoadingScreenHandler
+/// <summary>The loading screen (kept across loads): the old scene stays while the next one loads for loadSeconds, then the new one replaces it.</summary>
+public class LoadingScreenHandler : MonoBehaviour
 {
     public static bool loading;
+    public static float loadSeconds = 1f;
+    static LoadingScreenHandler instance;
+
+    public static void Load(string sceneName)
+    {
+        if (instance == null) { var go = new GameObject("LoadingScreenHandler"); DontDestroyOnLoad(go); instance = go.AddComponent<LoadingScreenHandler>(); }
+        instance.StartCoroutine(instance.Loading(sceneName));
+    }
+
+    IEnumerator Loading(string sceneName)
+    {
+        loading = true;
+        Debug.Log("Loading screen: " + sceneName + " is loading.");
+        yield return new WaitForSeconds(loadSeconds);
+        try { SceneManager.LoadScene(sceneName); }
+        finally { loading = false; }
+        Debug.Log("Loading screen: arrived at " + sceneName + ".");
+    }
 }
 
 public static class MainMenu
@@ -269,8 +289,8 @@ public class AirportCheckInKiosk : MonoBehaviourPun, IInteractible
     [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
     public void BeginIslandLoadRPC(string sceneName, int ascent)
     {
-        LoadingScreenHandler.loading = true;
-        try { SceneManager.LoadScene(sceneName); }
-        finally { LoadingScreenHandler.loading = false; }
+        // The master announces the island to the room as its load begins (room key "curScn"), as PhotonNetwork.LoadLevel does.
+        if (PhotonNetwork.IsMasterClient) PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { PhotonNetwork.SceneKey, sceneName } });
+        LoadingScreenHandler.Load(sceneName);
     }
 }

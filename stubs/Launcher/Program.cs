@@ -93,10 +93,14 @@ static class Program
                         break;
                     case "frames": Frames(int.Parse(rest, CultureInfo.InvariantCulture)); break;
                     case "wait": Wait(double.Parse(rest, CultureInfo.InvariantCulture)); break;
-                    case "scene": SceneManager.LoadScene(rest); Frames(SettleFrames); break;
+                    case "scene":
+                        // "scene NAME additive" loads it beside the open scenes.
+                        bool additive = rest.EndsWith(" additive", StringComparison.Ordinal);
+                        SceneManager.LoadScene(additive ? rest.Substring(0, rest.Length - 9).Trim() : rest, additive ? LoadSceneMode.Additive : LoadSceneMode.Single);
+                        Frames(SettleFrames); break;
                     case "screen": string screen = EngineLoop.Screen(); Console.Write(screen.EndsWith("\n") ? screen : screen + "\n"); break;
                     case "quit": Quit(); return;
-                    default: Console.WriteLine("[Launcher] unknown command: " + command + " (key K, click TEXT, frames N, wait SECONDS, scene NAME, screen, quit)"); break;
+                    default: Console.WriteLine("[Launcher] unknown command: " + command + " (key K, click TEXT, frames N, wait SECONDS, scene NAME [additive], screen, quit)"); break;
                 }
             }
             catch (Exception e) { Console.WriteLine("[Launcher] " + command + " failed: " + (e is TargetInvocationException t ? t.InnerException : e).Message); }

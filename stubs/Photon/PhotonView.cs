@@ -79,7 +79,9 @@ namespace Photon.Pun
         static void FollowScene(Hashtable properties)
         {
             if (!PhotonNetwork.AutomaticallySyncScene || PhotonNetwork.IsMasterClient || properties == null) return;
-            if (properties[PhotonNetwork.SceneKey] is string scene && scene != SceneManager.GetActiveScene().name) SceneManager.LoadScene(scene);
+            if (!(properties[PhotonNetwork.SceneKey] is string scene) || scene == SceneManager.GetActiveScene().name) return;
+            Debug.Log("[Photon] following the master client to scene " + scene);
+            SceneManager.LoadScene(scene);
         }
     }
 }

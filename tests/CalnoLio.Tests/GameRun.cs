@@ -35,6 +35,13 @@ namespace CalnoLio.Tests
             return folder;
         }
 
+        /// <summary>Puts a test-only plugin built under tests/ (e.g. HostPanelProbe) into the folder's BepInEx/plugins.</summary>
+        public static void AddTestPlugin(string folder, string name)
+        {
+            string target = Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "plugins", name)).FullName;
+            File.Copy(Path.Combine(Root, "tests", name, "bin", Configuration, "netstandard2.1", name + ".dll"), Path.Combine(target, name + ".dll"));
+        }
+
         public static string Run(string folder, string nickname, params string[] commands)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
@@ -101,6 +108,17 @@ namespace CalnoLio.Tests
                 Send("wait " + waitSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "screen", "frames 0");
                 string text = WaitFor("> frames 0", from);
                 return text.Substring(0, text.IndexOf("> frames 0", StringComparison.Ordinal));
+            }
+
+            /// <summary>Runs frames until the launcher is in the room (a join completes during frames) and returns its output.</summary>
+            public string WaitInRoom(int seconds = 60)
+            {
+                for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < seconds; Thread.Sleep(500))
+                {
+                    if (Output.Contains("room calnolio as actor")) return Output;
+                    Send("wait 0.5");
+                }
+                return WaitFor("room calnolio as actor", 0, 1);
             }
 
             public bool Quit() { Send("quit"); return process.WaitForExit(30_000); }

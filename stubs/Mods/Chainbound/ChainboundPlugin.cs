@@ -68,7 +68,7 @@ namespace Chainbound
             TrackFalls();
         }
 
-        void LateUpdate() { UpdateChains(); }
+        void LateUpdate() { UpdateChains(); PullLocalCharacter(); }
 
         void OnGUI()
         {
@@ -221,10 +221,11 @@ namespace Chainbound
                     if (!_proxyChain.Contains(b)) _proxyChain.Add(b);
                     string id = group[i].ActorNumber + "-" + group[i + 1].ActorNumber;
                     live.Add(id);
+                    if (!_chainLines.ContainsKey(id)) Logger.LogInfo("Chain line " + id + ": " + group[i].NickName + " - " + group[i + 1].NickName);
                     DrawLine(id, a.Center, b.Center);
                 }
             }
-            foreach (string id in _chainLines.Keys.Where(k => !live.Contains(k)).ToArray()) { if (_chainLines[id] != null) Destroy(_chainLines[id].gameObject); _chainLines.Remove(id); }
+            foreach (string id in _chainLines.Keys.Where(k => !live.Contains(k)).ToArray()) { if (_chainLines[id] != null) Destroy(_chainLines[id].gameObject); _chainLines.Remove(id); Logger.LogInfo("Chain line " + id + " removed"); }
         }
 
         static Character CharacterOf(Player player) { return player != null && PlayerHandler.TryGetCharacter(player.ActorNumber, out Character character) ? character : null; }
@@ -242,7 +243,12 @@ namespace Chainbound
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void ClearChainLines() { foreach (LineRenderer line in _chainLines.Values) if (line != null) Destroy(line.gameObject); _chainLines.Clear(); }
+        void ClearChainLines()
+        {
+            if (_chainLines.Count > 0) Logger.LogInfo("Chain lines cleared: " + string.Join(", ", _chainLines.Keys));
+            foreach (LineRenderer line in _chainLines.Values) if (line != null) Destroy(line.gameObject);
+            _chainLines.Clear();
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         void ClearProxyChain() { _proxyChain.Clear(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -320,5 +326,22 @@ namespace Chainbound
 
         /// <summary>Players that take part: opted in and running Chainbound.</summary>
         List<Player> CollectActiveChainMembers() { return PhotonNetwork.PlayerList.Where(p => IsPlayerOptedIntoChain(p) && HasInstalledCompatibleMod(p, out _)).ToList(); }
+
+        // Members below the placeholder slots keep the lambda name above unchanged.
+        // The chain's slack, and how hard a taut chain pulls: m/s² per metre past the slack, capped.
+        const float Slack = 5f, PullPerMetre = 25f, MaxPull = 350f;
+        float _pullSpeed;
+
+        /// <summary>A taut chain pulls the local chained character back toward its partner, harder the further past the slack it is.</summary>
+        void PullLocalCharacter()
+        {
+            Character local = Character.localCharacter;
+            Character partner = local != null && local.data != null && !local.data.dead && IsChained(local) ? PartnerOf(local) : null;
+            float distance = partner == null ? 0f : Vector3.Distance(local.Center, partner.Center);
+            if (distance <= Slack) { _pullSpeed = 0f; return; }
+            if (_pullSpeed == 0f) Logger.LogInfo("Chain pulls " + local.characterName + " toward " + partner.characterName + " (" + distance.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m apart)");
+            _pullSpeed += Mathf.Min(MaxPull, (distance - Slack) * PullPerMetre) * Time.deltaTime;
+            local.transform.position += (partner.Center - local.Center).normalized * Mathf.Min(_pullSpeed * Time.deltaTime, distance - Slack);
+        }
     }
 }

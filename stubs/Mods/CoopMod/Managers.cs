@@ -35,7 +35,7 @@ public static class ItemFix
     }
 }
 
-/// <summary>Carried state: the carrier carries its rider until cleared.</summary>
+/// <summary>Carried state: the carrier carries its rider until cleared. Every player applies and clears it on its own copies of both characters.</summary>
 public static class Rolechanger
 {
     static readonly CoopPairs carried = new CoopPairs();
@@ -44,13 +44,13 @@ public static class Rolechanger
     {
         if (carrier == null || rider == null) return;
         carried.Add(carrier, rider);
-        if (carrier.IsLocal) carrier.photonView.RPC("RPCA_StartCarry", RpcTarget.All, rider.photonView);
+        carrier.refs.carrying.RPCA_StartCarry(rider.photonView);
     }
 
     public static void ClearCarriedState(Character carrier, Character rider)
     {
         carried.Remove(carrier, rider);
-        if (carrier != null && rider != null && carrier.IsLocal) carrier.photonView.RPC("RPCA_Drop", RpcTarget.All);
+        if (carrier != null && rider != null && carrier.refs.carrying.carriedPlayer == rider) carrier.refs.carrying.RPCA_Drop();
     }
 
     public static Character RiderOf(Character carrier) => carried.SecondOf(carrier);

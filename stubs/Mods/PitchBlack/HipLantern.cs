@@ -1,5 +1,6 @@
 // Stand-in for the Pitch Black mod's hip lanterns: a stowed lantern hangs lit or unlit on its owner's belt, shared over the network.
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using ExitGames.Client.Photon;
@@ -32,6 +33,18 @@ namespace Pitch_Black_PEAK
             bool lit = !_character.IsLocal && HipLanternNet.TryGetRemoteLit(view, out bool remote) ? remote : HipLanternInventory.ReadSlotLit(slot);
             ApplyLitColor(lit, HipLanternInventory.ReadColor(slot.data));
         }
+
+        /// <summary>Logs how the belt lantern shines (its light as this frame's updates left it) whenever that changes.</summary>
+        void LateUpdate()
+        {
+            string shine = _hipLight == null ? null : _hipLight.enabled
+                ? "lit: range " + _hipLight.range.ToString("0.##", CultureInfo.InvariantCulture) + " m, intensity " + _hipLight.intensity.ToString("0.##", CultureInfo.InvariantCulture)
+                : "unlit";
+            if (shine != null && shine != told) Log.LogInfo("Hip lantern on " + _character.characterName + " " + shine + ".");
+            told = shine;
+        }
+        static readonly BepInEx.Logging.ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("Pitch Black");
+        string told;
 
         bool Shown()
         {

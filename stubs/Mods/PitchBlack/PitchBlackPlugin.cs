@@ -135,6 +135,7 @@ namespace Pitch_Black_PEAK
     sealed class Darkened<T>
     {
         bool captured; T baseline, written;
+        internal T Baseline => baseline;
         internal T Apply(T observed, Func<T, T> darken)
         {
             if (!captured || !EqualityComparer<T>.Default.Equals(observed, written)) baseline = observed;
@@ -178,7 +179,19 @@ namespace Pitch_Black_PEAK
             // Patch_LightVolume_SetShaderVars fades what the volumes hand to the shaders.
             foreach (LightVolume volume in volumes) if (volume != null) volume.SetShaderVars();
             NightGlobals.ApplySkyBlackout(ghostSees ? 0f : Weight);
+            int percent = Mathf.RoundToInt(keep * 100f);
+            if (percent != told)
+            {
+                told = percent;
+                Log.LogInfo("Darkness " + PluginSettings.Preset + ": " + percent + "% of the light kept (ambient intensity " + Number(ambientIntensity.Baseline) + " -> " + Number(RenderSettings.ambientIntensity)
+                    + ", reflections " + Number(reflection.Baseline) + " -> " + Number(RenderSettings.reflectionIntensity) + ", ambient " + ambient.Baseline + " -> " + RenderSettings.ambientLight
+                    + ", fog colour " + fogColor.Baseline + " -> " + RenderSettings.fogColor + ", " + suns.Count + " sun(s)).");
+            }
         }
+
+        static readonly BepInEx.Logging.ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("Pitch Black");
+        static int told = 100;
+        static string Number(float value) { return value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture); }
 
         /// <summary>Forgets destroyed suns, picks up new directional lights and light volumes, and applies at once.</summary>
         public static void ForceFullSyncRebuild()
@@ -207,6 +220,10 @@ namespace Pitch_Black_PEAK
             foreach (LightVolume volume in volumes) if (volume != null) volume.SetShaderVars();
             volumes = new LightVolume[0];
             NightGlobals.ApplySkyBlackout(0f);
+            if (told != 100)
+                Log.LogInfo("Darkness lifted: ambient intensity " + Number(RenderSettings.ambientIntensity) + ", reflections " + Number(RenderSettings.reflectionIntensity)
+                    + ", ambient " + RenderSettings.ambientLight + ", fog colour " + RenderSettings.fogColor + " restored.");
+            told = 100;
         }
     }
 

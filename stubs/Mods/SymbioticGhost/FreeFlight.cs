@@ -10,19 +10,19 @@ using Zorro.Core;
 
 namespace SymbioticGhost
 {
-    /// <summary>Flies the spectator camera with W/A/S/D, Space (up), Left Control (down), Shift (faster), within the leash of the bound host.</summary>
-    public class FreeSpectatorController : MonoBehaviour
+    /// <summary>
+    /// Flies the spectator camera with W/A/S/D, Space (up), Left Control (down), Shift (faster), within the leash of the bound host.
+    /// Not a component: the plugin's Update drives it.
+    /// </summary>
+    public class FreeSpectatorController
     {
-        public static FreeSpectatorController Instance { get; private set; }
+        public static FreeSpectatorController Instance { get; internal set; }
         public bool IsActive { get; private set; }
         private Vector3 _velocity;
 
-        private void Awake() { Instance = this; }
-        private void OnDestroy() { if (Instance == this) Instance = null; }
-
         /// <summary>The toggle key starts or stops flight for a dead local player; flight ends when the player lives again.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Update()
+        internal void Update()
         {
             Character local = Character.localCharacter;
             bool dead = local != null && local.data != null && local.data.dead;

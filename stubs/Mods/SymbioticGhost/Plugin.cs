@@ -18,12 +18,17 @@ namespace SymbioticGhost
             Instance = this; Log = Logger;
             Configuration.Bind(Config);
             // The behaviours live beside the plugin; they act only for a dead local player.
-            foreach (var type in new[] { typeof(ModPresence), typeof(FreeSpectatorController), typeof(HostBond), typeof(GhostFreeSync),
+            FreeSpectatorController.Instance = new FreeSpectatorController();
+            foreach (var type in new[] { typeof(ModPresence), typeof(HostBond), typeof(GhostFreeSync),
                 typeof(SoulLinkVisual), typeof(GhostHeldVisualProxy), typeof(GhostItemHaul) }) gameObject.AddComponent(type);
             GhostHeldItemHud.Ensure();
             new Harmony(Id).PatchAll(typeof(SymbioticGhostPlugin).Assembly);
             Logger.LogInfo("Symbiotic Ghost loaded: free flight " + Configuration.ToggleKey.Value + ", leash " + Configuration.LeashDistance.Value + " m");
         }
+
+        private void Update() { FreeSpectatorController.Instance?.Update(); }
+
+        private void OnDestroy() { FreeSpectatorController.Instance = null; }
     }
 
     /// <summary>The plugin's config entries, reachable as static fields.</summary>

@@ -8,7 +8,7 @@ using Zorro.Core;
 
 namespace Sapphire009.WatchEgg
 {
-    /// <summary>A character who dies with the egg in hand drops it for the others.</summary>
+    /// <summary>The egg drops from a character's hands when its timer runs out or when the character dies holding it.</summary>
     public static class AutoDrop
     {
         static Character lastDropper; static int lastFrame = -1;

@@ -8,8 +8,9 @@ using UnityEngine;
 namespace Sapphire009.WatchEgg
 {
     /// <summary>
-    /// Counts down while the egg is held; at zero the holder dies and the timer restarts. The time
-    /// left is kept per egg guid, so a dropped and picked-up egg goes on where it stopped.
+    /// Counts down while the egg is held; at zero the egg drops from the holder's hands (AutoDrop) and
+    /// the timer restarts. The time left is kept per egg guid, so a dropped and picked-up egg goes on
+    /// where it stopped.
     /// </summary>
     public class Timer : MonoBehaviour
     {
@@ -33,7 +34,7 @@ namespace Sapphire009.WatchEgg
             Expired++;
             RemainingTime = Duration;
             if (loaded) left[item.data.guid] = RemainingTime;
-            if (holder.IsLocal) holder.photonView.RPC("RPCA_SetDead", RpcTarget.All);
+            if (holder.IsLocal) AutoDrop.Drop(holder);
         }
     }
 

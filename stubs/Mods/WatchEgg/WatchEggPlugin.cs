@@ -8,11 +8,11 @@ namespace Sapphire009.WatchEgg
     public class WatchEggPlugin : BaseUnityPlugin
     {
         /// <summary>Seconds an egg may be held before its timer runs out.</summary>
-        public static float TimerSeconds = 300f;
+        public static float TimerSeconds = 20f;
 
         void Awake()
         {
-            TimerSeconds = Config.Bind("Egg", "TimerSeconds", 300f, "Seconds an egg may be held before its timer runs out.").Value;
+            TimerSeconds = Config.Bind("Egg", "TimerSeconds", 20f, "Seconds an egg may be held before its timer runs out.").Value;
             new Harmony("sapphire009.watchegg").PatchAll();
         }
 
