@@ -13,7 +13,7 @@ namespace CalnoLio.Tests
         [Fact]
         public void OnlyTheHostOpensTheMenuWhichShowsParticipantsObserversAndAnotherPluginsPanel()
         {
-            using var lobby = new MenuLobby();
+            using var lobby = new Lobby();
             string aliceFolder = GameRun.NewFolder(passPinnedBuilds: true), bobFolder = GameRun.NewFolder(passPinnedBuilds: true);
             GameRun.AddTestPlugin(aliceFolder, "HostPanelProbe");
             GameRun.AddTestPlugin(bobFolder, "HostPanelProbe");
@@ -21,7 +21,7 @@ namespace CalnoLio.Tests
             Assert.Contains("Host panel API 1: registered True, again with another panel False", alice.Output);
             var bob = lobby.Join(bobFolder, "Bob");
             lobby.Join(AnotherBuild(GameRun.NewFolder(passPinnedBuilds: true)), "Carol");
-            lobby.Join(MenuLobby.FolderWithoutCalnoLio(), "Dave");
+            lobby.Join(Lobby.FolderWithoutCalnoLio(), "Dave");
             lobby.EnterLevel();
 
             // A client's menu key and ToggleHostMenu do nothing; nobody sees a menu, everyone sees the crosshair.
@@ -34,7 +34,7 @@ namespace CalnoLio.Tests
             // The host's key O opens it: every player's state, the probe's panel beside it in the wide window, and the
             // cursor proxy listed as an open game window (the crosshair goes).
             lobby.Play(0.5, "key O");
-            string menu = lobby.HostScreenUntil(screen => screen.Contains("Dave\n  ✗ нет CalnoLio"));
+            string menu = lobby.ScreenUntil(alice, screen => screen.Contains("Dave\n  ✗ нет CalnoLio"));
             Assert.Contains("Alice\n  ✓ готов", menu);
             Assert.Contains("Bob\n  ✓ готов", menu);
             Assert.Contains("Carol\n  ✗ другая сборка игры / модов", menu);

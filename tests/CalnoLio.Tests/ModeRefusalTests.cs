@@ -8,10 +8,8 @@ namespace CalnoLio.Tests
         [Fact]
         public void StartIsRefusedOutsideALevelWhileLoadingWithoutValidPairsAndWithAFullHandSlot()
         {
-            using var lobby = new MenuLobby();
-            var alice = lobby.Join(GameRun.NewFolder(passPinnedBuilds: true), "Alice");
-            lobby.Join(GameRun.NewFolder(passPinnedBuilds: true), "Bob");
-            lobby.Join(GameRun.NewFolder(passPinnedBuilds: true), "Carol");
+            using var lobby = new Lobby("Alice", "Bob", "Carol");
+            var alice = lobby[0];
 
             lobby.Play(1, "key O", "click ЗАПУСТИТЬ Pitch Black");
             Assert.Contains("Пары можно выбрать в аэропорту; запуск — после высадки.", alice.Screen());
@@ -37,9 +35,8 @@ namespace CalnoLio.Tests
         [Fact]
         public void StartIsRefusedForDeadMembersEliminatedObserversAndAPlayerWithoutCalnoLio()
         {
-            using var lobby = new MenuLobby();
-            var alice = lobby.Join(GameRun.NewFolder(passPinnedBuilds: true), "Alice");
-            foreach (string name in new[] { "Bob", "Carol", "Dave" }) lobby.Join(GameRun.NewFolder(passPinnedBuilds: true), name);
+            using var lobby = new Lobby("Alice", "Bob", "Carol", "Dave");
+            var alice = lobby[0];
             lobby.EnterLevel();
 
             // Alice steps behind Bob and petrifies him (AfflictionTargeter, F8); a pair with him is refused.
@@ -55,9 +52,9 @@ namespace CalnoLio.Tests
             Assert.Contains("Наблюдатели не должны входить в пары. Снимите отметку или исправьте список.", alice.Screen());
 
             // Eve joins without CalnoLio: the lobby changed, so Ghost stops; nothing starts while she is there.
-            lobby.Join(MenuLobby.FolderWithoutCalnoLio(), "Eve");
-            Assert.Contains("Состав лобби изменился: режим остановлен.", lobby.HostScreenUntil(screen => screen.Contains("Состав лобби изменился")));
-            lobby.HostScreenUntil(screen => screen.Contains("Обычная игра. Правила сценария выключены."));
+            lobby.Join(Lobby.FolderWithoutCalnoLio(), "Eve");
+            Assert.Contains("Состав лобби изменился: режим остановлен.", lobby.ScreenUntil(alice, screen => screen.Contains("Состав лобби изменился")));
+            lobby.ScreenUntil(alice, screen => screen.Contains("Обычная игра. Правила сценария выключены."));
             lobby.Play(0.5, "click ЗАПУСТИТЬ Pitch Black");
             Assert.Contains("У всех нужны одинаковые CalnoLio, игра и пять оригинальных модов. Сверьте профиль.", alice.Screen());
         }

@@ -10,13 +10,11 @@ namespace CalnoLio.Tests
         [Fact]
         public void EveryPlayerAppliesTheStopAndTheNewModeAndAnySceneOrHostChangeReturnsToNormal()
         {
-            using var lobby = new MenuLobby();
-            var alice = lobby.Join(GameRun.NewFolder(passPinnedBuilds: true), "Alice");
-            var bob = lobby.Join(GameRun.NewFolder(passPinnedBuilds: true), "Bob");
-            var carol = lobby.Join(GameRun.NewFolder(passPinnedBuilds: true), "Carol");
+            using var lobby = new Lobby("Alice", "Bob", "Carol");
+            var (alice, bob, carol) = (lobby[0], lobby[1], lobby[2]);
             lobby.EnterLevel();
             lobby.Play(0.5, "key O", "click + Пара", "click — выбрать —", "click Bob", "click — выбрать —", "click Carol");
-            Assert.Contains("Пара 1\n  [Bob]\n  [Carol]", MenuLobby.Pairs(alice.Screen()));
+            Assert.Contains("Пара 1\n  [Bob]\n  [Carol]", Lobby.Pairs(alice.Screen()));
 
             // Start: the host publishes Normal, everyone applies it, then the new epoch, which is armed once all acked.
             string[] start = lobby.Play(4, "click ЗАПУСТИТЬ Pitch Black");
@@ -34,7 +32,7 @@ namespace CalnoLio.Tests
                 Assert.Equal(new[] { (stopped + 5, "Normal"), (stopped + 6, "Coop") }, Applied(log));
             string swapped = alice.Screen();
             Assert.Contains("Включён режим: Coop.", swapped);
-            Assert.Contains("Пара 1\n  [Carol]\n  [Bob]", MenuLobby.Pairs(swapped));
+            Assert.Contains("Пара 1\n  [Carol]\n  [Bob]", Lobby.Pairs(swapped));
 
             // A scene load stops the mode everywhere.
             foreach (string log in lobby.Play(3, "scene Level_0")) Assert.Matches(@"Applied epoch=\d+ mode=Normal", log);

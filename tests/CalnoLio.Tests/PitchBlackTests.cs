@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -12,19 +10,15 @@ namespace CalnoLio.Tests
         [Fact]
         public void PitchBlackDarkensTheLobbyLightsEveryLanternWithTheHostsRangeAndStopRestoresIt()
         {
-            string relayAddress = "127.0.0.1:" + GameRun.FreePort();
-            using var relay = GameRun.Start("serve", relayAddress.Split(':')[1]);
-            relay.WaitFor("[Relay] listening on " + relayAddress);
+            using var lobby = new Lobby();
             string aliceFolder = GameRun.NewFolder(passPinnedBuilds: true);
             // The host's lantern settings: 45 m and twice the Pitch Black lantern's own intensity (12).
             File.WriteAllText(Path.Combine(aliceFolder, "BepInEx", "config", "melreren.calnolio.cfg"), "[Pitch Black]\nДальность фонаря = 45\nЯркость фонаря = 2\n");
-            using var alice = GameRun.Start(aliceFolder, "Alice", relayAddress, "create");
-            alice.WaitFor("created room calnolio as actor 1 (master client)");
-            using var bob = GameRun.Start(GameRun.NewFolder(passPinnedBuilds: true), "Bob", relayAddress, "join");
-            bob.WaitFor("joined room calnolio as actor 2");
-            Play(4, (alice, new[] { "scene Level_0" }), (bob, new string[0]));
+            var alice = lobby.Join(aliceFolder, "Alice");
+            var bob = lobby.Join(GameRun.NewFolder(passPinnedBuilds: true), "Bob");
+            lobby.EnterLevel(4);
 
-            string[] start = Play(4, (alice, new[] { "key O", "click ЗАПУСТИТЬ Pitch Black", "key O" }), (bob, new string[0]));
+            string[] start = lobby.Play(4, "key O", "click ЗАПУСТИТЬ Pitch Black", "key O");
             Assert.Contains("Pitch Black lantern actor=1 destination=inventory slot 0", start[0]);
             Assert.Contains("Pitch Black lantern actor=2 destination=inventory slot 0", start[0]);
             foreach (string log in start) Assert.Contains("[Info   :Pitch Black] Darkness FullDark: 0% of the light kept", log);
@@ -32,18 +26,18 @@ namespace CalnoLio.Tests
             Assert.True(before.Success, start[1]);
 
             // Each takes the lantern out and lights it: Bob's own process tunes it with the options the host published.
-            string[] lit = Play(2, (alice, new[] { "key Alpha1", "key Mouse0" }), (bob, new[] { "key Alpha1", "key Mouse0" }));
+            string[] lit = lobby.PlayEach(2, (alice, new[] { "key Alpha1", "key Mouse0" }), (bob, new[] { "key Alpha1", "key Mouse0" }));
             Assert.Contains("Alice's lantern shines: range 45 m, intensity 24.", lit[0]);
             Assert.Contains("Bob's lantern shines: range 45 m, intensity 24.", lit[1]);
             // Bob puts his lit lantern away: it hangs lit on his belt, for Alice too (his hip lantern message).
-            string[] belt = Play(2, (alice, new string[0]), (bob, new[] { "key Alpha1" }));
+            string[] belt = lobby.PlayEach(2, (bob, new[] { "key Alpha1" }));
             foreach (string log in belt) Assert.Contains("Hip lantern on Bob lit: range 45 m, intensity 24.", log);
 
             // An additive scene load re-applies the mode on that player.
-            string added = Play(2, (alice, new string[0]), (bob, new[] { "scene Level_0 additive" }))[1];
+            string added = lobby.PlayEach(2, (bob, new[] { "scene Level_0 additive" }))[1];
             Assert.Matches("(?s)Pitch Black stopped;.*Pitch Black enabled;.*Darkness FullDark: 0% of the light kept", added);
 
-            string[] stop = Play(3, (alice, new[] { "key O", "click ОСТАНОВИТЬ", "key O" }), (bob, new string[0]));
+            string[] stop = lobby.Play(3, "key O", "click ОСТАНОВИТЬ", "key O");
             string restored = "Darkness lifted: ambient intensity " + before.Groups[1].Value + ", reflections " + before.Groups[2].Value +
                 ", ambient " + before.Groups[3].Value + ", fog colour " + before.Groups[4].Value + " restored.";
             foreach (string log in stop)
@@ -53,14 +47,6 @@ namespace CalnoLio.Tests
             }
             // Alice still holds her lit lantern: it shines as the game's own lantern again.
             Assert.Contains("Alice's lantern shines: range 10 m, intensity 1.", stop[0]);
-        }
-
-        /// <summary>Types each player's commands, lets all of them run for `seconds` meanwhile, and returns what each printed.</summary>
-        internal static string[] Play(double seconds, params (GameRun.Running player, string[] commands)[] turns)
-        {
-            int[] from = turns.Select(turn => turn.player.Output.Length).ToArray();
-            foreach (var turn in turns) turn.player.Send(turn.commands.Append("wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append("frames 0").ToArray());
-            return turns.Select((turn, i) => turn.player.WaitFor("> frames 0", from[i])).ToArray();
         }
     }
 }

@@ -6,57 +6,73 @@ using System.Linq;
 
 namespace CalnoLio.Tests
 {
-    /// <summary>A relay and players for the host-menu tests (jobs 3-5): the first player creates the room and hosts.</summary>
-    sealed class MenuLobby : IDisposable
+    /// <summary>A relay and players, one launcher each in its own game folder: the first player creates the room and hosts.</summary>
+    sealed class Lobby : IDisposable
     {
-        readonly GameRun.Running relay;
+        public readonly GameRun.Running Relay;
         readonly List<GameRun.Running> players = new List<GameRun.Running>();
+        readonly HashSet<GameRun.Running> gone = new HashSet<GameRun.Running>();
         public readonly string Address = "127.0.0.1:" + GameRun.FreePort();
 
-        public MenuLobby()
+        /// <summary>Starts the relay, then a player per name, in order, each in a fresh folder behind the pinned-build pass.</summary>
+        public Lobby(params string[] names)
         {
-            relay = GameRun.Start("serve", Address.Split(':')[1]);
-            relay.WaitFor("[Relay] listening on " + Address);
+            Relay = GameRun.Start("serve", Address.Split(':')[1]);
+            try
+            {
+                Relay.WaitFor("[Relay] listening on " + Address);
+                foreach (string name in names) Join(GameRun.NewFolder(passPinnedBuilds: true), name);
+            }
+            catch { Dispose(); throw; }
         }
 
         public GameRun.Running this[int index] => players[index];
 
-        /// <summary>Starts a player in its own game folder and waits until it is in the room.</summary>
+        /// <summary>Starts a player in its own game folder and waits until it is in the room (one at a time, so the actor numbers follow the joining order).</summary>
         public GameRun.Running Join(string folder, string nickname)
         {
             var player = GameRun.Start(folder, nickname, Address, players.Count == 0 ? "create" : "join");
             players.Add(player);
             player.WaitInRoom();
+            player.WaitFor(players.Count == 1 ? "created room calnolio as actor 1 (master client)" : "joined room calnolio as actor " + players.Count);
             return player;
         }
 
         /// <summary>Everyone in the room goes to the level with the host.</summary>
-        public void EnterLevel() { Play(3, "scene Level_0"); }
+        public void EnterLevel(double seconds = 3) { Play(seconds, "scene Level_0"); }
 
         /// <summary>Types the host's commands, then lets every player run for `seconds`; returns what each printed meanwhile.</summary>
         public string[] Play(double seconds, params string[] hostCommands) => PlayEach(seconds, (players[0], hostCommands));
 
+        /// <summary>Types each player's commands, then lets every player still there run for `seconds`; returns what each printed meanwhile ("" for one who quit).</summary>
         public string[] PlayEach(double seconds, params (GameRun.Running player, string[] commands)[] turns)
         {
             int[] from = players.Select(p => p.Output.Length).ToArray();
             string wait = "wait " + seconds.ToString(CultureInfo.InvariantCulture);
-            foreach (var player in players)
+            foreach (var player in players.Where(p => !gone.Contains(p)))
                 player.Send(turns.Where(t => t.player == player).SelectMany(t => t.commands).Append(wait).Append("frames 0").ToArray());
-            return players.Select((p, i) => p.WaitFor("> frames 0", from[i])).ToArray();
+            return players.Select((p, i) => gone.Contains(p) ? "" : p.WaitFor("> frames 0", from[i])).ToArray();
         }
 
-        /// <summary>The host's screen once it satisfies done (every player runs meanwhile), or the last one after 30 tries.</summary>
-        public string HostScreenUntil(Func<string, bool> done)
+        /// <summary>The player's screen once it satisfies done (every player runs meanwhile), or the last one after 40 tries.</summary>
+        public string ScreenUntil(GameRun.Running player, Func<string, bool> done)
         {
-            string screen = players[0].Screen();
-            for (int i = 1; i < 30 && !done(screen); i++) { Play(0.5); screen = players[0].Screen(); }
+            string screen = null;
+            for (int i = 0; i < 40 && !done(screen = player.Screen()); i++) Play(0.5);
             return screen;
+        }
+
+        /// <summary>The player quits the game; later plays leave it out.</summary>
+        public bool Quit(GameRun.Running player)
+        {
+            gone.Add(player);
+            return player.Quit();
         }
 
         public void Dispose()
         {
             foreach (var player in players) player.Dispose();
-            relay.Dispose();
+            Relay.Dispose();
         }
 
         /// <summary>The pair-drafting part of a host menu screen.</summary>
