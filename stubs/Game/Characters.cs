@@ -189,7 +189,7 @@ public class CharacterAfflictions : MonoBehaviourPun
         if (!fromRPC && !character.IsLocal) { photonView.RPC("RPC_AddStatus", photonView.Owner, (int)statusType, amount); return true; }
         int index = (int)statusType;
         currentStatuses[index] = Mathf.Clamp(currentStatuses[index] + amount, 0f, ignoreCap ? float.MaxValue : 1f);
-        if (playEffects && amount > 0f) Debug.Log(character.characterName + ": " + statusType + " +" + Mathf.RoundToInt(amount * 100f) + "%");
+        if (playEffects && amount != 0f) Debug.Log(character.characterName + ": " + statusType + (amount > 0f ? " +" : " ") + Mathf.RoundToInt(amount * 100f) + "%");
         if (sync && character.IsLocal) PushStatuses(null);
         return true;
     }
