@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -14,46 +13,45 @@ namespace CalnoLio.Tests
         public void BIsAGhostBoundToAThrowsAnItemEveryoneSeesLandTurnsObserverWhenADiesAndLivesAgainOnStop()
         {
             // The host's Affliction Targeter adds 60% injury to whom its camera faces; ghosts fly at most 10 m from their partner.
-            using var lobby = new Lobby(3, "melreren.AfflictionTargeter.cfg", "[General]\nMode = Injury\nStatusPercent = 60\n",
+            using var lobby = InLevel(3, out _, "melreren.AfflictionTargeter.cfg", "[General]\nMode = Injury\nStatusPercent = 60\n",
                 "melreren.calnolio.cfg", "[Призрак]\nДальность полёта = 10\n");
-            var (alice, bob, carol) = (lobby.Players[0], lobby.Players[1], lobby.Players[2]);
-            var all = lobby.Players;
+            var (alice, bob, carol) = (lobby[0], lobby[1], lobby[2]);
 
             // Carol steps in front of Alice and gets hurt; Bob opens the luggage beside the spawn and steps back from its items.
-            Play(all, 1, carol, "key W", "key W", "key W", "key A", "key A", "key A");
-            Assert.Contains("Carol: Injury 0% -> 60%", Play(all, 1, alice, "key F8")[0]);
-            foreach (string log in Play(all, 2, bob, Repeat("key A", 7).Append("key E").Concat(Repeat("key S", 3)).ToArray()))
+            lobby.PlayEach(1, (carol, new[] { "key W", "key W", "key W", "key A", "key A", "key A" }));
+            Assert.Contains("Carol: Injury 0% -> 60%", lobby.Play(1, "key F8")[0]);
+            foreach (string log in lobby.PlayEach(2, (bob, Repeat("key A", 7).Append("key E").Concat(Repeat("key S", 3)).ToArray())))
                 Assert.Contains("FirstAidKit landed at (-5.50, 0.00, 0.70)", log);
 
             // Pair Bob (A) + Carol (B) through the host menu: Carol dies and flies one metre above Bob.
-            string[] start = Play(all, 3, alice, "click + Пара", "click — выбрать —", "click Bob", "click — выбрать —", "click Carol", "click ЗАПУСТИТЬ Ghost", "key O");
+            string[] start = lobby.Play(3, "click + Пара", "click — выбрать —", "click Bob", "click — выбрать —", "click Carol", "click ЗАПУСТИТЬ Ghost", "key O");
             foreach (string log in start) Assert.Contains("Carol died.", log);
             Assert.Contains("Ghost role started actor=3 partner=2 moveSpeed=12", start[2]);
             Assert.Contains("GhostHeldItemText: Руки призрака пусты", carol.Screen());
 
             // She picks up the medkit she looks at (the host starts her 180 s cooldown) and throws it: it lands for everyone.
-            Assert.Contains("Ghost pickup accepted actor=3; next pickup in 180 seconds.", Play(all, 2, carol, "key E")[0]);
+            Assert.Contains("Ghost pickup accepted actor=3; next pickup in 180 seconds.", lobby.PlayEach(2, (carol, new[] { "key E" }))[0]);
             string screen = carol.Screen();
             Assert.Contains("GhostHeldItemText: В руках призрака: FirstAidKit", screen);
             Assert.Contains("Следующий предмет: 2:5", screen);
-            string[] thrown = Play(all, 2, carol, "key Q");
+            string[] thrown = lobby.PlayEach(2, (carol, new[] { "key Q" }));
             Assert.Contains("Ghost throw actor=3", thrown[0]);
             foreach (string log in thrown) Assert.Contains("FirstAidKit landed at", log);
             // Cooling down, she cannot take it again.
-            string[] again = Play(all, 2, carol, "key E");
+            string[] again = lobby.PlayEach(2, (carol, new[] { "key E" }));
             Assert.Contains("Ghost haul: pick up FirstAidKit", again[2]);
             Assert.DoesNotContain("Ghost pickup accepted", again[0]);
             Assert.Contains("GhostHeldItemText: Руки призрака пусты", carol.Screen());
 
             // Flying 16 m ahead, she is held 10 m from Bob.
             int from = carol.Output.Length;
-            Play(all, 1, carol, Repeat("key W", 80).ToArray());
-            for (int i = 0; i < 30 && !carol.Output.Substring(from).Contains("partnerDistance=10.00"); i++) Play(all, 1, alice);
+            lobby.PlayEach(1, (carol, Repeat("key W", 80).ToArray()));
+            for (int i = 0; i < 30 && !carol.Output.Substring(from).Contains("partnerDistance=10.00"); i++) lobby.Play(1);
             Assert.Contains("observer=False dead=True active=True", carol.Output.Substring(from));
             Assert.Contains("partnerDistance=10.00", carol.Output.Substring(from));
 
             // Alice walks behind Bob and hurts him twice: he dies, and the pair turns into observers near the host.
-            string[] death = Play(all, 3, alice, Repeat("key A", 5).Concat(Repeat("key S", 6)).Append("key F8").Append("key F8").ToArray());
+            string[] death = lobby.Play(3, Repeat("key A", 5).Concat(Repeat("key S", 6)).Append("key F8").Append("key F8").ToArray());
             Assert.Contains("Ghost pair eliminated actors=2/3", death[0]);
             Assert.Contains("Ghost observer relocated actor=2 near host", death[1]);
             Assert.Contains("Ghost observer relocated actor=3 near host", death[2]);
@@ -62,7 +60,7 @@ namespace CalnoLio.Tests
             Assert.Contains("Выбыли (только свободный полёт): Bob, Carol", alice.Screen());
 
             // Stop: both live again, Carol with the injury she had before she became the ghost.
-            string[] stop = Play(all, 3, alice, "click ОСТАНОВИТЬ");
+            string[] stop = lobby.Play(3, "click ОСТАНОВИТЬ");
             foreach (string log in stop) { Assert.Contains("Carol revived.", log); Assert.Contains("Bob revived.", log); }
             Assert.Contains("Carol: Injury 0% -> 60%", stop[2]);
             Assert.Contains("Сейчас: ОБЫЧНАЯ ИГРА", alice.Screen());
@@ -72,24 +70,25 @@ namespace CalnoLio.Tests
         public void GhostsGetSharedRoundsHealAndItemWorkABrokenActionsFileKeepsTheCatalogAndObserversSeeTheReport()
         {
             // Rounds every 15 s (the shortest live interval), 12 s to choose; the host's Affliction Targeter adds 40% injury.
-            using var lobby = new Lobby(4, "melreren.AfflictionTargeter.cfg", "[General]\nMode = Injury\nStatusPercent = 40\n",
+            using var lobby = InLevel(4, out string hostFolder, "melreren.AfflictionTargeter.cfg", "[General]\nMode = Injury\nStatusPercent = 40\n",
                 "melreren.calnolio.cfg", "[Призрак]\nИнтервал выбора = 15\nВремя на выбор действия = 12\n");
-            var (alice, bob, dave) = (lobby.Players[0], lobby.Players[1], lobby.Players[3]);
-            var all = lobby.Players;
-            string actions = Path.Combine(lobby.Folders[0], "BepInEx", "config", "CalnoLio.GhostActions.json");
+            var (alice, bob, dave) = (lobby[0], lobby[1], lobby[3]);
+            string actions = Path.Combine(hostFolder, "BepInEx", "config", "CalnoLio.GhostActions.json");
             Assert.Contains("\"heal\"", File.ReadAllText(actions));
 
             // Pairs Alice + Bob and Carol + Dave; Alice steps behind Carol, hurts her and walks far off.
-            foreach (string log in Play(all, 3, alice, "click Разбить по порядку", "click ЗАПУСТИТЬ Ghost", "key O"))
+            foreach (string log in lobby.Play(3, "click Разбить по порядку", "click ЗАПУСТИТЬ Ghost", "key O"))
                 Assert.Contains("mode=Ghost pairs=2", log);
-            Assert.Contains("Carol: Injury 0% -> 40%", Play(all, 1, alice, Repeat("key S", 4).Concat(Repeat("key D", 3)).Append("key F8").Concat(Repeat("key S", 30)).ToArray())[0]);
+            Assert.Contains("Carol: Injury 0% -> 40%", lobby.Play(1, Repeat("key S", 4).Concat(Repeat("key D", 3)).Append("key F8").Concat(Repeat("key S", 30)).ToArray())[0]);
 
             // Round 1 (the default catalog's first offer): Dave heals his partner Carol.
-            Assert.Contains("ActionTitle: Добавить сопернику 30% яда", ScreenUntil(all, dave, "ActionTitle: Полечить напарника на 20%"));
-            Assert.Contains("Carol: Injury 40% -> 20%", Play(all, 2, dave, "click Полечить")[0]);
+            string round = lobby.ScreenUntil(dave, screen => screen.Contains("ActionTitle: Полечить напарника на 20%"), 80);
+            Assert.Contains("ActionTitle: Полечить напарника на 20%", round);
+            Assert.Contains("ActionTitle: Добавить сопернику 30% яда", round);
+            Assert.Contains("Carol: Injury 40% -> 20%", lobby.PlayEach(2, (dave, new[] { "click Полечить" }))[0]);
             // Round 2: Bob takes the medkit, which the host puts in his ghost's hands.
-            ScreenUntil(all, bob, "ActionTitle: Получить аптечку");
-            Assert.Contains("Ghost reward equipped on owner; actor=2", Play(all, 2, bob, "click аптечку")[1]);
+            Assert.Contains("ActionTitle: Получить аптечку", lobby.ScreenUntil(bob, screen => screen.Contains("ActionTitle: Получить аптечку"), 80));
+            Assert.Contains("Ghost reward equipped on owner; actor=2", lobby.PlayEach(2, (bob, new[] { "click аптечку" }))[1]);
             Assert.Contains("GhostHeldItemText: В руках призрака: FirstAidKit", bob.Screen());
 
             // A broken actions file: the host says why and keeps the catalog it has.
@@ -101,13 +100,14 @@ namespace CalnoLio.Tests
             alice.Send("key O");
 
             // Round 3 still offers the catalog's third pair: Bob sends the director's zombie to Carol, which kills her.
-            ScreenUntil(all, bob, "ActionTitle: Вызвать зомби к сопернику");
-            Assert.Contains("Spawned MushroomZombie beside actor 3", Play(all, 1, bob, "click зомби")[0]);
-            for (int i = 0; i < 40 && !alice.Output.Contains("Ghost pair eliminated actors=3/4"); i++) Play(all, 1, alice);
+            Assert.Contains("ActionTitle: Вызвать зомби к сопернику", lobby.ScreenUntil(bob, screen => screen.Contains("ActionTitle: Вызвать зомби к сопернику"), 80));
+            Assert.Contains("Spawned MushroomZombie beside actor 3", lobby.PlayEach(1, (bob, new[] { "click зомби" }))[0]);
+            for (int i = 0; i < 40 && !alice.Output.Contains("Ghost pair eliminated actors=3/4"); i++) lobby.Play(1);
             Assert.Contains("Ghost pair eliminated actors=3/4", alice.Output);
 
             // The eliminated pair watches the rounds' report cards.
-            string report = ScreenUntil(all, dave, "CalnoLioObserverHeading: ПРИЗРАКИ · ВЫБОР №");
+            string report = lobby.ScreenUntil(dave, screen => screen.Contains("CalnoLioObserverHeading: ПРИЗРАКИ · ВЫБОР №"), 80);
+            Assert.Contains("CalnoLioObserverHeading: ПРИЗРАКИ · ВЫБОР №", report);
             Assert.Contains("CalnoLioObserverOptions: 1. ", report);
             Assert.Contains("Пара 1 · Bob", report);
             Assert.Contains("Пара 2 · Dave", report);
@@ -116,23 +116,22 @@ namespace CalnoLio.Tests
         [Fact]
         public void AGhostTakesDynamiteOnlyWhenTheHostAllowsItAndALitThrownStickExplodesWhereItLands()
         {
-            using var lobby = new Lobby(2, "melreren.calnolio.cfg", "[Призрак]\nДинамит = false\n");
-            var (alice, bob) = (lobby.Players[0], lobby.Players[1]);
-            var all = lobby.Players;
+            using var lobby = InLevel(2, out _, "melreren.calnolio.cfg", "[Призрак]\nДинамит = false\n");
+            var (alice, bob) = (lobby[0], lobby[1]);
             // Alice opens the luggage and steps back: its dynamite is the item nearest the middle of Bob's ghost's view.
-            Play(all, 2, alice, Repeat("key A", 5).Append("key E").Concat(Repeat("key S", 3)).ToArray());
-            Play(all, 3, alice, "click + Пара", "click — выбрать —", "click Alice", "click — выбрать —", "click Bob", "click ЗАПУСТИТЬ Ghost", "key O");
+            lobby.Play(2, Repeat("key A", 5).Append("key E").Concat(Repeat("key S", 3)).ToArray());
+            lobby.Play(3, "click + Пара", "click — выбрать —", "click Alice", "click — выбрать —", "click Bob", "click ЗАПУСТИТЬ Ghost", "key O");
 
-            string[] refused = Play(all, 2, bob, "key E");
+            string[] refused = lobby.PlayEach(2, (bob, new[] { "key E" }));
             Assert.Contains("Ghost haul: pick up Dynamite", refused[1]);
             Assert.DoesNotContain("Ghost pickup accepted", refused[0]);
             Assert.Contains("GhostHeldItemText: Руки призрака пусты", bob.Screen());
             Assert.Contains("Live host settings applied: 1|20,12,180,20,30,30,2.5|110",
-                Play(all, 2, alice, "key O", "click НАСТРОЙКИ ВО ВРЕМЯ ИГРЫ", "click Можно подбирать и бросать динамит", "click ПРИМЕНИТЬ У ВСЕХ", "key O")[0]);
+                lobby.Play(2, "key O", "click НАСТРОЙКИ ВО ВРЕМЯ ИГРЫ", "click Можно подбирать и бросать динамит", "click ПРИМЕНИТЬ У ВСЕХ", "key O")[0]);
 
-            Assert.Contains("Ghost pickup accepted actor=2", Play(all, 2, bob, "key E")[0]);
+            Assert.Contains("Ghost pickup accepted actor=2", lobby.PlayEach(2, (bob, new[] { "key E" }))[0]);
             Assert.Contains("Динамит: ЛКМ — зажечь", bob.Screen());
-            string[] thrown = Play(all, 7, bob, "key Mouse0", "key Q");
+            string[] thrown = lobby.PlayEach(7, (bob, new[] { "key Mouse0", "key Q" }));
             foreach (string log in thrown)
             {
                 int landed = log.IndexOf("Dynamite landed at", StringComparison.Ordinal);
@@ -174,54 +173,22 @@ namespace CalnoLio.Tests
 
         static string[] Repeat(string command, int times) => Enumerable.Repeat(command, times).ToArray();
 
-        /// <summary>Types the commands on the actor, lets every player run for `seconds` meanwhile, returns what each printed.</summary>
-        static string[] Play(GameRun.Running[] players, double seconds, GameRun.Running actor, params string[] commands)
+        /// <summary>A lobby of Alice (the host, with these config files in her new folder), then Bob, Carol, Dave up to count, in Level_0,
+        /// every one ready in the host menu (left open).</summary>
+        static Lobby InLevel(int count, out string hostFolder, params string[] hostConfig)
         {
-            int[] from = players.Select(player => player.Output.Length).ToArray();
-            foreach (var player in players)
-                player.Send((player == actor ? commands : new string[0]).Append("wait " + seconds.ToString(CultureInfo.InvariantCulture)).Append("frames 0").ToArray());
-            return players.Select((player, i) => player.WaitFor("> frames 0", from[i])).ToArray();
-        }
-
-        /// <summary>The watcher's screen once it shows text, every player running meanwhile.</summary>
-        static string ScreenUntil(GameRun.Running[] players, GameRun.Running watcher, string text)
-        {
-            string screen = "";
-            for (int i = 0; i < 80 && !screen.Contains(text); i++) screen = Play(players, 0.5, watcher, "screen")[Array.IndexOf(players, watcher)];
-            Assert.Contains(text, screen);
-            return screen;
-        }
-
-        /// <summary>A relay and players Alice, Bob, Carol, Dave (the first hosts, with these config files) in Level_0, every one ready in the host menu (left open).</summary>
-        sealed class Lobby : IDisposable
-        {
-            static readonly string[] Names = { "Alice", "Bob", "Carol", "Dave" };
-            readonly GameRun.Running relay;
-            internal readonly GameRun.Running[] Players;
-            internal readonly string[] Folders;
-
-            internal Lobby(int count, params string[] hostConfig)
+            hostFolder = GameRun.NewFolder(passPinnedBuilds: true);
+            for (int i = 0; i < hostConfig.Length; i += 2) File.WriteAllText(Path.Combine(hostFolder, "BepInEx", "config", hostConfig[i]), hostConfig[i + 1]);
+            var lobby = new Lobby();
+            try
             {
-                string address = "127.0.0.1:" + GameRun.FreePort();
-                relay = GameRun.Start("serve", address.Split(':')[1]);
-                relay.WaitFor("[Relay] listening on " + address);
-                Folders = Enumerable.Range(0, count).Select(_ => GameRun.NewFolder(passPinnedBuilds: true)).ToArray();
-                for (int i = 0; i < hostConfig.Length; i += 2) File.WriteAllText(Path.Combine(Folders[0], "BepInEx", "config", hostConfig[i]), hostConfig[i + 1]);
-                Players = new GameRun.Running[count];
-                for (int i = 0; i < count; i++)
-                {
-                    Players[i] = GameRun.Start(Folders[i], Names[i], address, i == 0 ? "create" : "join");
-                    Players[i].WaitFor(i == 0 ? "created room calnolio as actor 1" : "joined room calnolio as actor " + (i + 1));
-                }
-                Play(Players, 3, Players[0], "scene Level_0", "key O");
-                for (int i = 0; i < 40 && Players[0].Screen().Split("✓ готов").Length != count + 1; i++) Play(Players, 0.5, null);
+                lobby.Join(hostFolder, "Alice");
+                foreach (string name in new[] { "Bob", "Carol", "Dave" }.Take(count - 1)) lobby.Join(GameRun.NewFolder(passPinnedBuilds: true), name);
+                lobby.Play(3, "scene Level_0", "key O");
+                lobby.ScreenUntil(lobby[0], screen => screen.Split("✓ готов").Length == count + 1);
+                return lobby;
             }
-
-            public void Dispose()
-            {
-                foreach (var player in Players) player?.Dispose();
-                relay.Dispose();
-            }
+            catch { lobby.Dispose(); throw; }
         }
     }
 }

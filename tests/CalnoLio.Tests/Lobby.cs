@@ -54,11 +54,11 @@ namespace CalnoLio.Tests
             return players.Select((p, i) => gone.Contains(p) ? "" : p.WaitFor("> frames 0", from[i])).ToArray();
         }
 
-        /// <summary>The player's screen once it satisfies done (every player runs meanwhile), or the last one after 40 tries.</summary>
-        public string ScreenUntil(GameRun.Running player, Func<string, bool> done)
+        /// <summary>The player's screen once it satisfies done (every player runs meanwhile), or the last one after `tries` tries.</summary>
+        public string ScreenUntil(GameRun.Running player, Func<string, bool> done, int tries = 40)
         {
             string screen = null;
-            for (int i = 0; i < 40 && !done(screen = player.Screen()); i++) Play(0.5);
+            for (int i = 0; i < tries && !done(screen = player.Screen()); i++) Play(0.5);
             return screen;
         }
 
