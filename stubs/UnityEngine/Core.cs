@@ -14,7 +14,7 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        readonly int id = ++nextId;
+        int id = ++nextId;
         internal bool destroyed;
         string nameValue = "";
         public virtual string name { get => nameValue; set => nameValue = value; }
@@ -65,9 +65,8 @@ namespace UnityEngine
         {
             if (original is GameObject go) return (T)(Object)go.Clone(parent);
             if (original is Component c) { GameObject copy = c.gameObject.Clone(parent); return (T)(Object)copy.components[c.gameObject.components.IndexOf(c)]; }
-            Object o = (Object)original.MemberwiseClone(); o.id2(); return (T)o;
+            Object o = (Object)original.MemberwiseClone(); o.id = ++nextId; return (T)o;
         }
-        void id2() { typeof(Object).GetField("id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, ++nextId); }
     }
 
     public class GameObject : Object
