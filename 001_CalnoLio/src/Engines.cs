@@ -36,11 +36,11 @@ namespace CalnoLio
         /// </summary>
         internal void TakeControl(Harmony guards, BaseUnityPlugin owner)
         {
-            PitchBlack.TakeControl(guards);
             Assembly activation=AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a=>a.GetName().Name=="CalnoLio.Bootstrap");
             // Throws with an install hint when the helper assembly is absent or its Patcher.Ready
             // is false. GetType with true also throws if the Patcher type is missing.
             if(activation==null||!(bool)activation.GetType("CalnoLioStartup.Patcher",true).GetProperty("Ready").GetValue(null,null))throw new InvalidOperationException(activation==null?"CalnoLio startup helper missing. Install the complete package, including BepInEx/patchers." : "CalnoLio startup helper loaded but did not activate. Check the controller DLL location and startup log.");
+            PitchBlack.TakeControl(guards);
             Egg=Chainloader.PluginInfos["sapphire009.watchegg"].Instance.GetType().Assembly;coopPlugin=Chainloader.PluginInfos["com.peak.coopmod"].Instance;Coop=coopPlugin.GetType().Assembly;Chain=Chainloader.PluginInfos["patchnote.chainbound"].Instance.GetType().Assembly;
             // The egg and stamina plugins' own Harmony ids are unpatched and all three plugin
             // behaviours disabled, so only patches applied from this class run.

@@ -182,22 +182,19 @@ public sealed partial class Plugin : BaseUnityPlugin
             // run with a different lobby.
             if (roster != lastRoster || !EveryoneReady())
             {
-                Request(Mode.Normal);
-                message = "Состав лобби изменился: режим остановлен.";
+                Request(Mode.Normal, "Состав лобби изменился: режим остановлен.");
                 return;
             }
             if (State.Pairs.Any(p => CharacterFor(p.A) == null || CharacterFor(p.B) == null))
             {
-                Request(Mode.Normal);
-                message = "Участник пары исчез: режим остановлен.";
+                Request(Mode.Normal, "Участник пары исчез: режим остановлен.");
                 return;
             }
             RecordGhostDeaths();
             if (Photon.Pun.PhotonNetwork.PlayerList.Any(p =>
                     p.CustomProperties.ContainsKey(ErrorKey) && (string)p.CustomProperties[ErrorKey] != ""))
             {
-                Request(Mode.Normal);
-                message = "У участника ошибка режима: остановлено. Смотрите журналы.";
+                Request(Mode.Normal, "У участника ошибка режима: остановлено. Смотрите журналы.");
                 return;
             }
             if (State.Mode == Mode.Egg && State.Armed)
@@ -391,7 +388,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     private bool Acked(int epoch) => Photon.Pun.PhotonNetwork.PlayerList.All(p =>
         p.CustomProperties.ContainsKey(AckKey) && (int)p.CustomProperties[AckKey] == epoch && p.CustomProperties.ContainsKey(ErrorKey) && (string)p.CustomProperties[ErrorKey] == "");
 
-    private void Request(Mode mode)
+    private void Request(Mode mode, string stopReason = null)
     {
         if (!Host || busy) return;
         // Deaths are recorded first so the observer checks below see the current eliminations.
@@ -425,7 +422,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 { message = "Для выдачи яйца первый участник каждой пары должен освободить временный слот рук."; return; }
                 break;
         }
-        StartCoroutine(SafeSwitch(Switch(mode, outgoing)));
+        StartCoroutine(SafeSwitch(Switch(mode, outgoing, stopReason)));
     }
 
     private void SceneLoaded(Scene scene, LoadSceneMode loadMode)

@@ -225,7 +225,7 @@ public sealed partial class Plugin:BaseUnityPlugin {
 static string TasksPath{get{return Path.Combine(BepInEx.Paths.ConfigPath,"CalnoLio.Tasks.json");}}
     void ResetTaskScene(){
         tasks.Reset();
-        taskRoom=null;taskHost=0;taskScene="";taskSynced=false;
+        taskScene="";taskSynced=false;
         taskGeneration=taskRequest="";
         taskHud.Clear();
     }

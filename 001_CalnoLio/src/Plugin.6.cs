@@ -198,11 +198,11 @@ public sealed partial class Plugin : BaseUnityPlugin {
 	/// The previous mode is stopped first, and every participant has up to 12 seconds to
 	/// acknowledge the stop.
 	/// </summary>
-	IEnumerator Switch(Mode mode, Pair[] selected) { busy = true; message = "Остановка прежнего режима…"; int stoppedEpoch = PublishNormal(); float stopUntil = Time.unscaledTime + 12f;
+	IEnumerator Switch(Mode mode, Pair[] selected, string stopReason) { busy = true; message = stopReason ?? "Остановка прежнего режима…"; int stoppedEpoch = PublishNormal(); float stopUntil = Time.unscaledTime + 12f;
 		while (!Acked(stoppedEpoch) && Time.unscaledTime < stopUntil) yield return null;
 		// Without a confirmed stop the new mode is never started. Normal mode ends here, because
 		// the stop itself is the result.
-		if (mode == Mode.Normal || !Acked(stoppedEpoch)) { message = mode == Mode.Normal ? "Обычная игра. Правила сценария выключены." : "Не все подтвердили остановку. Новый режим НЕ запущен."; busy = false; yield break; }
+		if (mode == Mode.Normal || !Acked(stoppedEpoch)) { message = mode == Mode.Normal ? stopReason ?? "Обычная игра. Правила сценария выключены." : "Не все подтвердили остановку. Новый режим НЕ запущен."; busy = false; yield break; }
 		// Waits one frame before checking the lobby again.
 		yield return null;
 		// The waits above could take seconds, so host status, readiness, the run and the pair

@@ -54,7 +54,8 @@ namespace CalnoLio.Tests
             // Eve joins without CalnoLio: the lobby changed, so Ghost stops; nothing starts while she is there.
             lobby.Join(Lobby.FolderWithoutCalnoLio(), "Eve");
             Assert.Contains("Состав лобби изменился: режим остановлен.", lobby.ScreenUntil(alice, screen => screen.Contains("Состав лобби изменился")));
-            lobby.ScreenUntil(alice, screen => screen.Contains("Обычная игра. Правила сценария выключены."));
+            // Eve never acknowledges, so the stop ends when its wait runs out; the reason stays.
+            Assert.Contains("Состав лобби изменился: режим остановлен.", lobby.ScreenUntil(alice, screen => !screen.Contains("переключаем…")));
             lobby.Play(0.5, "click ЗАПУСТИТЬ Pitch Black");
             Assert.Contains("У всех нужны одинаковые CalnoLio, игра и пять оригинальных модов. Сверьте профиль.", alice.Screen());
         }

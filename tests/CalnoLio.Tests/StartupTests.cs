@@ -44,6 +44,16 @@ namespace CalnoLio.Tests
         }
 
         [Fact]
+        public void AMissingStartupHelperLeavesPitchBlackItsPatches()
+        {
+            string folder = GameRun.NewFolder(passPinnedBuilds: true);
+            File.Delete(Path.Combine(folder, "BepInEx", "patchers", "CalnoLio.Bootstrap.dll"));
+            string log = GameRun.Run(folder, "Alice");
+            Assert.Contains("CalnoLio startup helper missing.", log);
+            Assert.Contains("tony4twentys.Pitch_Black_PEAK", Owners(log));
+        }
+
+        [Fact]
         public void TakeoverBehindThePinnedCheckMakesTheHostReady()
         {
             string log = GameRun.Run(GameRun.NewFolder(passPinnedBuilds: true), "Alice", "scene Level_0", "frames 30", "key O", "screen");

@@ -52,6 +52,8 @@ namespace CalnoLio.Tests
             Assert.Contains("\"id\": \"together\"", File.ReadAllText(file));
 
             File.WriteAllBytes(file, new byte[] { (byte)'{', 0xFF, (byte)'}' });
+            alice.Send("scene Level_0"); // a new scene keeps the loaded list: only the button re-reads the file
+            Assert.DoesNotContain("Ошибка заданий: ", alice.Screen());
             alice.Send("click ПЕРЕЧИТАТЬ ЗАДАНИЯ");
             menu = alice.Screen();
             Assert.Contains("Ошибка заданий: ", menu);
