@@ -79,7 +79,7 @@ namespace CalnoLio
         {
             // Moving to another GUIManager first resets the one previously drawn on.
             if(owner!=null&&owner!=gui)Clear();
-            if(!scoped){owner=null;return;}
+            if(!scoped){Clear();return;}
             if(gui==null)return;
             owner=gui;
             // A charge is only shown while a throw is possible.
