@@ -5,7 +5,6 @@ using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
-using Melreren.ProModes;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -290,7 +289,7 @@ static string TasksPath{get{return Path.Combine(BepInEx.Paths.ConfigPath,"CalnoL
         nextTaskRequest=Time.unscaledTime+2;
         // Payload layout is [tag, kind, scene, requestId]. The host rejects anything that isn't
         // exactly four items with a 32-digit "N" guid.
-        PhotonNetwork.RaiseEvent(182,new object[]{ActionTag,"task-request",scene,taskRequest},
+        PhotonNetwork.RaiseEvent(ActionEvent,new object[]{ActionTag,"task-request",scene,taskRequest},
             new RaiseEventOptions{TargetActors=new[]{host}},SendOptions.SendReliable);
     }
     bool HandleTaskEvent(EventData data,object[] p){
@@ -324,7 +323,7 @@ static string TasksPath{get{return Path.Combine(BepInEx.Paths.ConfigPath,"CalnoL
         // The client's request id is echoed back so the handshake can match this reply to its own
         // request.
         object current=tasks.ForActor(data.Sender).Payload(taskScene,taskGeneration,(string)p[3]);
-        PhotonNetwork.RaiseEvent(182,current,new RaiseEventOptions{TargetActors=new[]{data.Sender}},SendOptions.SendReliable);
+        PhotonNetwork.RaiseEvent(ActionEvent,current,new RaiseEventOptions{TargetActors=new[]{data.Sender}},SendOptions.SendReliable);
         return true;
     }
     void BroadcastTask(){
@@ -334,11 +333,10 @@ static string TasksPath{get{return Path.Combine(BepInEx.Paths.ConfigPath,"CalnoL
         // the whole broadcast count as failed. Broadcasts carry an empty request id.
         foreach(Photon.Realtime.Player player in PhotonNetwork.PlayerList)
             if(player.ActorNumber!=PhotonNetwork.LocalPlayer.ActorNumber)
-                sent&=PhotonNetwork.RaiseEvent(182,tasks.ForActor(player.ActorNumber).Payload(taskScene,taskGeneration,""),
+                sent&=PhotonNetwork.RaiseEvent(ActionEvent,tasks.ForActor(player.ActorNumber).Payload(taskScene,taskGeneration,""),
                     new RaiseEventOptions{TargetActors=new[]{player.ActorNumber}},SendOptions.SendReliable);
         taskNotice=sent?"Обновление задания отправлено всем участникам.":"Сеть недоступна. Повторите отправку.";
         Logger.LogInfo("Task broadcast revision="+tasks.Current.Revision+" enabled="+tasks.Current.Enabled+" sent="+sent);
     }
 }
 }
-namespace Melreren.ProModes { }
