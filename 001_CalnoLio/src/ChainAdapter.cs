@@ -41,7 +41,7 @@ internal sealed class ChainAdapter
         current = this;
         // The dictionary indexer throws if the chain mod is not loaded under this id, which stops
         // setup here.
-        engine = (BaseUnityPlugin)Chainloader.PluginInfos["patchnote.chainbound"].Instance;
+        engine = Chainloader.PluginInfos["patchnote.chainbound"].Instance;
         type =
             assembly.GetType("Chainbound.ChainboundPlugin", throwOnError: true)!;
         enabled = Field("_roomEnabled");

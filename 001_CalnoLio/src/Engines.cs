@@ -36,10 +36,10 @@ namespace CalnoLio
         /// </summary>
         internal void TakeControl(Harmony guards, BaseUnityPlugin owner)
         {
-            Assembly activation=AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a=>a.GetName().Name=="CalnoLio.Bootstrap");
+            Assembly startupHelper=AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a=>a.GetName().Name=="CalnoLio.Bootstrap");
             // Throws with an install hint when the helper assembly is absent or its Patcher.Ready
             // is false. GetType with true also throws if the Patcher type is missing.
-            if(activation==null||!(bool)activation.GetType("CalnoLioStartup.Patcher",true).GetProperty("Ready").GetValue(null,null))throw new InvalidOperationException(activation==null?"CalnoLio startup helper missing. Install the complete package, including BepInEx/patchers." : "CalnoLio startup helper loaded but did not activate. Check the controller DLL location and startup log.");
+            if(startupHelper==null||!(bool)startupHelper.GetType("CalnoLioStartup.Patcher",true).GetProperty("Ready").GetValue(null,null))throw new InvalidOperationException(startupHelper==null?"CalnoLio startup helper missing. Install the complete package, including BepInEx/patchers." : "CalnoLio startup helper loaded but did not activate. Check the controller DLL location and startup log.");
             PitchBlack.TakeControl(guards);
             Egg=Chainloader.PluginInfos["sapphire009.watchegg"].Instance.GetType().Assembly;coopPlugin=Chainloader.PluginInfos["com.peak.coopmod"].Instance;Coop=coopPlugin.GetType().Assembly;Chain=Chainloader.PluginInfos["patchnote.chainbound"].Instance.GetType().Assembly;
             // The egg and stamina plugins' own Harmony ids are unpatched and all three plugin
@@ -67,11 +67,10 @@ namespace CalnoLio
             Require(Coop,"Rolechanger","ClearCarriedState",2);
             foreach(string manager in Modules)Require(Coop,manager,"Shutdown",0);
             foreach(string manager in new[]{"Freepass","SeparateRole","ShareStamina","ShareInventory","ItemFix","ShareDeath","ShareAlive"})Require(Coop,manager,"Initialize",1);
-            Type staminaFull=Egg.GetType("StaminaFull",true);
-            guards.Patch(staminaFull.GetMethod("CanApplyProtection",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static,null,new[]{typeof(Character)},null),postfix:new HarmonyMethod(typeof(Guards),"Protection"));
+            guards.Patch(Egg.GetType("StaminaFull",true).GetMethod("CanApplyProtection",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static,null,new[]{typeof(Character)},null),postfix:new HarmonyMethod(typeof(Guards),"Protection"));
             // EnsureTimedDespawn is matched with two parameters, TryMarkSpawnedItem with one.
             foreach(string method in new[]{"EnsureTimedDespawn","TryMarkSpawnedItem"})guards.Patch(Require(Egg,"Sapphire009.WatchEgg.NoEat",method,method=="EnsureTimedDespawn"?2:1),prefix:new HarmonyMethod(typeof(EggCompatibility),"ProtectGroundEgg"));
-            foreach(string method in new[]{"Update","get_RemainingGroundTime"})guards.Patch(MethodLookup.Require(Egg.GetType("Sapphire009.WatchEgg.WatchEggTimedDespawn",true),method,0,false),transpiler:new HarmonyMethod(typeof(EggDebrisCompatibility),"Lifetime"));
+            foreach(string method in new[]{"Update","get_RemainingGroundTime"})guards.Patch(MethodLookup.Require(Egg.GetType(EggDebrisCompatibility.TimerType,true),method,0,false),transpiler:new HarmonyMethod(typeof(EggDebrisCompatibility),"Lifetime"));
             guards.Patch(Require(Egg,"Sapphire009.WatchEgg.NoEat","TryMarkSpawnedItem",1),transpiler:new HarmonyMethod(typeof(EggDebrisCompatibility),"Lifetime"));
         }
         /// <summary>
@@ -132,10 +131,10 @@ namespace CalnoLio
             coopRunning=true;
             foreach(Type type in Coop.GetTypes())if(type.FullName.StartsWith("Piggyback+CharacterCarrying_",StringComparison.Ordinal))piggyHarmony.CreateClassProcessor(type).Patch();
             foreach(string manager in new[]{"Freepass","ShareStamina","SeparateRole","ShareInventory","ItemFix","ShareDeath","ShareAlive"})Call(Coop,manager,"Initialize",coopPlugin);
-            Type rewrite=Coop.GetType("ShareInventory+Campfire_LightRpc_SafeDrop_Patch",true);
+            Type safeDropPatch=Coop.GetType("ShareInventory+Campfire_LightRpc_SafeDrop_Patch",true);
             // Removes this class's Prefix and Postfix from every patched method under the
             // share-inventory Harmony id.
-            foreach(MethodInfo method in rewrite.GetMethods(BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static))if(method.Name=="Prefix"||method.Name=="Postfix")foreach(MethodBase target in Harmony.GetAllPatchedMethods().ToArray())new Harmony("com.peak.coopmod.shareinventory").Unpatch(target,method);
+            foreach(MethodInfo method in safeDropPatch.GetMethods(BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static))if(method.Name=="Prefix"||method.Name=="Postfix")foreach(MethodBase target in Harmony.GetAllPatchedMethods().ToArray())new Harmony("com.peak.coopmod.shareinventory").Unpatch(target,method);
         }
         /// <summary>
         /// A repeated carrier/rider pair is ignored. The pair is recorded before the registration
@@ -168,11 +167,11 @@ namespace CalnoLio
                 coopRunning=false;
             }
             piggyHarmony.UnpatchSelf();
-            HashSet<string> dynamicDynamicIds=new HashSet<string>();
+            HashSet<string> coopIds=new HashSet<string>();
             // Gathers every Harmony owner id with the coop prefix, including ids created while
             // running, so each can be unpatched.
-            foreach(MethodBase target in Harmony.GetAllPatchedMethods().ToArray()){Patches info=Harmony.GetPatchInfo(target);if(info!=null)foreach(string id in info.Owners)if(id.StartsWith("com.peak.coopmod.",StringComparison.Ordinal))dynamicDynamicIds.Add(id);}
-            foreach(string id in dynamicDynamicIds)new Harmony(id).UnpatchSelf();
+            foreach(MethodBase target in Harmony.GetAllPatchedMethods().ToArray()){Patches info=Harmony.GetPatchInfo(target);if(info!=null)foreach(string id in info.Owners)if(id.StartsWith("com.peak.coopmod.",StringComparison.Ordinal))coopIds.Add(id);}
+            foreach(string id in coopIds)new Harmony(id).UnpatchSelf();
             // Pairs where either character has been destroyed are skipped, since Unity objects
             // compare equal to null after destruction.
             foreach(Character[] pair in carried)if(pair[0]!=null&&pair[1]!=null)try{Call(Coop,"Rolechanger","ClearCarriedState",pair[0],pair[1]);}catch(Exception exception){errors.Add(exception);}

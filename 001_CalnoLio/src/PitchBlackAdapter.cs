@@ -129,7 +129,7 @@ namespace CalnoLio {
                 Call("PitchBlackRuntime", "RestoreVanillaGameplay"); original.StopAllCoroutines();
                 if (DayNightManager.instance != null) AccessTools.Method(typeof(DayNightManager), "UpdateCycle").Invoke(DayNightManager.instance, null);
             } finally {
-                foreach (var original in settings) original.Key.SetValue(null, original.Value);
+                foreach (var saved in settings) saved.Key.SetValue(null, saved.Value);
                 settings.Clear();
             }
             Plugin.Instance.LoggerForAdapter("Pitch Black stopped; environment restored; standard lanterns consume fuel again.");
@@ -353,8 +353,8 @@ namespace CalnoLio {
             Color[] pixels = new Color[64 * 64];
             for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++) {
                 // A 64×64 grid tile: the 2-pixel border has alpha 0.85 and the interior has 0.12.
-                bool dimension = x < 2 || y < 2 || x >= 62 || y >= 62;
-                pixels[y * 64 + x] = new Color(1f, 1f, 1f, dimension ? .85f : .12f);
+                bool border = x < 2 || y < 2 || x >= 62 || y >= 62;
+                pixels[y * 64 + x] = new Color(1f, 1f, 1f, border ? .85f : .12f);
             }
             boundaryHighlightTexture.SetPixels(pixels); boundaryHighlightTexture.Apply(false, true);
             boundaryHighlightMaterial = new Material(shader);

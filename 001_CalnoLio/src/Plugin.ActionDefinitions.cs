@@ -95,7 +95,7 @@ internal sealed class ActionPair {
 	}
 }
 public sealed partial class Plugin : BaseUnityPlugin {
-	readonly Harmony guards = new Harmony("melreren.calnolio");
+	readonly Harmony guards = new Harmony(Id);
 	internal LiveOptions Options = new LiveOptions();
 	readonly GhostChoiceView ghostChoiceView = new GhostChoiceView();
 	readonly SharedGhostRounds sharedRounds = new SharedGhostRounds();

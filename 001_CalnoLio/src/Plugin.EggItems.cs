@@ -19,8 +19,8 @@ public sealed partial class Plugin
         // Only the host clears the block and republishes; clients pick it up from the next
         // snapshot.
         if (!Host || State.Mode != Mode.Egg) return;
-        var p = State.EggPair(GuidOf(data));
-        if (p != null) { p.Blocked = 0; metadataDirty = true; Logger.LogInfo("Egg pickup accepted guid=" + p.Egg); }
+        var pair = State.EggPair(GuidOf(data));
+        if (pair != null) { pair.Blocked = 0; metadataDirty = true; Logger.LogInfo("Egg pickup accepted guid=" + pair.Egg); }
     }
 
     internal void Dropped(CharacterItems items, byte slotId, ItemInstanceData data)

@@ -333,8 +333,8 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         for (int pair=0; pair<State.Pairs.Length; pair++)
         {
-            string label=$"Пара {pair+1}: {Name(State.Pairs[pair].A)} + {Name(State.Pairs[pair].B)}";
-            if (GUILayout.Button(label, button, GUILayout.Height(48))) { try { Recover(pair,false); } catch(Exception ex){ Fail(ex); } }
+            string caption=$"Пара {pair+1}: {Name(State.Pairs[pair].A)} + {Name(State.Pairs[pair].B)}";
+            if (GUILayout.Button(caption, button, GUILayout.Height(48))) { try { Recover(pair,false); } catch(Exception ex){ Fail(ex); } }
         }
         GUILayout.Label(message,label);
         if (GUILayout.Button("ЗАКРЫТЬ",stopButton,GUILayout.Height(40))) { rescueOpen=false; SetMenu(false); }

@@ -26,12 +26,12 @@ public sealed partial class Plugin {
             if(!GhostRewardSupported(item))throw new InvalidOperationException("Предмет для награды отсутствует в базе игры.");ItemSlot slot;ItemInstanceData data=new ItemInstanceData(Guid.NewGuid());DropOldGhostReward(observer);ItemInstanceDataHandler.AddInstanceData(data);if(!EggCompatibility.GrantHands(observer.player,item,data,out slot,false))throw new InvalidOperationException("Не удалось выдать предмет в руки.");
             // A locally owned observer queues the equip directly. Otherwise only that actor gets
             // an "equip" event, stamped with the epoch so a later epoch ignores it.
-            if(observer.photonView.IsMine)QueueGhostReward(State.Epoch,GuidOf(data));else PhotonNetwork.RaiseEvent((byte)182,new object[]{ActionTag,"equip",State.Epoch,GuidOf(data)},new RaiseEventOptions{TargetActors=new[]{actor}},SendOptions.SendReliable);
+            if(observer.photonView.IsMine)QueueGhostReward(State.Epoch,GuidOf(data));else PhotonNetwork.RaiseEvent(ActionEvent,new object[]{ActionTag,"equip",State.Epoch,GuidOf(data)},new RaiseEventOptions{TargetActors=new[]{actor}},SendOptions.SendReliable);
             return;}
         // All amount arrays are built before any RPC is sent, so a failure while building them
         // throws before any target is changed. A heal always works on "Injury" and ignores
         // action.status.
-        if(action.type=="heal"||action.type=="status"){CharacterAfflictions.STATUSTYPE type=ResolveActionStatus(action.type=="heal"?"Injury":action.status);int status=(int)type;var amounts=new float[targets.Length][];for(int i=0;i<targets.Length;i++){int count=targets[i].refs.afflictions.currentStatuses.Length;amounts[i]=action.type=="heal"?StatusChanges.Heal(count,status,3,action.amount):StatusChanges.Single(count,status,action.amount,false);}
+        if(action.type=="heal"||action.type=="status"){int status=(int)ResolveActionStatus(action.type=="heal"?"Injury":action.status);var amounts=new float[targets.Length][];for(int i=0;i<targets.Length;i++){int count=targets[i].refs.afflictions.currentStatuses.Length;amounts[i]=action.type=="heal"?StatusChanges.Heal(count,status,3,action.amount):StatusChanges.Single(count,status,action.amount,false);}
             for(int i=0;i<targets.Length;i++)targets[i].photonView.RPC("RPC_ApplyStatusesFromFloatArray",RpcTarget.All,amounts[i]);return;}
         // Enemy actions are the fall-through case. Any type other than item, heal or status ends
         // up here.
@@ -42,7 +42,7 @@ private static bool EnemyBridgeAvailable=>Chainloader.PluginInfos.TryGetValue("m
     /// Returns false when the plugin is not loaded or lacks SpawnForGhostAction. It never throws
     /// for a missing bridge.
     /// </summary>
-    private static bool SpawnGhostEnemy(string kind,int actor){if(!Chainloader.PluginInfos.TryGetValue("melreren.PEAKDirector",out var y)||y.Instance==null)return false;var m=y.Instance.GetType().GetMethod("SpawnForGhostAction");return m!=null&&(bool)m.Invoke(y.Instance,new object[]{kind,actor});}
+    private static bool SpawnGhostEnemy(string kind,int actor){if(!Chainloader.PluginInfos.TryGetValue("melreren.PEAKDirector",out var director)||director.Instance==null)return false;var m=director.Instance.GetType().GetMethod("SpawnForGhostAction");return m!=null&&(bool)m.Invoke(director.Instance,new object[]{kind,actor});}
     /// <summary>
     /// Stale epochs, GUIDs not in 32-digit "N" form, and players without a partner are ignored.
     /// Re-queuing the same GUID and epoch keeps the running 10 s deadline instead of restarting it.
@@ -77,12 +77,12 @@ private static bool EnemyBridgeAvailable=>Chainloader.PluginInfos.TryGetValue("m
             SetChoiceOpen(false);return;}
         if(!choiceOpen)return;
         Cursor.visible=true;Cursor.lockState=CursorLockMode.None;
-        var enemies=localOffer.Enemies;bool needsQueen=localOffer.Left.targetCount==2||localOffer.Right.targetCount==2;
+        var enemies=localOffer.Enemies;bool needsTwoTargets=localOffer.Left.targetCount==2||localOffer.Right.targetCount==2;
         // Single-target picks may not be SingleExcluded. When a two-target action is on offer, the
         // excluded actor becomes selectable again.
-        if(!enemies.Contains(selectedEnemy)||(!needsQueen&&selectedEnemy==localOffer.SingleExcluded))selectedEnemy=enemies.FirstOrDefault(a=>a!=localOffer.SingleExcluded);
+        if(!enemies.Contains(selectedEnemy)||(!needsTwoTargets&&selectedEnemy==localOffer.SingleExcluded))selectedEnemy=enemies.FirstOrDefault(a=>a!=localOffer.SingleExcluded);
         // With no valid enemy the selection becomes 0, which no offer treats as a target.
-        if(selectedEnemy==0&&needsQueen&&enemies.Length>0)selectedEnemy=enemies[0];if(!enemies.Contains(selectedEnemy))selectedEnemy=0;
+        if(selectedEnemy==0&&needsTwoTargets&&enemies.Length>0)selectedEnemy=enemies[0];if(!enemies.Contains(selectedEnemy))selectedEnemy=0;
         // The second pick always differs from the first, or becomes 0 when only one enemy exists.
         if(!enemies.Contains(selectedEnemy2)||selectedEnemy2==selectedEnemy)selectedEnemy2=enemies.FirstOrDefault(a=>a!=selectedEnemy);
         // The request cooldown applies only to the offer that was last requested. A new serial is
@@ -144,12 +144,12 @@ private static bool EnemyBridgeAvailable=>Chainloader.PluginInfos.TryGetValue("m
         // as expired.
         foreach(var pending in petrifyPending.Values)if(pending.Actor==actor&&PhotonNetwork.Time-pending.Sent<=8d){PetrifyNotice("Petrify уже отправлен этому игроку; ожидается подтверждение.",true);return;}
         // The host's own character is petrified directly, with no network round trip.
-        if(actor==PhotonNetwork.LocalPlayer.ActorNumber){string local;bool ok=ApplyOwnedPetrify(target,out local);PetrifyNotice("Petrify "+target.characterName+": "+local,!ok);return;}
+        if(actor==PhotonNetwork.LocalPlayer.ActorNumber){string result;bool ok=ApplyOwnedPetrify(target,out result);PetrifyNotice("Petrify "+target.characterName+": "+result,!ok);return;}
         // The pending entry is stored before sending, so a fast reply can still be matched by its
         // id.
-        string id=Guid.NewGuid().ToString("N");var pending2=new PendingPetrify{Actor=actor,View=target.photonView.ViewID,Sent=PhotonNetwork.Time,Name=target.characterName};petrifyPending[id]=pending2;
-        bool sent=PhotonNetwork.RaiseEvent(182,new object[]{ActionTag,"petrify",id,PhotonNetwork.CurrentRoom.Name,SceneManager.GetActiveScene().name,actor,pending2.View,pending2.Sent},new RaiseEventOptions{TargetActors=new[]{actor}},SendOptions.SendReliable);
-        if(!sent)petrifyPending.Remove(id);PetrifyNotice(sent?"Petrify отправлен: "+pending2.Name+"; ожидается подтверждение.":"Petrify не отправлен: ошибка сетевой отправки.",!sent);
+        string id=Guid.NewGuid().ToString("N");var request=new PendingPetrify{Actor=actor,View=target.photonView.ViewID,Sent=PhotonNetwork.Time,Name=target.characterName};petrifyPending[id]=request;
+        bool sent=PhotonNetwork.RaiseEvent(ActionEvent,new object[]{ActionTag,"petrify",id,PhotonNetwork.CurrentRoom.Name,SceneManager.GetActiveScene().name,actor,request.View,request.Sent},new RaiseEventOptions{TargetActors=new[]{actor}},SendOptions.SendReliable);
+        if(!sent)petrifyPending.Remove(id);PetrifyNotice(sent?"Petrify отправлен: "+request.Name+"; ожидается подтверждение.":"Petrify не отправлен: ошибка сетевой отправки.",!sent);
     }
 
     private static bool ApplyOwnedPetrify(Character target,out string result){
@@ -177,7 +177,7 @@ private static bool EnemyBridgeAvailable=>Chainloader.PluginInfos.TryGetValue("m
             if(!ready||PhotonNetwork.MasterClient==null||local==null||local.photonView==null||!PetrifyRules.Accept(p,data.Sender,PhotonNetwork.MasterClient.ActorNumber,Actor(local),local.photonView.ViewID,PhotonNetwork.CurrentRoom.Name,SceneManager.GetActiveScene().name,PhotonNetwork.Time,LoadingScreenHandler.loading)||!petrifyReplay.First((string)p[2]))return true;
             string result;bool ok=ApplyOwnedPetrify(local,out result);
             // The result goes only to the requesting host.
-            PhotonNetwork.RaiseEvent(182,new object[]{ActionTag,"petrify-result",p[2],Actor(local),local.photonView.ViewID,ok,result},new RaiseEventOptions{TargetActors=new[]{data.Sender}},SendOptions.SendReliable);
+            PhotonNetwork.RaiseEvent(ActionEvent,new object[]{ActionTag,"petrify-result",p[2],Actor(local),local.photonView.ViewID,ok,result},new RaiseEventOptions{TargetActors=new[]{data.Sender}},SendOptions.SendReliable);
             Logger.LogInfo("Host petrify executed request="+p[2]+" success="+ok+" result="+result);return true;}
         if(!Equals(p[1],"petrify-result"))return false;
         // result carries (msgId, actor, view, success, detail).
@@ -231,14 +231,14 @@ private static bool EnemyBridgeAvailable=>Chainloader.PluginInfos.TryGetValue("m
             guards.PatchAll(typeof(Plugin).Assembly);
             // ModuleVersionId differs for every build, so the token changes whenever any listed
             // assembly is rebuilt.
-            readyToken="0.5.49/"+typeof(Plugin).Assembly.ManifestModule.ModuleVersionId+"/"+typeof(Character).Assembly.ManifestModule.ModuleVersionId+"/"+engines.Egg.ManifestModule.ModuleVersionId+"/"+engines.Coop.ManifestModule.ModuleVersionId+"/"+engines.Chain.ManifestModule.ModuleVersionId+"/"+engines.Ghost.Assembly.ManifestModule.ModuleVersionId+"/"+engines.PitchBlack.Assembly.ManifestModule.ModuleVersionId;
+            readyToken=Version+"/"+typeof(Plugin).Assembly.ManifestModule.ModuleVersionId+"/"+typeof(Character).Assembly.ManifestModule.ModuleVersionId+"/"+engines.Egg.ManifestModule.ModuleVersionId+"/"+engines.Coop.ManifestModule.ModuleVersionId+"/"+engines.Chain.ManifestModule.ModuleVersionId+"/"+engines.Ghost.Assembly.ManifestModule.ModuleVersionId+"/"+engines.PitchBlack.Assembly.ManifestModule.ModuleVersionId;
             // This is set only after patching succeeds. Any later failure in this block resets it
             // in the catch.
             ready=true;
             TargeterCompatibility.Install(guards);
             cursorObject=new GameObject("CalnoLioCursor");UnityEngine.Object.DontDestroyOnLoad(cursorObject);cursorProxy=cursorObject.AddComponent<MenuWindow>();cursorObject.SetActive(false);
             SceneManager.sceneLoaded+=SceneLoaded;
-            Logger.LogInfo("CalnoLio 0.5.49: original dependencies parked; default NORMAL; host menu "+menuKey.Value);
+            Logger.LogInfo("CalnoLio "+Version+": original dependencies parked; default NORMAL; host menu "+menuKey.Value);
         }catch(Exception exception){
             ready=false;error="Не удалось подключить движки модов. Смотрите журнал.";
             Logger.LogError("Engine adapter failed; do not use this profile for a run: "+exception);

@@ -26,11 +26,10 @@ public sealed partial class Plugin
         // host, as the message says.
         if (!GhostAdapter.Instance.DropReplacement(c, oldGuid, position, rotation, true))
             throw new System.InvalidOperationException("Предыдущий предмет ещё не синхронизирован. Повторите выбор.");
-        const byte code = 182;
         object[] body = { ActionTag, "replacement-drop", State.Epoch,
             Actor(c), oldGuid, position, rotation };
         var options = new RaiseEventOptions { Receivers = ReceiverGroup.Others };
-        if (!PhotonNetwork.RaiseEvent(code, body, options,
+        if (!PhotonNetwork.RaiseEvent(ActionEvent, body, options,
             SendOptions.SendReliable))
             throw new System.InvalidOperationException("Старый предмет сброшен, но сеть недоступна. Повторите выбор после восстановления связи.");
         GhostAdapter.Instance.ResetRewardSelection(c);
@@ -79,14 +78,13 @@ public sealed partial class Plugin
                 guid, position, rotation, velocity);
             return;
         }
-        const byte code = 182;
         var options = new RaiseEventOptions
         {
             TargetActors = new[] { PhotonNetwork.MasterClient.ActorNumber }
         };
         object[] body = { ActionTag, "ghost-throw", State.Epoch, guid,
             position, rotation, velocity };
-        PhotonNetwork.RaiseEvent(code, body, options, SendOptions.SendReliable);
+        PhotonNetwork.RaiseEvent(ActionEvent, body, options, SendOptions.SendReliable);
     }
 
     private void ReceiveGhostThrow(EventData data, object[] p)
@@ -132,10 +130,9 @@ public sealed partial class Plugin
             if (!GhostAdapter.Instance.ReleaseGhostItem(owner, guid, position,
                 rotation, velocity, true)) return;
             // Broadcast only after the host's own release succeeded.
-            const byte code = 182;
             object[] body = { ActionTag, "ghost-thrown", epoch, actor, guid,
                 position, rotation, velocity };
-            PhotonNetwork.RaiseEvent(code, body,
+            PhotonNetwork.RaiseEvent(ActionEvent, body,
                 new RaiseEventOptions { Receivers = ReceiverGroup.Others },
                 SendOptions.SendReliable);
             FinishGhostThrow(owner, guid);

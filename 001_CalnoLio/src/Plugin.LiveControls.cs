@@ -370,7 +370,7 @@ public sealed partial class Plugin
     private void OnActionEvent(EventData data)
     {
         // All mod messages share event 182. body[0] is the tag and body[1] the verb.
-        if (data == null || data.Code != 182 || !PhotonNetwork.InRoom)
+        if (data == null || data.Code != ActionEvent || !PhotonNetwork.InRoom)
             return;
         var body = data.CustomData as object[];
         if (body == null || body.Length < 3 || !(body[0] is string) ||
@@ -436,14 +436,13 @@ public sealed partial class Plugin
                 localOffer.Serial, choice, selectedEnemy, selectedEnemy2);
             return;
         }
-        const byte code = 182;
         RaiseEventOptions options = new RaiseEventOptions
         {
             TargetActors = new[] { PhotonNetwork.MasterClient.ActorNumber }
         };
         var body = new object[] { ActionTag, "choose", State.Epoch,
             localOffer.Serial, choice, selectedEnemy, selectedEnemy2 };
-        PhotonNetwork.RaiseEvent(code, body, options,
+        PhotonNetwork.RaiseEvent(ActionEvent, body, options,
             SendOptions.SendReliable);
     }
 
@@ -499,9 +498,8 @@ public sealed partial class Plugin
         { actionNotice = report; requestSerial = 0; }
         else
         {
-            const byte code = 182;
             var notice = new object[] { ActionTag, "notice", report };
-            PhotonNetwork.RaiseEvent(code, notice,
+            PhotonNetwork.RaiseEvent(ActionEvent, notice,
                 new RaiseEventOptions { TargetActors = new[] { sender } },
                 SendOptions.SendReliable);
         }

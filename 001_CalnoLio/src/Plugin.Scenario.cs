@@ -18,13 +18,13 @@ public sealed partial class Plugin : BaseUnityPlugin
     internal bool ObserverOnNetwork(int actor) =>
         State.IsGhostObserver(actor) ||
         (Photon.Pun.PhotonNetwork.InRoom && Photon.Pun.PhotonNetwork.CurrentRoom != null &&
-         ((Photon.Realtime.RoomInfo)Photon.Pun.PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(StateKey, out object raw) &&
+         Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(StateKey, out object raw) &&
          ScenarioState.TryDecode(raw as string, out ScenarioState s) && s.Host == Photon.Pun.PhotonNetwork.MasterClient.ActorNumber &&
          s.IsGhostObserver(actor));
     internal void LoggerForAdapter(string text) => Logger.LogInfo(text);
     internal bool GhostWantedOnNetwork() =>
         Photon.Pun.PhotonNetwork.InRoom && Photon.Pun.PhotonNetwork.CurrentRoom != null &&
-        ((Photon.Realtime.RoomInfo)Photon.Pun.PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(StateKey, out object raw) &&
+        Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(StateKey, out object raw) &&
         ScenarioState.TryDecode(raw as string, out ScenarioState s) &&
         s.Host == Photon.Pun.PhotonNetwork.MasterClient.ActorNumber && s.Mode == Mode.Ghost && s.Armed;
 
@@ -130,7 +130,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         }
         lastHost = host;
 
-        if (((Photon.Realtime.RoomInfo)Photon.Pun.PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(StateKey, out object raw))
+        if (Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(StateKey, out object raw))
         {
             string wire = raw as string;
             // Only snapshots stamped by the current master and newer than blockedEpoch are taken,
@@ -332,7 +332,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     private int NextEpoch()
     {
         int current = Math.Max(State.Epoch, appliedEpoch);
-        if (((Photon.Realtime.RoomInfo)Photon.Pun.PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(StateKey, out object raw) &&
+        if (Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(StateKey, out object raw) &&
             ScenarioState.TryDecode(raw as string, out ScenarioState visible)) current = Math.Max(current, visible.Epoch);
         return Math.Max(current, blockedEpoch) + 1;
     }

@@ -18,7 +18,7 @@ namespace CalnoLio
     [BepInDependency("melreren.AfflictionTargeter", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.youxia173.SymbioticGhost", BepInDependency.DependencyFlags.HardDependency)]
     [BepInIncompatibility("melreren.idlpro")]
-    [BepInPlugin("melreren.calnolio", "CalnoLio", "0.5.49")]
+    [BepInPlugin(Id, "CalnoLio", Version)]
     [BepInDependency("sapphire009.watchegg", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("patchnote.chainbound", BepInDependency.DependencyFlags.HardDependency)]
     [BepInIncompatibility("com.github.Quaree.Chained")]
@@ -291,7 +291,7 @@ namespace CalnoLio
             bool had = hostGhostReport != null || ghostReportWire != null; hostGhostReport = observedGhostReport = null; observedReportWire = null; observedReportHost = 0; observedReportEpoch = -1; ghostObserverHud.Clear();
             // The room property is cleared only if this host had a report or the room still holds
             // a value, which avoids needless property writes.
-            if (Host && PhotonNetwork.CurrentRoom != null && (had || PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(GhostReportKey, out object old) && old != null)) { Room room = PhotonNetwork.CurrentRoom; room.SetCustomProperties(new Hashtable { { GhostReportKey, null } }); }
+            if (Host && PhotonNetwork.CurrentRoom != null && (had || PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(GhostReportKey, out object old) && old != null)) PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { GhostReportKey, null } });
             ghostReportWire = null;
         }
         void UpdateGhostObserverHud(float offset)

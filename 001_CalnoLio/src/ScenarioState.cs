@@ -139,9 +139,9 @@ public sealed class ScenarioState {
         // (3,4),(5,9). An odd last id stays unpaired, and 16 ids cap the result at the 8-pair
         // limit.
         var ids = roster.Where(a => a > 0 && !excluded.Contains(a)).Distinct().OrderBy(a => a).Take(16).ToArray();
-        var arr = new List<Pair>();
-        for (int i = 0; i + 1 < ids.Length; i += 2) arr.Add(new Pair { A = ids[i], B = ids[i+1] });
-        return arr.ToArray();
+        var pairs = new List<Pair>();
+        for (int i = 0; i + 1 < ids.Length; i += 2) pairs.Add(new Pair { A = ids[i], B = ids[i+1] });
+        return pairs.ToArray();
     }
     public ScenarioState ReplaceEgg(int index, string guid) {
         Guid ignored;
