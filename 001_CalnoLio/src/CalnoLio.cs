@@ -112,7 +112,7 @@ internal sealed class TaskSnapshot
     internal object[] Payload(string scene, string generation, string request)
         => new object[]
         {
-            "CalnoLio.actions.v1","task-state",scene,generation,request,Enabled,Revision,Title,Text
+            Plugin.ActionTag,"task-state",scene,generation,request,Enabled,Revision,Title,Text
         };
     internal static bool TryRead(object[] p, int sender, int master, string scene, out TaskSnapshot state, out string generation, out string request)
     {
@@ -120,13 +120,13 @@ internal sealed class TaskSnapshot
         // Only the current master may send state. The generation must be a 32-hex-digit Guid, and
         // the request is either empty or such a Guid.
         if (master <= 0 || sender != master || string.IsNullOrEmpty(scene) || p == null || p.Length != 9
-            || !Equals(p[0], "CalnoLio.actions.v1") || !Equals(p[1], "task-state") || p[2] is not string
+            || !Equals(p[0], Plugin.ActionTag) || !Equals(p[1], "task-state") || p[2] is not string
             || (string)p[2] != scene || p[3] is not string || !Guid.TryParseExact((string)p[3], "N", out _)
-            || (p[4] is not string request0 || (request0 != "" && !Guid.TryParseExact(request0, "N", out _)) || p[5] is not bool || p[6] is not int revision || revision < 0 || p[7] is not string title || p[8] is not string text))
+            || (p[4] is not string receivedRequest || (receivedRequest != "" && !Guid.TryParseExact(receivedRequest, "N", out _)) || p[5] is not bool || p[6] is not int revision || revision < 0 || p[7] is not string title || p[8] is not string text))
             return false;
         // An all-empty title and text is a cleared state and skips text validation.
         try { if (title != "" || text != "") TaskDefinition.ValidateText(title, text); } catch (ArgumentException) { return false; }
-        generation = (string)p[3]; request = (string)p[4];
+        generation = (string)p[3]; request = receivedRequest;
         state = new TaskSnapshot { Enabled = (bool)p[5], Revision = revision, Title = title, Text = text };
         return true;
     }

@@ -50,28 +50,28 @@ internal sealed class ActionDefinition {
 	/// Every text field is Base64-encoded so the '~' separator never appears inside a field. Null
 	/// is encoded as an empty string, so it decodes as "" rather than null.
 	/// </summary>
-	static string Text(string value) { return System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value ?? "")); }
+	static string EncodeText(string value) { return System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value ?? "")); }
 	/// <summary>
 	/// The strict UTF8Encoding throws on invalid bytes instead of substituting characters. Bad
 	/// Base64 makes FromBase64String throw as well.
 	/// </summary>
-	static string Untxt(string value) { return new System.Text.UTF8Encoding(false, true).GetString(System.Convert.FromBase64String(value)); }
+	static string DecodeText(string value) { return new System.Text.UTF8Encoding(false, true).GetString(System.Convert.FromBase64String(value)); }
 	internal string Encode() {
 		// "R" with the invariant culture round-trips the float exactly, with '.' as the separator.
 		// targetCount is the last field so that an 8-field form without it stays readable.
-		return string.Join("~", new [] { Text(id), Text(label), Text(type), Text(target), Text(status), Text(item), Text(enemy), amount.ToString("R", CultureInfo.InvariantCulture), targetCount.ToString(CultureInfo.InvariantCulture) });
+		return string.Join("~", new [] { EncodeText(id), EncodeText(label), EncodeText(type), EncodeText(target), EncodeText(status), EncodeText(item), EncodeText(enemy), amount.ToString("R", CultureInfo.InvariantCulture), targetCount.ToString(CultureInfo.InvariantCulture) });
 	}
 	internal static ActionDefinition Decode(string wire) {
 		// The length is capped before Split so an oversized string is never split or decoded.
 		if (wire == null || wire.Length > 1800) throw new System.ArgumentException("Длинное описание действия.");
-		var part = wire.Split('~');
+		var fields = wire.Split('~');
 		// Eight fields means the targetCount field is absent, and the count then defaults to 1.
-		if (part.Length != 8 && part.Length != 9) throw new System.ArgumentException("Неверное описание действия.");
+		if (fields.Length != 8 && fields.Length != 9) throw new System.ArgumentException("Неверное описание действия.");
 		// NumberStyles.None accepts digits only, with no sign or spaces, so "-1" and " 2" are
 		// rejected.
-		int targets = 1; if (part.Length == 9 && !int.TryParse(part[8], NumberStyles.None, CultureInfo.InvariantCulture, out targets)) throw new System.ArgumentException("Неверное количество целей.");
-		float amount; if (!float.TryParse(part[7], NumberStyles.Float | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out amount)) throw new System.ArgumentException("Неверный процент.");
-		var result = new ActionDefinition { id = Untxt(part[0]), label = Untxt(part[1]), type = Untxt(part[2]), target = Untxt(part[3]), status = Untxt(part[4]), item = Untxt(part[5]), enemy = Untxt(part[6]), amount = amount, targetCount = targets };
+		int targets = 1; if (fields.Length == 9 && !int.TryParse(fields[8], NumberStyles.None, CultureInfo.InvariantCulture, out targets)) throw new System.ArgumentException("Неверное количество целей.");
+		float amount; if (!float.TryParse(fields[7], NumberStyles.Float | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out amount)) throw new System.ArgumentException("Неверный процент.");
+		var result = new ActionDefinition { id = DecodeText(fields[0]), label = DecodeText(fields[1]), type = DecodeText(fields[2]), target = DecodeText(fields[3]), status = DecodeText(fields[4]), item = DecodeText(fields[5]), enemy = DecodeText(fields[6]), amount = amount, targetCount = targets };
 		// A received action passes the same Validate as a local one. A failure throws instead of
 		// returning a partial object.
 		result.Validate(); return result;

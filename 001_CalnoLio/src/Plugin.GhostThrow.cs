@@ -15,10 +15,9 @@ public sealed partial class Plugin
         if (c.player.tempFullSlot.prefab == null)
             throw new System.InvalidOperationException("Предыдущий предмет ещё не загружен. Повторите выбор.");
         string oldGuid = GuidOf(c.player.tempFullSlot.data);
-        System.Guid id;
         Vector3 position; Quaternion rotation;
         // "N" is 32 hex digits without hyphens.
-        if (!System.Guid.TryParseExact(oldGuid, "N", out id) ||
+        if (!System.Guid.TryParseExact(oldGuid, "N", out _) ||
             !GhostAdapter.Instance.RewardPose(c, out position, out rotation) ||
             !FinitePose(position, rotation))
             throw new System.InvalidOperationException("Положение призрака ещё не синхронизировано. Повторите выбор.");
@@ -46,9 +45,8 @@ public sealed partial class Plugin
             (int)p[2] != State.Epoch || !(p[3] is int) || !(p[4] is string) ||
             !(p[5] is Vector3) || !(p[6] is Quaternion)) return;
         int actor = (int)p[3]; string guid = (string)p[4];
-        System.Guid id;
         if (GhostRules.Partner(State, actor) == 0 ||
-            !System.Guid.TryParseExact(guid, "N", out id) ||
+            !System.Guid.TryParseExact(guid, "N", out _) ||
             !FinitePose((Vector3)p[5], (Quaternion)p[6])) return;
         Character owner = CharacterFor(actor);
         if (GhostAdapter.Instance.DropReplacement(owner, guid,
@@ -102,12 +100,11 @@ public sealed partial class Plugin
     private bool ValidGhostThrow(int actor, int epoch, string guid,
         Vector3 position, Quaternion rotation, Vector3 velocity)
     {
-        System.Guid id;
         return ready && InRun && !LoadingScreenHandler.loading &&
             State.Mode == Mode.Ghost && State.Armed && State.Epoch == epoch &&
             GhostRules.Partner(State, actor) > 0 && !ObserverOnNetwork(actor) &&
             Living(CharacterFor(GhostRules.Partner(State, actor))) &&
-            System.Guid.TryParseExact(guid, "N", out id) && FinitePose(position, rotation) &&
+            System.Guid.TryParseExact(guid, "N", out _) && FinitePose(position, rotation) &&
             GhostThrowRules.ValidVelocity(velocity.x, velocity.y,
                 velocity.z, GhostFrisbee(CharacterFor(actor)));
     }
@@ -118,13 +115,13 @@ public sealed partial class Plugin
         if (!Host || !ValidGhostThrow(actor, epoch, guid,
             position, rotation, velocity)) return;
         Character owner = CharacterFor(actor);
-        Vector3 trusted; Quaternion trustedRotation;
+        Vector3 trustedPosition; Quaternion trustedRotation;
         // The claimed position must be within 8 m of where the host places the ghost's reward,
         // compared squared against 64. For example, 7.9 m passes and 8.1 m fails.
         if (owner == null || owner.data == null || !owner.data.dead ||
-            !GhostAdapter.Instance.RewardPose(owner, out trusted, out trustedRotation) ||
-            !FinitePose(trusted, trustedRotation) ||
-            (trusted - position).sqrMagnitude > 8f * 8f) return;
+            !GhostAdapter.Instance.RewardPose(owner, out trustedPosition, out trustedRotation) ||
+            !FinitePose(trustedPosition, trustedRotation) ||
+            (trustedPosition - position).sqrMagnitude > 8f * 8f) return;
         try
         {
             if (!GhostAdapter.Instance.ReleaseGhostItem(owner, guid, position,
@@ -189,11 +186,11 @@ public sealed partial class Plugin
         if (cam == null) cam = Camera.main;
         if (cam == null) return;
 
-        Vector3 p = cam.WorldToScreenPoint(
+        Vector3 screen = cam.WorldToScreenPoint(
             egg.transform.position + Vector3.up * 0.35f);
         // Points behind the camera project to mirrored screen positions, so they are skipped.
-        if (p.z <= 0f) return;
+        if (screen.z <= 0f) return;
         eggWorldHud.Marker(guid, pairIndex, TeamColor(pairIndex),
-            new Vector2(p.x, p.y));
+            new Vector2(screen.x, screen.y));
     }
 }

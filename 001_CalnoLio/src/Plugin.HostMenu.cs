@@ -58,13 +58,13 @@ public sealed partial class Plugin:BaseUnityPlugin {
         GUILayout.BeginVertical(sectionPanel);
         GUILayout.Label("Участники",title);
         if(PhotonNetwork.InRoom)foreach(Photon.Realtime.Player player in PhotonNetwork.PlayerList.OrderBy(p=>p.ActorNumber)){
-            bool rdy=PeerReady(player);
+            bool peerReady=PeerReady(player);
             GUILayout.BeginHorizontal();
             GUILayout.BeginVertical();
             GUILayout.Label(player.NickName,label);
             // A ready property with a mismatching value means a different game or mod build; no
             // property at all means the mod is absent.
-            GUILayout.Label(!ready?"✗ проверка недоступна — ошибка запуска":rdy?"✓ готов":player.CustomProperties.ContainsKey(ReadyKey)?"✗ другая сборка игры / модов":"✗ нет CalnoLio",rdy?goodLabel:badLabel);
+            GUILayout.Label(!ready?"✗ проверка недоступна — ошибка запуска":peerReady?"✓ готов":player.CustomProperties.ContainsKey(ReadyKey)?"✗ другая сборка игры / модов":"✗ нет CalnoLio",peerReady?goodLabel:badLabel);
             GUILayout.EndVertical();
             bool was=GUI.enabled,isOut=State.IsGhostObserver(player.ActorNumber);
             GUI.enabled=ready&&!busy&&!isOut;
@@ -126,23 +126,23 @@ public sealed partial class Plugin:BaseUnityPlugin {
         bool old=GUI.enabled;GUI.enabled=ready&&!busy;
         // Button height scales with the window. For example, a height of 600 gives 370/7≈52.9,
         // clamped to 48; a height of 400 gives 24.3, clamped to 30.
-        float main=Mathf.Clamp((window.height-230)/7,30,48);
-        if(GUILayout.Button("ЗАПУСТИТЬ Яйцо",button,GUILayout.Height(main)))Request(Mode.Egg);
+        float buttonHeight=Mathf.Clamp((window.height-230)/7,30,48);
+        if(GUILayout.Button("ЗАПУСТИТЬ Яйцо",button,GUILayout.Height(buttonHeight)))Request(Mode.Egg);
         GUILayout.Space(4);
-        if(GUILayout.Button("ЗАПУСТИТЬ Chained",button,GUILayout.Height(main)))Request(Mode.Chains);
+        if(GUILayout.Button("ЗАПУСТИТЬ Chained",button,GUILayout.Height(buttonHeight)))Request(Mode.Chains);
         GUILayout.Space(4);
-        if(GUILayout.Button("ЗАПУСТИТЬ Coop",button,GUILayout.Height(main)))Request(Mode.Coop);
+        if(GUILayout.Button("ЗАПУСТИТЬ Coop",button,GUILayout.Height(buttonHeight)))Request(Mode.Coop);
         GUILayout.Space(4);
-        if(GUILayout.Button("ЗАПУСТИТЬ Ghost",button,GUILayout.Height(main)))Request(Mode.Ghost);
+        if(GUILayout.Button("ЗАПУСТИТЬ Ghost",button,GUILayout.Height(buttonHeight)))Request(Mode.Ghost);
         GUILayout.Space(4);
-        if(GUILayout.Button("ЗАПУСТИТЬ Pitch Black",button,GUILayout.Height(main)))Request(Mode.PitchBlack);
+        if(GUILayout.Button("ЗАПУСТИТЬ Pitch Black",button,GUILayout.Height(buttonHeight)))Request(Mode.PitchBlack);
         GUILayout.Space(12);
-        if(GUILayout.Button("ОСТАНОВИТЬ\nОбычная игра",stopButton,GUILayout.Height(main+10)))Request(Mode.Normal);
+        if(GUILayout.Button("ОСТАНОВИТЬ\nОбычная игра",stopButton,GUILayout.Height(buttonHeight+10)))Request(Mode.Normal);
         GUILayout.Space(12);
         GUI.enabled=ready&&!busy&&State.Mode==Mode.Coop;
         // Only available while Coop runs. It swaps A and B in every active pair and restarts Coop
         // with the swapped draft.
-        if(GUILayout.Button("Coop: поменять\nвсе роли местами",button,GUILayout.Height(main+4))){
+        if(GUILayout.Button("Coop: поменять\nвсе роли местами",button,GUILayout.Height(buttonHeight+4))){
             draft.Clear();
             foreach(Pair p in State.Pairs)draft.Add(new Pair{A=p.B,B=p.A});
             Request(Mode.Coop);
@@ -266,11 +266,10 @@ static string TasksPath{get{return Path.Combine(BepInEx.Paths.ConfigPath,"CalnoL
             tasks.Reset();taskRoom=null;taskHost=0;taskScene="";taskSynced=false;taskHud.Clear();return;
         }
         int host=PhotonNetwork.MasterClient.ActorNumber;
-        string scene;
-        scene=SceneManager.GetActiveScene().name;
+        string scene=SceneManager.GetActiveScene().name;
         // Compares the Room object itself, so a new Room instance counts as a new room even if it
         // has the same name. A change of master client also counts.
-        bool sameRoom=taskRoom==(object)PhotonNetwork.CurrentRoom && taskHost==host;
+        bool sameRoom=taskRoom==PhotonNetwork.CurrentRoom && taskHost==host;
         // A new room, host or scene starts a new task session. The host is synced by definition
         // and gets a fresh generation. Clients get a fresh request id, and the file is reloaded
         // only on a room or host change, not on a scene change.
@@ -313,11 +312,10 @@ static string TasksPath{get{return Path.Combine(BepInEx.Paths.ConfigPath,"CalnoL
         // Returns false only for events of another kind, so the caller can handle them. True means
         // the event was consumed, even if it was ignored.
         if(!Equals(p[1],"task-request"))return false;
-        Guid requestGuid;
         // The request is answered only when its scene matches the host's current scene and the
         // sender is still in the room.
         if(!ready||!Host||!InRun||LoadingScreenHandler.loading||p.Length!=4
-            ||!(p[2] is string)||!(p[3] is string)||!Guid.TryParseExact((string)p[3],"N",out requestGuid)
+            ||!(p[2] is string)||!(p[3] is string)||!Guid.TryParseExact((string)p[3],"N",out _)
             ||(string)p[2]!=SceneManager.GetActiveScene().name
             ||!PhotonNetwork.PlayerList.Any(player=>player.ActorNumber==data.Sender))return true;
         // The client's request id is echoed back so the handshake can match this reply to its own

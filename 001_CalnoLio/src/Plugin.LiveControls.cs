@@ -206,8 +206,7 @@ public sealed partial class Plugin
         }
         ReadLocalOffer();
         DrawLiveHud();
-        string mainStatus = ReadSharedTimer();
-        liveHud.Update(mainStatus, "");
+        liveHud.Update(ReadSharedTimer(), "");
     }
 
     private void ResetLiveRoom()

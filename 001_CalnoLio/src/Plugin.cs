@@ -27,7 +27,7 @@ namespace CalnoLio
     public sealed partial class Plugin : BaseUnityPlugin
     {
         const string GhostReportKey = "calnolio.ghostreport.v1";
-        const string OptionsKey = "calnolio.options.v1"; const string OffersKey = "calnolio.offers.v4"; const string TimerKey = "calnolio.timer.v1"; const byte ActionEvent = 182; const string ActionTag = "CalnoLio.actions.v1";
+        const string OptionsKey = "calnolio.options.v1"; const string OffersKey = "calnolio.offers.v4"; const string TimerKey = "calnolio.timer.v1"; const byte ActionEvent = 182; internal const string ActionTag = "CalnoLio.actions.v1";
         public const string Id = "melreren.calnolio", Version = "0.5.49";
         public const int HostPanelApiVersion = 1;
         // The current host writes the whole scenario in one room property.
