@@ -104,17 +104,16 @@ internal sealed class BoundaryColliderHighlight {
     float sign = localEye[thin] >= center[thin] ? 1f : -1f;
     float thinCoordinate = center[thin] + sign *
         (size[thin] * 0.5f + 0.035f / scale[thin]);
-    const float metres = BoundaryProximityRules.Distance;
     // The patch is a square reaching 10 world metres each way from the eye, clipped to the face.
     // With a scale of 5, the reach is 2 local units each way.
     float minFirst = Mathf.Max(center[first] - size[first] * 0.5f,
-        localEye[first] - metres / scale[first]);
+        localEye[first] - BoundaryProximityRules.Distance / scale[first]);
     float maxFirst = Mathf.Min(center[first] + size[first] * 0.5f,
-        localEye[first] + metres / scale[first]);
+        localEye[first] + BoundaryProximityRules.Distance / scale[first]);
     float minSecond = Mathf.Max(center[second] - size[second] * 0.5f,
-        localEye[second] - metres / scale[second]);
+        localEye[second] - BoundaryProximityRules.Distance / scale[second]);
     float maxSecond = Mathf.Min(center[second] + size[second] * 0.5f,
-        localEye[second] + metres / scale[second]);
+        localEye[second] + BoundaryProximityRules.Distance / scale[second]);
     // The patch is empty when the eye projects more than 10 m beyond the face on either axis.
     if (minFirst >= maxFirst || minSecond >= maxSecond) {
       renderer.enabled = false;

@@ -31,15 +31,15 @@ internal static class CoopCompatibility
             throw new MissingMethodException(WarpPatchName, "Postfix(Character)");
         }
         Type itemFix = coop.GetType("ItemFix", throwOnError: true)!;
-        MethodInfo pilot = MethodLookup.Require(itemFix, "Patch", 1, true);
-        if (pilot.GetParameters()[0].ParameterType != typeof(Type))
+        MethodInfo itemFixPatch = MethodLookup.Require(itemFix, "Patch", 1, true);
+        if (itemFixPatch.GetParameters()[0].ParameterType != typeof(Type))
         {
             throw new MissingMethodException("ItemFix", "Patch(Type)");
         }
         warpTarget = warp;
         warpPostfix = postfix;
         guards.Patch(
-            pilot,
+            itemFixPatch,
             new HarmonyMethod(
                 typeof(CoopCompatibility),
                 nameof(PatchItemRule)

@@ -10,7 +10,7 @@ namespace CalnoLio
     internal static class EggDebrisCompatibility
     {
         /// <summary>
-        /// The 30-second constant replaced in WatchEgg's debris lifetime.
+        /// Replaces the 30-second constant in WatchEgg's debris lifetime.
         /// </summary>
         internal const float GroundSeconds = 20f;
         internal const string TimerType = "Sapphire009.WatchEgg.WatchEggTimedDespawn";

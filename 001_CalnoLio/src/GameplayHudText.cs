@@ -14,7 +14,7 @@ namespace CalnoLio
             if(double.IsNaN(seconds)||double.IsInfinity(seconds)||seconds<=0d)
                 return "Подбор предмета доступен";
             // Rounds up and caps at 180 s: 61.2 gives 62, shown as "1:02", while 500 shows "3:00".
-            int whole=(int)Math.Min(180,Math.Ceiling(seconds));
+            int whole=(int)Math.Min(GhostPickupCooldown.Seconds,Math.Ceiling(seconds));
             return "Следующий предмет: "+(whole/60).ToString("0",CultureInfo.InvariantCulture)+":"+(whole%60).ToString("00",CultureInfo.InvariantCulture);
         }
         internal static string Observer{get{return "Вы наблюдатель";}}

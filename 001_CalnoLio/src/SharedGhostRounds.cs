@@ -86,6 +86,6 @@ internal sealed class SharedGhostRounds {
         /// <summary>
         /// 125 gives "02:05". Minutes are not wrapped into hours, so 3600 gives "60:00".
         /// </summary>
-        internal static string Duration(int seconds) { int safe = seconds / 60; return safe.ToString("00") + ":" + (seconds % 60).ToString("00"); }
+        internal static string Duration(int seconds) { int minutes = seconds / 60; return minutes.ToString("00") + ":" + (seconds % 60).ToString("00"); }
     }
 }

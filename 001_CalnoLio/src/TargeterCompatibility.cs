@@ -5,18 +5,18 @@ using HarmonyLib;
 
 namespace CalnoLio {
     internal static class TargeterCompatibility {
-        static FieldInfo mode;
-        static PropertyInfo value;
+        static FieldInfo modeField;
+        static PropertyInfo valueProperty;
         internal static void Install(Harmony guards) {
             BepInEx.PluginInfo target;
             // Patches only when that plugin is loaded. A missing field or member throws instead of
             // patching blindly.
             if (!Chainloader.PluginInfos.TryGetValue("melreren.AfflictionTargeter", out target) || target.Instance == null) return;
             var type = target.Instance.GetType();
-            mode = type.GetField("mode", BindingFlags.NonPublic | BindingFlags.Instance);
-            if (mode == null) throw new MissingFieldException(type.FullName, "mode");
-            value = mode.FieldType.GetProperty("Value");
-            if (value == null) throw new MissingMemberException(mode.FieldType.FullName, "Value");
+            modeField = type.GetField("mode", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (modeField == null) throw new MissingFieldException(type.FullName, "mode");
+            valueProperty = modeField.FieldType.GetProperty("Value");
+            if (valueProperty == null) throw new MissingMemberException(modeField.FieldType.FullName, "Value");
             guards.Patch(MethodLookup.Require(type, "ApplyToCharacter", 1, false),
                 prefix: new HarmonyMethod(typeof(TargeterCompatibility), nameof(Apply)));
         }
@@ -27,10 +27,10 @@ namespace CalnoLio {
             if (!Photon.Pun.PhotonNetwork.InRoom || !Photon.Pun.PhotonNetwork.IsMasterClient) {
                 plugin.LoggerForAdapter("Affliction Targeter: only the current host can issue character commands."); return false;
             }
-            var option = mode.GetValue(__instance);
+            var option = modeField.GetValue(__instance);
             // Only instant petrify is redirected through RequestPetrify; every other mode runs
             // unchanged.
-            if (option == null || !string.Equals(value.GetValue(option, null).ToString(), "PetrifyInstant")) return true;
+            if (option == null || !string.Equals(valueProperty.GetValue(option, null).ToString(), "PetrifyInstant")) return true;
             plugin.RequestPetrify(__0); return false;
         }
     }

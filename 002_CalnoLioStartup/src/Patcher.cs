@@ -50,12 +50,12 @@ namespace CalnoLioStartup {
 			if (coopStartup != null) return;
 			try {
 				Type itemFix = assembly.GetType("ItemFix", true);
-				MethodInfo privateRpcPatch = itemFix.GetMethod("Patch", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(Type) }, null);
+				MethodInfo itemFixPatch = itemFix.GetMethod("Patch", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(Type) }, null);
 				MethodInfo coopAwake = assembly.GetType("CoopMod", true).GetMethod("Awake", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
-				if (privateRpcPatch == null || coopAwake == null) throw new MissingMethodException("Co-op startup dispatcher");
+				if (itemFixPatch == null || coopAwake == null) throw new MissingMethodException("Co-op startup dispatcher");
 				coopStartup = new Harmony("melreren.calnolio.coop-startup");
-				coopDispatcher = privateRpcPatch;
-				coopStartup.Patch(privateRpcPatch, prefix: new HarmonyMethod(typeof(Patcher), "AllowCoopRule"));
+				coopDispatcher = itemFixPatch;
+				coopStartup.Patch(itemFixPatch, prefix: new HarmonyMethod(typeof(Patcher), "AllowCoopRule"));
 				coopStartup.Patch(coopAwake, postfix: new HarmonyMethod(typeof(Patcher), "CoopAwakeFinished"));
 				// The handler is removed only on success, so a failed bind stays subscribed and
 				// can retry on a later load.

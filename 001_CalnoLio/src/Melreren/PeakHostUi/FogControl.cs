@@ -15,7 +15,7 @@ namespace Melreren.PeakHostUi
         bool pitchBlack;
 
         // Trust only an assignment written by the current master client
-        internal static bool DirectorDisabled=>PhotonNetwork.InRoom&&PhotonNetwork.CurrentRoom!=null&&PhotonNetwork.MasterClient!=null&&((Hashtable)PhotonNetwork.CurrentRoom.CustomProperties).TryGetValue(FogRules.Key,out object raw)&&FogRules.Disabled(raw,PhotonNetwork.MasterClient.ActorNumber);
+        internal static bool DirectorDisabled=>PhotonNetwork.InRoom&&PhotonNetwork.CurrentRoom!=null&&PhotonNetwork.MasterClient!=null&&PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(FogRules.Key,out object raw)&&FogRules.Disabled(raw,PhotonNetwork.MasterClient.ActorNumber);
         /// <summary>
         /// Only the master client may write. Its actor number is stored with the flag, so
         /// DirectorDisabled ignores the value once another client becomes master. Returns false
