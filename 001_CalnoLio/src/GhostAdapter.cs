@@ -52,7 +52,7 @@ namespace CalnoLio {
         /// reviving lets one actor's revive past KeepInventory and AllowRevive. replacementActor
         /// and replacementGuid let one drop past NoScenarioDrop.
         /// </summary>
-        internal static GhostAdapter Instance; internal Assembly Assembly; private BepInEx.BaseUnityPlugin plugin; private Character localGhost,localPartner; private Vector3 fallback; private float[] statuses; private float stamina,extra; [ThreadStatic] private static int reviving,replacementActor; [ThreadStatic] private static string replacementGuid;
+        internal static GhostAdapter Instance; internal Assembly Assembly; private BepInEx.BaseUnityPlugin plugin; private Character localGhost,localPartner; private Vector3 fallbackSpawn; private float[] statuses; private float stamina,extra; [ThreadStatic] private static int reviving,replacementActor; [ThreadStatic] private static string replacementGuid;
         internal void TakeControl(Harmony guards){
             Instance=this; plugin=BepInEx.Bootstrap.Chainloader.PluginInfos[Id].Instance; Assembly=plugin.GetType().Assembly;
             // The plugin's own patches are removed and its behaviours disabled before anything is
@@ -157,7 +157,7 @@ namespace CalnoLio {
             var info=Harmony.GetPatchInfo(AccessTools.Method(target,method)); var expected=Method(container,hook);
             // A prefix counts only if runtime owns it and its method is the expected hook; a patch
             // from another owner or method does not.
-            if(info==null||!info.Prefixes.Any(patch=>patch.owner==runtime.Id&&(MethodInfo)patch.PatchMethod==expected)) throw new InvalidOperationException("Ghost required hook missing: "+container+"."+hook);
+            if(info==null||!info.Prefixes.Any(patch=>patch.owner==runtime.Id&&patch.PatchMethod==expected)) throw new InvalidOperationException("Ghost required hook missing: "+container+"."+hook);
         }
         internal void Tick() {
             if(stopping||Plugin.Instance==null) return;
@@ -173,7 +173,7 @@ namespace CalnoLio {
             // The first tick snapshots position, statuses, stamina and extra stamina for
             // RestoreLocal. statuses is cloned so later changes to the live array do not alter the
             // snapshot. The player then stops climbing, unequips, and is set dead on all clients.
-            if(!begun) { if(ghost.data.dead||ghost.data.fullyPassedOut) throw new InvalidOperationException("Ghost role activation requires a conscious living player."); localGhost=ghost;localPartner=target;fallback=ghost.Center;statuses=(float[])ghost.refs.afflictions.currentStatuses.Clone();stamina=ghost.data.currentStamina;extra=ghost.data.extraStamina; foreach(var pair in state.Pairs) synthetic.Add(pair.B); begun=true;((Action)AccessTools.Method(typeof(CharacterClimbing),"StopAnyClimbing").CreateDelegate(typeof(Action),ghost.refs.climbing))();ghost.refs.items.EquipSlot(Optionable<byte>.None);ghost.photonView.RPC("RPCA_SetDead",RpcTarget.All);var move=(BepInEx.Configuration.ConfigEntryBase)AccessTools.Field(Type("Configuration"),"MoveSpeed").GetValue(null);var damping=(BepInEx.Configuration.ConfigEntryBase)AccessTools.Field(Type("Configuration"),"MoveDamping").GetValue(null);Plugin.Instance.LoggerForAdapter("Ghost role started actor="+Plugin.Actor(ghost)+" partner="+targetActor+" moveSpeed="+move.BoxedValue+" damping="+damping.BoxedValue+" pause="+GUIManager.InPauseMenu); }
+            if(!begun) { if(ghost.data.dead||ghost.data.fullyPassedOut) throw new InvalidOperationException("Ghost role activation requires a conscious living player."); localGhost=ghost;localPartner=target;fallbackSpawn=ghost.Center;statuses=(float[])ghost.refs.afflictions.currentStatuses.Clone();stamina=ghost.data.currentStamina;extra=ghost.data.extraStamina; foreach(var pair in state.Pairs) synthetic.Add(pair.B); begun=true;((Action)AccessTools.Method(typeof(CharacterClimbing),"StopAnyClimbing").CreateDelegate(typeof(Action),ghost.refs.climbing))();ghost.refs.items.EquipSlot(Optionable<byte>.None);ghost.photonView.RPC("RPCA_SetDead",RpcTarget.All);var move=(BepInEx.Configuration.ConfigEntryBase)AccessTools.Field(Type("Configuration"),"MoveSpeed").GetValue(null);var damping=(BepInEx.Configuration.ConfigEntryBase)AccessTools.Field(Type("Configuration"),"MoveDamping").GetValue(null);Plugin.Instance.LoggerForAdapter("Ghost role started actor="+Plugin.Actor(ghost)+" partner="+targetActor+" moveSpeed="+move.BoxedValue+" damping="+damping.BoxedValue+" pause="+GUIManager.InPauseMenu); }
             // Once begun, the ghost must stay dead until Stop; any other revive is treated as an
             // error.
             if(!ghost.data.dead) throw new InvalidOperationException("Scenario ghost was revived outside mode stop.");
@@ -194,13 +194,12 @@ namespace CalnoLio {
                 if(me.data.currentItem!=null) Invoke("GhostItemHaul","DropHeldItem",null,me);
                 // statuses is null here, so RestoreLocal leaves an observer's afflictions and
                 // stamina untouched.
-                if(localGhost==null){localGhost=me;fallback=me.Center;statuses=null;}
+                if(localGhost==null){localGhost=me;fallbackSpawn=me.Center;statuses=null;}
                 if(!me.data.dead) me.photonView.RPC("RPCA_SetDead",RpcTarget.All);
                 observing=true;Plugin.Instance.LoggerForAdapter("Ghost observer started actor="+Plugin.Actor(me));
             }
             PinTarget(null);BondLock(Singleton("HostBond"));
-            PlayerGhost observerGhost;
-            if(me.Ghost==null) { AccessTools.Method(typeof(MainCameraMovement),"StartSpectate").Invoke(spectator,null); observerGhost=PhotonNetwork.Instantiate("PlayerGhost",spectator.transform.position,spectator.transform.rotation,0).GetComponent<PlayerGhost>(); observerGhost.m_view.RPC("RPCA_InitGhost",RpcTarget.AllBuffered,me.refs.view,me.refs.view); }
+            if(me.Ghost==null) { AccessTools.Method(typeof(MainCameraMovement),"StartSpectate").Invoke(spectator,null); PlayerGhost observerGhost=PhotonNetwork.Instantiate("PlayerGhost",spectator.transform.position,spectator.transform.rotation,0).GetComponent<PlayerGhost>(); observerGhost.m_view.RPC("RPCA_InitGhost",RpcTarget.AllBuffered,me.refs.view,me.refs.view); }
             else if(me.Ghost.m_target!=me) me.Ghost.m_view.RPC("RPCA_SetTarget",RpcTarget.AllBuffered,me.refs.view);
             // The observer is moved near the host only once per observing session; ResetObservers
             // and Stop clear observerPositioned.
@@ -235,7 +234,7 @@ namespace CalnoLio {
             // Throw state is cleared even when nothing was active. disabledHostDuringGhost covers
             // a paired local player who is dead without the role having begun.
             throwHud.Clear(); chargedGuid=""; nextThrow=0; if(!running&&!begun&&!observing) return; stopping=true; var local=Character.localCharacter; bool disabledHostDuringGhost=running&&local!=null&&local.data.dead&&Plugin.Instance!=null&&Plugin.Instance.State.Pairs.Any(p=>p.Contains(Plugin.Actor(local)));
-            if(disabledHostDuringGhost&&localGhost==null) { localGhost=local;fallback=local.Center; }
+            if(disabledHostDuringGhost&&localGhost==null) { localGhost=local;fallbackSpawn=local.Center; }
             bool localGhostWasActive=begun||observing||disabledHostDuringGhost;
             var failures=new List<Exception>();
             try {
@@ -245,9 +244,9 @@ namespace CalnoLio {
                 if(localGhostWasActive&&localGhost!=null&&Character.localCharacter==localGhost&&localGhost.data.dead) {
                     // Spawn goes beside the master client if present, otherwise beside the
                     // partner, otherwise at the position captured when the role began.
-                    Character target=PhotonNetwork.InRoom?Plugin.CharacterFor(PhotonNetwork.MasterClient.ActorNumber):null;Character spawnTarget=target != null?target:localPartner;Vector3 spawn=spawnTarget!=null
+                    Character host=PhotonNetwork.InRoom?Plugin.CharacterFor(PhotonNetwork.MasterClient.ActorNumber):null;Character spawnTarget=host != null?host:localPartner;Vector3 spawn=spawnTarget!=null
                         ?(Vector3)Method("GhostHostRevive","ResolveSpawnBesideHost").Invoke(null,new object[]{spawnTarget})
-                        :fallback;
+                        :fallbackSpawn;
                     if(PhotonNetwork.InRoom) Attempt(failures,()=>localGhost.photonView.RPC("RPCA_ReviveAtPosition",RpcTarget.All,spawn,false,-1));
                     else { reviving=Plugin.Actor(localGhost);AccessTools.Method(typeof(Character),"ReviveCharacter").Invoke(localGhost,new object[]{false});RestoreLocal(localGhost);reviving=0; }
                 }
@@ -321,7 +320,7 @@ namespace CalnoLio {
                 __4=EggCompatibility.GrantHands(__0,item,__2,out __3,false);
                 // The cooldown starts only on a successful grant and is published with the state
                 // epoch so clients can reject an older table.
-                if(__4) { Instance.pickupCooldown.RecordSuccess(actor,PhotonNetwork.Time);var room=PhotonNetwork.CurrentRoom;var wire=new ExitGames.Client.Photon.Hashtable();wire.Add(PickupCooldownKey,Instance.pickupCooldown.Encode(Plugin.Instance.State.Epoch));room.SetCustomProperties(wire);Plugin.Instance.LoggerForAdapter("Ghost pickup accepted actor="+actor+"; next pickup in 180 seconds."); }
+                if(__4) { Instance.pickupCooldown.RecordSuccess(actor,PhotonNetwork.Time);var properties=new ExitGames.Client.Photon.Hashtable();properties.Add(PickupCooldownKey,Instance.pickupCooldown.Encode(Plugin.Instance.State.Epoch));PhotonNetwork.CurrentRoom.SetCustomProperties(properties);Plugin.Instance.LoggerForAdapter("Ghost pickup accepted actor="+actor+"; next pickup in 180 seconds."); }
                 return false;
             }
             // Actors who are not restricted ghosts skip the plugin's AddItemPrefix with a true
@@ -436,17 +435,17 @@ namespace CalnoLio {
         /// A restricted ghost's primary use is allowed only for allowed dynamite.
         /// </summary>
         private static bool NoGhostPrimaryUse(Item __instance)=>!RestrictedGhost(__instance.holderCharacter)||AllowedDynamite(__instance);
-        private static readonly FieldInfo feedTarget=AccessTools.Field(typeof(Interaction),"bestCharacter");
+        private static readonly FieldInfo bestCharacterField=AccessTools.Field(typeof(Interaction),"bestCharacter");
         private static void FeedOnlyPartner(CharacterInteractible __0,Character __1,ref bool __result) { if(RestrictedGhost(__1)) __result=__result&&__0!=null&&CanFeedTarget(Plugin.Actor(__1),Plugin.Actor(__0.character)); }
         private static void SecondaryOnlyPartner(Item __instance,ref bool __result) {
             var character=__instance.holderCharacter;if(!RestrictedGhost(character)) return;
-            var target=Interaction.instance==null?null:feedTarget.GetValue(Interaction.instance) as CharacterInteractible;
+            var target=Interaction.instance==null?null:bestCharacterField.GetValue(Interaction.instance) as CharacterInteractible;
             __result=__result&&UsableByGhost(__instance)&&target!=null&&target.character!=null&&!target.character.data.dead&&CanFeedTarget(Plugin.Actor(character),Plugin.Actor(target.character));
         }
         private static bool ValidateFeedRpc(int __0,int __1) {
             // The first id is looked up for a Character; when it finds none, the RPC is not
             // restricted.
-            var itemView=PhotonView.Find(__0);var targetView=PhotonView.Find(__1);Character character=itemView==null?null:itemView.GetComponent<Character>();if(!RestrictedGhost(character)) return true;
+            var giverView=PhotonView.Find(__0);var targetView=PhotonView.Find(__1);Character character=giverView==null?null:giverView.GetComponent<Character>();if(!RestrictedGhost(character)) return true;
             Character target=targetView==null?null:targetView.GetComponent<Character>();return target!=null&&!target.data.dead&&CanFeedTarget(Plugin.Actor(character),Plugin.Actor(target));
         }
         private static void PinSpectator(ref Character __0) { if(LocalObserver) __0=null; else if(Partner!=null) __0=Partner; }

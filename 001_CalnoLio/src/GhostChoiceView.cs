@@ -171,8 +171,8 @@ namespace CalnoLio
             TextAt("Subtitle", panel.transform, "Выберите один вариант до конца отсчёта", 30, 80, 700, 28, 23, Muted, TextAlignmentOptions.Center);
             countdown = TextAt("Countdown", panel.transform, "", 30, 120, 700, 36, 29, Gold, TextAlignmentOptions.Center);
             ImageAt("ProgressTrack", panel.transform, 32, 166, 696, 8, new Color(0.05f, 0.12f, 0.13f, 1));
-            var progressTrack = RectAt("Progress", panel.transform, 32, 166, 696, 8);
-            progress = ImageOn(RectAt("TimeLeft", progressTrack, 0, 0, 1, 1), Gold);
+            var progressArea = RectAt("Progress", panel.transform, 32, 166, 696, 8);
+            progress = ImageOn(RectAt("TimeLeft", progressArea, 0, 0, 1, 1), Gold);
             progressRect = progress.rectTransform;
             Stretch(progressRect, Vector2.zero, Vector2.zero);
             var y = 198f;
@@ -218,13 +218,12 @@ namespace CalnoLio
             for (var i = 0; i < actors.Length; i++)
             {
                 int actor = actors[i];
-                var other = second;
                 // Three columns on a 236 pitch, with rows 48 apart. Actor index 4 lands in column
                 // 1, row 1: x 266, y + 48.
                 var button = ButtonAt("Target" + actor + "_" + second, panel.transform,
                     30 + (i % 3) * 236, y + i / 3 * 48, 228, 40, () =>
                 {
-                    var choice = other ? secondary : primary;
+                    var choice = second ? secondary : primary;
                     if (choice != null) choice(actor);
                 });
                 var label = TextAt("PlayerName", button.transform, name(actor), 8, 3, 212, 34,

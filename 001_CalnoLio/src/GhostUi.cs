@@ -163,7 +163,7 @@ namespace CalnoLio
             Place(title,heading,ref y,10f);
             Place(options,choices,ref y,10f);
             Place(clock,timer,ref y,12f);
-            Place(this.decisions,rows,ref y,0f);
+            Place(decisions,rows,ref y,0f);
             // 440 is 16 left padding, 408 of text and 16 right padding.
             rect.sizeDelta=new Vector2(440f,y+14f);
             lastContent=content;
@@ -262,7 +262,7 @@ namespace CalnoLio
             int[] state;
             // Only counts 1 and 2 pass. Two-target picks are never blocked, and a single pick is
             // blocked only for the target already picked twice running.
-            return ghost>0&&target>0&&(count==1||(count==2))&&(count==2||!previous.TryGetValue(ghost,out state)||state[0]!=target||state[1]<2);
+            return ghost>0&&target>0&&(count==1||count==2)&&(count==2||!previous.TryGetValue(ghost,out state)||state[0]!=target||state[1]<2);
         }
 
         internal void Record(int ghost,int first,int second,int count)
@@ -327,10 +327,10 @@ namespace CalnoLio
             if(!Valid())throw new ArgumentException("Invalid observer round.");
             // Fields are split by '|', rows by ';' and row fields by ','. Labels travel as Base64,
             // whose alphabet contains none of these. "R" keeps doubles round-trippable.
-            return Host+"|"+Epoch+"|"+Serial+"|"+Text(Left)+"|"+Text(Right)+"|"+
+            return Host+"|"+Epoch+"|"+Serial+"|"+EncodeText(Left)+"|"+EncodeText(Right)+"|"+
                 Until.ToString("R",Culture)+"|"+Next.ToString("R",Culture)+"|"+
                 string.Join(";",Rows.Select(r=>r.Actor+","+r.Choice+","+r.Target+","+r.Target2+","+
-                    (r.Active?"1":"0")+(r.Left==null?"":","+Text(r.Left)+","+Text(r.Right))).ToArray());
+                    (r.Active?"1":"0")+(r.Left==null?"":","+EncodeText(r.Left)+","+EncodeText(r.Right))).ToArray());
         }
 
         internal static bool TryRead(string wire,int host,int epoch,out GhostRoundReport report)
@@ -345,7 +345,7 @@ namespace CalnoLio
             {
                 var p=wire.Split('|');if(p.Length!=8)return false;
                 var result=new GhostRoundReport{Host=Number(p[0]),Epoch=Number(p[1]),Serial=Number(p[2]),
-                    Left=Untext(p[3]),Right=Untext(p[4]),Until=double.Parse(p[5],
+                    Left=DecodeText(p[3]),Right=DecodeText(p[4]),Until=double.Parse(p[5],
                     NumberStyles.Float,Culture),Next=double.Parse(p[6],NumberStyles.Float,Culture)};
                 if(result.Host!=host||result.Epoch!=epoch)return false;
                 // More than 8 rows is rejected before any row is parsed.
@@ -355,7 +355,7 @@ namespace CalnoLio
                     return new GhostRoundDecision{Actor=Number(q[0]),
                         Choice=int.Parse(q[1],NumberStyles.AllowLeadingSign,Culture),Target=Number(q[2]),
                         Target2=Number(q[3]),Active=q[4]=="1",
-                        Left=q.Length==7?Untext(q[5]):null,Right=q.Length==7?Untext(q[6]):null};
+                        Left=q.Length==7?DecodeText(q[5]):null,Right=q.Length==7?DecodeText(q[6]):null};
                 }).ToArray();
                 if(!result.Valid())return false;report=result;return true;
             }catch(ArgumentException){return false;}catch(FormatException){return false;}
@@ -415,8 +415,8 @@ namespace CalnoLio
         /// </summary>
         static bool Label(string value){return !string.IsNullOrWhiteSpace(value)&&value.Length<=120&&!value.Any(char.IsControl);}
         static int Number(string value){return int.Parse(value,NumberStyles.None,Culture);}
-        static string Text(string value){return Convert.ToBase64String(Encoding.UTF8.GetBytes(value));}
-        static string Untext(string value)
+        static string EncodeText(string value){return Convert.ToBase64String(Encoding.UTF8.GetBytes(value));}
+        static string DecodeText(string value)
         {
             // The decoder throws on invalid bytes, so the read fails instead of producing
             // replacement characters.
